@@ -8,6 +8,8 @@ internal sealed class ConnectionProblem
     public string Title;
     public string Help;
     public bool Retry;
+    /// <summary>Null is "no problem" everywhere the form reads it.</summary>
+    public static readonly ConnectionProblem None = null;
 
     /// <summary>
     /// Classifies by message text in this order; the first match wins, and only the unmatched case

@@ -191,7 +191,7 @@ partial class LiveScout : Form
     /// single word gives one letter, and a blank name gives "?".
     /// </summary>
     string Initials(string name) { string[] parts = name.Split(new char[] { ' ' }, StringSplitOptions.RemoveEmptyEntries); if (parts.Length == 0) return "?"; return (parts[0].Substring(0, 1) + (parts.Length > 1 ? parts[parts.Length - 1].Substring(0, 1) : "")).ToUpperInvariant(); }
-    Label ProfileText(string value, int size, Color colour, bool bold) { Label l = CardLabel(value, size, colour, bold); l.AutoEllipsis = true; return l; }
+    Label ProfileText(string value, int size, Color colour, bool bold = false) { Label l = CardLabel(value, size, colour, bold); l.AutoEllipsis = true; return l; }
     Panel TextSection(string title, string content, Color titleColour)
     {
         Panel section = new Panel(); section.Dock = DockStyle.Fill; section.BackColor = panel; section.Padding = new Padding(12); section.Margin = new Padding(0, 0, 10, 10);

@@ -228,7 +228,7 @@ internal partial class LiveScout : Form
     private Label productNotice;
     private System.Windows.Forms.Timer productNoticeTimer;
     private readonly List<string> foundationWarnings = new List<string>();
-    private ConnectionStage connectionStage = ConnectionStage.SearchingForCareer;
+    private ConnectionStage connectionStage = ConnectionStage.Disconnected;
     private ConnectionProblem connectionProblem = ConnectionProblem.None;
     /// <summary>
     /// Being readonly, the schedule object is kept for the form's lifetime, and only its state

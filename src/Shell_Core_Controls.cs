@@ -7,6 +7,41 @@ using System.Windows.Forms;
 using System.Security.Cryptography;
 using System.Web.Script.Serialization;
 using System.Collections.Generic;
+/// <summary>
+/// The dark teal theme every Lens control and the main form take their colours, fonts and icons from.
+/// </summary>
+internal static class LensTheme {
+    public static readonly Color Background = Color.FromArgb(11, 21, 27), Sidebar = Color.FromArgb(8, 17, 22),
+        Panel = Color.FromArgb(18, 31, 38), Elevated = Color.FromArgb(26, 42, 50), Border = Color.FromArgb(44, 62, 70),
+        Hover = Color.FromArgb(24, 50, 56), Teal = Color.FromArgb(0, 200, 180), Secondary = Color.FromArgb(140, 160, 170),
+        Text = Color.White;
+    public static readonly Font Body = new Font("Segoe UI", 9F), Bold = new Font("Segoe UI", 9F, FontStyle.Bold),
+        Small = new Font("Segoe UI", 8.25F), Large = new Font("Segoe UI", 20F, FontStyle.Bold);
+    /// <summary>
+    /// Draws glyph kind (0 dashboard, 1 discover, 2 person, 3 squad, 4 compare, 5 star, 6 intelligence,
+    /// 7 settings) inside bounds; an unknown kind draws nothing.
+    /// </summary>
+    public static void Icon(Graphics g, int kind, Rectangle bounds, Color colour) {
+        GraphicsState state = g.Save();
+        g.SmoothingMode = SmoothingMode.AntiAlias;
+        float x = bounds.X, y = bounds.Y, w = bounds.Width, h = bounds.Height;
+        using(Pen p = new Pen(colour, Math.Max(1.4f, w / 12f))) {
+            switch(kind) {
+                case 0: g.DrawRectangle(p, x + w * .1f, y + h * .1f, w * .35f, h * .35f); g.DrawRectangle(p, x + w * .55f, y + h * .1f, w * .35f, h * .35f);
+                    g.DrawRectangle(p, x + w * .1f, y + h * .55f, w * .35f, h * .35f); g.DrawRectangle(p, x + w * .55f, y + h * .55f, w * .35f, h * .35f); break;
+                case 1: g.DrawEllipse(p, x + w * .1f, y + h * .1f, w * .8f, h * .8f); g.DrawPolygon(p, new[] { new PointF(x + w * .65f, y + h * .35f), new PointF(x + w * .55f, y + h * .55f), new PointF(x + w * .35f, y + h * .65f), new PointF(x + w * .45f, y + h * .45f) }); break;
+                case 2: g.DrawEllipse(p, x + w * .32f, y + h * .08f, w * .36f, h * .36f); g.DrawArc(p, x + w * .12f, y + h * .52f, w * .76f, h * .8f, 180, 180); break;
+                case 3: g.DrawEllipse(p, x + w * .08f, y + h * .2f, w * .3f, h * .3f); g.DrawEllipse(p, x + w * .62f, y + h * .2f, w * .3f, h * .3f); g.DrawEllipse(p, x + w * .35f, y + h * .08f, w * .3f, h * .3f);
+                    g.DrawArc(p, x + w * .05f, y + h * .55f, w * .9f, h * .7f, 180, 180); break;
+                case 4: g.DrawRectangle(p, x + w * .1f, y + h * .45f, w * .2f, h * .45f); g.DrawRectangle(p, x + w * .4f, y + h * .15f, w * .2f, h * .75f); g.DrawRectangle(p, x + w * .7f, y + h * .3f, w * .2f, h * .6f); break;
+                case 5: PointF[] star = new PointF[10]; for(int i = 0; i < 10; i++) { double a = -Math.PI / 2 + i * Math.PI / 5; float r = i % 2 == 0 ? .45f : .2f; star[i] = new PointF(x + w * (.5f + r * (float)Math.Cos(a)), y + h * (.52f + r * (float)Math.Sin(a))); } g.DrawPolygon(p, star); break;
+                case 6: g.DrawLines(p, new[] { new PointF(x + w * .08f, y + h * .8f), new PointF(x + w * .38f, y + h * .5f), new PointF(x + w * .58f, y + h * .65f), new PointF(x + w * .92f, y + h * .2f) }); g.DrawLine(p, x + w * .7f, y + h * .2f, x + w * .92f, y + h * .2f); g.DrawLine(p, x + w * .92f, y + h * .2f, x + w * .92f, y + h * .42f); break;
+                case 7: g.DrawEllipse(p, x + w * .32f, y + h * .32f, w * .36f, h * .36f); for(int i = 0; i < 8; i++) { double a = i * Math.PI / 4; g.DrawLine(p, x + w * (.5f + .3f * (float)Math.Cos(a)), y + h * (.5f + .3f * (float)Math.Sin(a)), x + w * (.5f + .45f * (float)Math.Cos(a)), y + h * (.5f + .45f * (float)Math.Sin(a))); } break;
+            }
+        }
+        g.Restore(state);
+    }
+}
 internal class LensNavButton : Button {
     public int IconKind;
     public bool Selected, Compact, Locked;
@@ -161,7 +196,7 @@ internal sealed class RoleAssessment {
     public Dictionary<string,int> Weights;
     public RecruitmentLogic.Result Result;
 }
-internal sealed class PlayerAnalysis {
+internal sealed partial class PlayerAnalysis {
     public string ActiveRole, Grade, Recommendation, Verdict, BestRole, RequirementSummary;
     public double Score, Coverage;
     public bool HasScore;
@@ -252,6 +287,7 @@ internal static class PlayerAnalysisService{
 internal class LensAvatar : Control {
     public uint PlayerId;
     public string Initials = "?";
+    public string Stage = "";
     Image portrait;
     int lastRevision = -1;
     Timer portraitTimer = new Timer();

@@ -5,7 +5,9 @@ using System.Windows.Forms;
 /// <summary>
 /// Identity joins every scope field, so two scopes with the same fields produce the same key.
 /// </summary>
-internal sealed class SquadSearchScope {public uint Manager;public uint Club;public string Position="";public string Mode="Roster";public string Role="";public string Identity{get{return Manager+":"+Club+":"+Position+":"+Mode+":"+Role;}}}
+internal sealed class SquadSearchScope {public uint Manager;public uint Club;public string Position="";public string Mode="Roster";public string Role="";public string Identity{get{return Manager+":"+Club+":"+Position+":"+Mode+":"+Role;}}
+ /// <summary>Null is "no squad scope" everywhere the form reads it.</summary>
+ public static readonly SquadSearchScope Outside=null;}
 internal sealed class LensSquadCard : Button {
  public SquadPositionAnalysis Analysis;bool hover;
  public LensSquadCard(){DoubleBuffered=true;FlatStyle=FlatStyle.Flat;FlatAppearance.BorderSize=0;BackColor=LensTheme.Panel;Cursor=Cursors.Hand;Font=LensTheme.Body;Margin=new Padding(0,0,10,10);}

@@ -11,8 +11,6 @@ using System.Threading;
 using System.Web.Script.Serialization;
 using System.Windows.Forms;
 
-namespace Lens;
-
 internal partial class LiveScout : Form
 {
     private Control DiscoveryFeatured(DiscoverCategory category, DiscoverHit hit)

@@ -9,8 +9,6 @@ using System.Security.Cryptography;
 using System.Web.Script.Serialization;
 using System.Windows.Forms;
 
-namespace ObratecInstantSearch
-{
     internal partial class LiveScout : Form
     {
         void TryDecision(Action action)
@@ -451,4 +449,3 @@ namespace ObratecInstantSearch
             return metric;
         }
     }
-}
