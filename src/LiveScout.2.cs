@@ -1,6 +1,7 @@
 using System;
 using System.IO.Compression;
 using System.Data;
+using System.Collections.Generic;
 using System.Drawing;
 using System.Security.Cryptography;
 using System.ComponentModel;
@@ -12,6 +13,15 @@ using System.Text.RegularExpressions;
 
 partial class LiveScout : Form {
     LiveScout() {
+        // The form's controls, timers, worker and collections are created here, before the layout below uses them.
+        status=new Label();countLabel=new Label();playerName=new Label();bio=new Label();ratingLabel=new Label();similarityLabel=new Label();selectionSummary=new Label();discoverInsights=new Label();discoverTopTitle=new Label();discoverTitle=new Label();squadSearchLabel=new Label();
+        refresh=new Button();star=new Button();export=new Button();rulesButton=new Button();similarButton=new Button();clearSimilarButton=new Button();workspaceButton=new Button();filterAccess=new Button();discoverWhy=new Button();search=new TextBox();club=new TextBox();
+        position=new ComboBox();foot=new ComboBox();role=new ComboBox();view=new ComboBox();gender=new ComboBox();savedLists=new ComboBox();searchScope=new ComboBox();searchSort=new ComboBox();discoverRole=new ComboBox();discoverAge=new ComboBox();discoverPosition=new ComboBox();squadModeChoice=new ComboBox();managedClubChooser=new ComboBox();
+        ageMin=new NumericUpDown();ageMax=new NumericUpDown();caMin=new NumericUpDown();caMax=new NumericUpDown();paMin=new NumericUpDown();paMax=new NumericUpDown();gapMin=new NumericUpDown();ratingMin=new NumericUpDown();
+        tabs=new TabControl();squadTabs=new LensDecisionTabs();playersPage=new TabPage("Players");shortPage=new TabPage("Shortlist");grid=new LensPlayerGrid();split=new SplitContainer();attributes=new FlowLayoutPanel();searchChips=new FlowLayoutPanel();searchEmpty=new Panel();
+        timer=new System.Windows.Forms.Timer();dashboardTimer=new System.Windows.Forms.Timer();searchDelay=new System.Windows.Forms.Timer();discoverDelay=new System.Windows.Forms.Timer();productNoticeTimer=new System.Windows.Forms.Timer();worker=new BackgroundWorker();premiumTips=new ToolTip();searchMenu=new ContextMenuStrip();
+        kpis=new LensStatCard[4];featured=new LensPlayerCard[3];navigation=new List<LensNavButton>();discoverCards=new List<LensDiscoverCard>();dashboardNeedButtons=new List<Button>();decisionSelection=new CompareSelection();decisionCache=new Dictionary<uint,DecisionPlayer>();targetBoardPages=new Dictionary<string,int>();
+        customRoles=new Dictionary<string,Dictionary<string,int>>();attributeRules=new Dictionary<string,int[]>();shortlist=new HashSet<uint>();activeDiscovery="";squadEvidence=new SquadEvidence();squadShownTargets=new Dictionary<uint,SquadTarget>();internalSquadPlayers=new Dictionary<uint,SquadPlayer>();squadRecommendationCache=new Dictionary<string,List<SquadTarget>>();squadCacheOrder=new Queue<string>();
         Text = AppIdentity.Display + " | Scouting room"; Icon = AppIdentity.Icon; Size = new Size(1490, 940); MinimumSize = new Size(1100, 700); StartPosition = FormStartPosition.CenterScreen; BackColor = navy; ForeColor = text; Font = new Font("Segoe UI", 9F); AutoScaleMode = AutoScaleMode.Dpi;
         TableLayoutPanel root = new TableLayoutPanel(); root.Dock = DockStyle.Fill; root.RowCount = 8; root.ColumnCount = 1;
         // Rows are header, actions, filters, two bars, tabs, grid split and status. Only the grid
@@ -102,5 +112,37 @@ partial class LiveScout : Form {
     /// </summary>
     FlowLayoutPanel Group(string title, int width) {
         FlowLayoutPanel g=new FlowLayoutPanel();g.Width=width;g.Height=145;g.BackColor=panel;g.Padding=new Padding(5);g.Margin=new Padding(3,0,9,0);g.WrapContents=true;Label h=new Label();h.Text=title;h.Font=new Font("Segoe UI",9,FontStyle.Bold);h.ForeColor=accent;h.Size=new Size(width-20,22);g.Controls.Add(h);return g;
+    }
+    /// <summary>
+    /// The first item is selected, so every combo starts on its default ("Any", "Overview", the first role).
+    /// </summary>
+    void SetCombo(ComboBox box, params object[] items) {
+        box.DropDownStyle=ComboBoxStyle.DropDownList;box.BackColor=panel;box.ForeColor=text;box.Items.Clear();box.Items.AddRange(items);if(box.Items.Count>0)box.SelectedIndex=0;
+    }
+    /// <summary>
+    /// A captioned cell: a muted caption above the control, added to the group.
+    /// </summary>
+    void AddField(FlowLayoutPanel group, string caption, Control control, int width) {
+        FlowLayoutPanel cell=new FlowLayoutPanel{FlowDirection=FlowDirection.TopDown,WrapContents=false,Size=new Size(width+6,52),Margin=new Padding(3,0,6,4)};cell.Controls.Add(new Label{Text=caption,ForeColor=muted,Size=new Size(width,17),Margin=new Padding(0)});
+        control.Width=width;control.Margin=new Padding(0,1,0,0);if(control is TextBox||control is NumericUpDown){control.BackColor=panel;control.ForeColor=text;}cell.Controls.Add(control);group.Controls.Add(cell);
+    }
+    /// <summary>
+    /// The bounds are set before the value, so a value outside the old bounds cannot throw.
+    /// </summary>
+    void Numeric(NumericUpDown box, int minimum, int maximum, int value) {
+        box.Minimum=minimum;box.Maximum=maximum;box.Value=value;box.BackColor=panel;box.ForeColor=text;
+    }
+    /// <summary>
+    /// A low and high box in one captioned cell; the low box starts at the minimum.
+    /// </summary>
+    void Range(FlowLayoutPanel group, string caption, NumericUpDown low, NumericUpDown high, int minimum, int maximum, int highValue) {
+        Numeric(low,minimum,maximum,minimum);Numeric(high,minimum,maximum,highValue);FlowLayoutPanel pair=new FlowLayoutPanel{WrapContents=false,Size=new Size(150,26),Margin=new Padding(0)};low.Width=68;high.Width=68;low.Margin=new Padding(0,0,6,0);high.Margin=new Padding(0);pair.Controls.Add(low);pair.Controls.Add(high);AddField(group,caption,pair,150);
+    }
+    /// <summary>
+    /// Grids are read-only, row-selecting and dark; EditGrid and the staff grids change what they need afterwards.
+    /// </summary>
+    void SetupGrid(DataGridView g) {
+        g.ReadOnly=true;g.AllowUserToAddRows=false;g.AllowUserToDeleteRows=false;g.AllowUserToOrderColumns=true;g.AllowUserToResizeRows=false;g.SelectionMode=DataGridViewSelectionMode.FullRowSelect;g.RowHeadersVisible=false;g.BorderStyle=BorderStyle.None;g.BackgroundColor=navy;g.GridColor=LensTheme.Border;g.EnableHeadersVisualStyles=false;
+        g.ColumnHeadersDefaultCellStyle.BackColor=panel;g.ColumnHeadersDefaultCellStyle.ForeColor=text;g.ColumnHeadersDefaultCellStyle.Font=LensTheme.Bold;g.DefaultCellStyle.BackColor=navy;g.DefaultCellStyle.ForeColor=text;g.DefaultCellStyle.SelectionBackColor=LensTheme.Hover;g.DefaultCellStyle.SelectionForeColor=accent;
     }
 }

@@ -191,6 +191,10 @@ partial class LiveScout : Form
     /// single word gives one letter, and a blank name gives "?".
     /// </summary>
     string Initials(string name) { string[] parts = name.Split(new char[] { ' ' }, StringSplitOptions.RemoveEmptyEntries); if (parts.Length == 0) return "?"; return (parts[0].Substring(0, 1) + (parts.Length > 1 ? parts[parts.Length - 1].Substring(0, 1) : "")).ToUpperInvariant(); }
+    /// <summary>
+    /// A filled, left-aligned label; callers that need a fixed size reset Dock themselves.
+    /// </summary>
+    Label CardLabel(string value, int size, Color colour, bool bold) { return new Label { Text = value, Font = new Font("Segoe UI", size, bold ? FontStyle.Bold : FontStyle.Regular), ForeColor = colour, Dock = DockStyle.Fill, TextAlign = ContentAlignment.MiddleLeft }; }
     Label ProfileText(string value, int size, Color colour, bool bold = false) { Label l = CardLabel(value, size, colour, bold); l.AutoEllipsis = true; return l; }
     Panel TextSection(string title, string content, Color titleColour)
     {

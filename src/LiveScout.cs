@@ -2,6 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Data;
+using System.Diagnostics;
+using System.Threading;
 using System.Runtime.InteropServices;
 using System.Windows.Forms;
 internal partial class LiveScout : Form
@@ -14,6 +16,31 @@ internal partial class LiveScout : Form
     private static extern bool SetForegroundWindow(IntPtr hWnd);
     [DllImport("user32.dll", EntryPoint = "ShowWindow")]
     private static extern bool ShowWindow(IntPtr hWnd, int command);
+    /// <summary>
+    /// Waits for a restarted instance's predecessor (--wait-for=PID), keeps one instance per user through
+    /// AppIdentity.Mutex (a second start brings the first window forward), and routes crashes to the recovery view.
+    /// </summary>
+    internal static void Run(string[] args) {
+        foreach (string arg in args) { int pid; if (arg.StartsWith("--wait-for=") && int.TryParse(arg.Substring(11), out pid)) try { using (Process previous = Process.GetProcessById(pid)) previous.WaitForExit(30000); } catch (ArgumentException) { } }
+        bool created;
+        using (Mutex single = new Mutex(true, AppIdentity.Mutex, out created)) {
+            if (!created) { BringRunningInstanceForward(); return; }
+            try {
+                Application.EnableVisualStyles(); Application.SetCompatibleTextRenderingDefault(false); Application.SetUnhandledExceptionMode(UnhandledExceptionMode.CatchException);
+                Application.ThreadException += delegate(object sender, ThreadExceptionEventArgs e) { ProductLog.Write("ERROR", "app.crash", e.Exception); ProductProblemView.Show(null, "OBTAVO STOPPED UNEXPECTEDLY", "Restart ObtaVo to continue. Committed workspace records are kept. If it repeats, copy diagnostics for support.", AppIdentity.Display + " · " + e.Exception.GetType().Name, true); Application.Exit(); };
+                AppDomain.CurrentDomain.UnhandledException += delegate(object sender, UnhandledExceptionEventArgs e) { ProductLog.Write("ERROR", "app.unhandled", e.ExceptionObject as Exception); };
+                ProductServices.Initialize();
+                Application.Run(new LiveScout());
+            } finally { single.ReleaseMutex(); }
+        }
+    }
+    /// <summary>
+    /// Windows only: the user32 imports restore and focus the other instance's main window.
+    /// </summary>
+    static void BringRunningInstanceForward() {
+        if (Environment.OSVersion.Platform != PlatformID.Win32NT) return;
+        using (Process self = Process.GetCurrentProcess()) foreach (Process other in Process.GetProcessesByName(self.ProcessName)) using (other) if (other.Id != self.Id && other.MainWindowHandle != IntPtr.Zero) { ShowWindow(other.MainWindowHandle, 9); SetForegroundWindow(other.MainWindowHandle); }
+    }
     /// <summary>
     /// SendMessageW is the UTF-16 export, and CharSet.Unicode marshals the string to match it.
     /// Pairing it with SendMessageA, or with the Ansi charset, would garble the text.

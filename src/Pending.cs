@@ -59,23 +59,16 @@ internal sealed partial class PlayerAnalysis {
     public Dictionary<string, int> Values;
 }
 partial class LiveScout {
-    internal static void Run(string[] args) { throw new NotImplementedException(); }
-    Label CardLabel(string value, int size, Color colour, bool bold) { throw new NotImplementedException(); }
-    void AddField(FlowLayoutPanel group, string caption, Control control, int width) { throw new NotImplementedException(); }
-    void SetCombo(ComboBox box, params object[] items) { throw new NotImplementedException(); }
-    void Numeric(NumericUpDown box, int minimum, int maximum, int value) { throw new NotImplementedException(); }
-    void Range(FlowLayoutPanel group, string caption, NumericUpDown low, NumericUpDown high, int minimum, int maximum, int highValue) { throw new NotImplementedException(); }
-    void SetupGrid(DataGridView g) { throw new NotImplementedException(); }
-    void FormatCell(object sender, DataGridViewCellFormattingEventArgs e) { throw new NotImplementedException(); }
-    void GenderCell(object sender, DataGridViewCellFormattingEventArgs e) { throw new NotImplementedException(); }
+    void FormatCell(object sender, DataGridViewCellFormattingEventArgs e) { }
+    void GenderCell(object sender, DataGridViewCellFormattingEventArgs e) { }
     string GenderForDisplay(DataRow target) { throw new NotImplementedException(); }
-    void Filter() { throw new NotImplementedException(); }
-    void Columns() { throw new NotImplementedException(); }
-    void SetModel() { throw new NotImplementedException(); }
-    void Recalculate() { throw new NotImplementedException(); }
+    void Filter() { }
+    void Columns() { }
+    void SetModel() { }
+    void Recalculate() { }
     void ResetFilters() { throw new NotImplementedException(); }
     DataRow Current() { throw new NotImplementedException(); }
-    void Profile() { throw new NotImplementedException(); }
+    void Profile() { }
     void UpdateDetails() { throw new NotImplementedException(); }
     void ShowProfile() { throw new NotImplementedException(); }
     void Export() { throw new NotImplementedException(); }
