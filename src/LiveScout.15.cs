@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Data;
 using System.Drawing;
 using System.Text;
+using System.Windows.Forms;
 /// <summary>Gender metadata, memory decoding and filtering.</summary>
 static class GenderInfo
 {
@@ -174,6 +175,129 @@ sealed class DecisionCategory
     public string Name;
     public string[] Fields;
     public DecisionCategory(string name, params string[] fields) { Name = name; Fields = fields; }
+}
+
+sealed class CompareMetric
+{
+    public string Name;
+    /// <summary>Higher marks the largest number as best; otherwise the smallest (Age). Attribute colours the 1–20 values.</summary>
+    public bool Higher, Attribute;
+    /// <summary>One number per player, null where unknown; text-only rows leave it empty.</summary>
+    public List<double?> Numbers = new List<double?>();
+    public List<string> Text = new List<string>();
+}
+
+static class ComparisonService
+{
+    /// <summary>
+    /// The three attribute groups of the analysis and the profile, covering all 27 attributes.
+    /// </summary>
+    public static readonly DecisionCategory[] Categories = {
+        new DecisionCategory("Technical", "Crossing", "Dribbling", "Finishing", "First Touch", "Heading", "Long Shots", "Marking", "Passing", "Tackling", "Technique"),
+        new DecisionCategory("Mental", "Anticipation", "Composure", "Concentration", "Decisions", "Off the Ball", "Positioning", "Teamwork", "Vision", "Work Rate"),
+        new DecisionCategory("Physical", "Acceleration", "Agility", "Balance", "Jumping Reach", "Natural Fitness", "Pace", "Stamina", "Strength")
+    };
+
+    /// <summary>
+    /// The mean /20 of the category's known values; covered counts them, and with none the mean is null.
+    /// </summary>
+    public static double? Category(DecisionPlayer p, DecisionCategory c, out int covered)
+    {
+        covered = 0; double sum = 0;
+        foreach (string field in c.Fields) { int? value; if (p.Attributes.TryGetValue(field, out value) && value.HasValue) { covered++; sum += value.Value; } }
+        return covered == 0 ? (double?)null : sum / covered;
+    }
+
+    /// <summary>True when any value differs from the first; a missing value differs from a number.</summary>
+    public static bool Different(List<int?> values)
+    {
+        foreach (int? value in values) if (value != values[0]) { return true; }
+        return false;
+    }
+
+    /// <summary>
+    /// Uses the analysis DEVELOP gate (age 21 or under, headroom 20+) and the squad successor gate
+    /// (under 23, headroom 15+). Headroom is PA − CA.
+    /// </summary>
+    public static string Development(DecisionPlayer p)
+    {
+        if (!p.Age.HasValue) { return "Unclassified · age unknown"; }
+        if (p.Age.Value <= 21 && p.Gap >= 20) { return "Development prospect · +" + p.Gap + " headroom"; }
+        if (p.Age.Value < 23 && p.Gap >= 15) { return "Still developing · +" + p.Gap + " headroom"; }
+        if (p.Gap <= 5) { return "At or near potential · CA " + p.CA; }
+        return "Established · +" + p.Gap + " headroom";
+    }
+
+    /// <summary>
+    /// Names the leader of each measure; ties name every tied player. The role fit counts only
+    /// complete assessments (coverage of at least 99.999%).
+    /// </summary>
+    public static string Verdict(List<DecisionPlayer> players)
+    {
+        if (players.Count < 2) { return "Add at least two players to compare. Choose up to three from any player list, profile, Discover or squad recommendations."; }
+        return "Role fit (complete data): " + Leader(players, p => p.Coverage >= 99.999 ? p.Fit : null, true, "0.0") + " · Current ability: " + Leader(players, p => p.CA, true, "0") + " · Potential: " + Leader(players, p => p.PA, true, "0")
+            + "\r\nHeadroom: " + Leader(players, p => p.Gap, true, "+0;-0") + " · Youngest: " + Leader(players, p => p.Age, false, "0")
+            + "\r\nAttribute and ability data only: fees, wages and availability are not mapped, so check them in FM before deciding.";
+    }
+
+    private static string Leader(List<DecisionPlayer> players, Func<DecisionPlayer, double?> value, bool higher, string format)
+    {
+        double? best = null;
+        foreach (DecisionPlayer p in players) { double? v = value(p); if (v.HasValue && (best == null || (higher ? v > best : v < best))) { best = v; } }
+        if (best == null) { return "—"; }
+        List<string> names = new List<string>();
+        foreach (DecisionPlayer p in players) if (value(p) == best) { names.Add(p.Name); }
+        return string.Join(" / ", names.ToArray()) + " (" + best.Value.ToString(format) + ")";
+    }
+}
+
+/// <summary>
+/// Radar of each compared player's category means /20. An axis is plotted only for a player whose
+/// every field in that category is known.
+/// </summary>
+sealed class CompareRadar : Control
+{
+    public static readonly Color[] Colours = { LensTheme.Teal, Color.FromArgb(255, 173, 61), Color.FromArgb(190, 120, 255) };
+    private List<DecisionPlayer> players;
+    public List<DecisionPlayer> Players { get { return players; } set { players = value; Invalidate(); } }
+
+    public CompareRadar()
+    {
+        BackColor = LensTheme.Panel;
+        SetStyle(ControlStyles.AllPaintingInWmPaint | ControlStyles.OptimizedDoubleBuffer | ControlStyles.ResizeRedraw | ControlStyles.UserPaint, true);
+    }
+
+    protected override void OnPaint(PaintEventArgs e)
+    {
+        Graphics g = e.Graphics; g.Clear(BackColor); g.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.AntiAlias;
+        DecisionCategory[] axes = ComparisonService.Categories;
+        float radius = Math.Min(Width, Height) / 2f - 34, cx = Width / 2f, cy = Height / 2f;
+        if (radius < 10 || players == null || players.Count == 0) { return; }
+        // Angle of axis a, starting at the top and turning clockwise; value is the distance out of 20.
+        Func<int, double, PointF> at = (a, value) => { double angle = -Math.PI / 2 + a * 2 * Math.PI / axes.Length; return new PointF(cx + (float)(Math.Cos(angle) * radius * value / 20), cy + (float)(Math.Sin(angle) * radius * value / 20)); };
+        using (Pen grid = new Pen(LensTheme.Border))
+            for (int ring = 5; ring <= 20; ring += 5)
+            {
+                PointF[] outline = new PointF[axes.Length];
+                for (int a = 0; a < axes.Length; a++) { outline[a] = at(a, ring); if (ring == 20) { g.DrawLine(grid, new PointF(cx, cy), outline[a]); } }
+                g.DrawPolygon(grid, outline);
+            }
+        for (int a = 0; a < axes.Length; a++)
+        {
+            PointF label = at(a, 23.5); Size size = TextRenderer.MeasureText(axes[a].Name, LensTheme.Small);
+            TextRenderer.DrawText(g, axes[a].Name, LensTheme.Small, new Point((int)(label.X - size.Width / 2f), (int)(label.Y - size.Height / 2f)), LensTheme.Secondary);
+        }
+        for (int p = 0; p < players.Count && p < Colours.Length; p++)
+        {
+            // Each complete group gets a point; the outline joins them only when every group is complete.
+            List<PointF> shape = new List<PointF>();
+            using (SolidBrush dot = new SolidBrush(Colours[p]))
+                for (int a = 0; a < axes.Length; a++) { int covered; double? mean = ComparisonService.Category(players[p], axes[a], out covered); if (covered < axes[a].Fields.Length) { continue; } PointF point = at(a, mean.Value); shape.Add(point); g.FillEllipse(dot, point.X - 3, point.Y - 3, 6, 6); }
+            if (shape.Count < axes.Length) { continue; }
+            using (SolidBrush fill = new SolidBrush(Color.FromArgb(40, Colours[p]))) g.FillPolygon(fill, shape.ToArray());
+            using (Pen pen = new Pen(Colours[p], 2)) g.DrawPolygon(pen, shape.ToArray());
+        }
+    }
 }
 
 static class TargetWorkflow

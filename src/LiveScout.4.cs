@@ -235,6 +235,12 @@ internal partial class LiveScout : Form {
     var rows=new List<DataRow>(); foreach(uint id in ids) { DataRow player=AvailableTarget(id); if(player==null) { MessageBox.Show(this,"A selected player is unavailable in this save."); return; } rows.Add(player); }
     decisionSelection.Clear(); AddComparePlayers(rows,true);
   }
+  void Compare() { CompareRows(SelectedPlayers()); }
+  void CompareRows(List<DataRow> rows) {
+    // The rows replace whatever the tray held, as for targets; one row or more than three is refused.
+    if(rows.Count<2 || rows.Count>3) { MessageBox.Show(this,"Select two or three players to compare.","Player Compare"); return; }
+    decisionSelection.Clear(); AddComparePlayers(rows,true);
+  }
   void CommitTargetEdit(List<uint> ids, int? priority, string state, string note, string tags) {
     // The edit is applied to a copy, and only the edited copy is passed to Commit. If Edit throws,
     // the live data is left untouched.

@@ -333,7 +333,7 @@ partial class LiveScout : Form
                 shortlist = workspace.LoadShortlist(); foreach (DataRow r in table.Rows) r["Shortlist"] = shortlist.Contains(Convert.ToUInt32(r["UID"]));
                 grid.Refresh(); UpdateDetails(); UpdateDashboard(); localUpdate();
             };
-            compare.Click += delegate { try { OpenCompare(player); } catch (Exception error) { FeatureError(error); } };
+            compare.Click += delegate { try { ChooseProfileComparison(player, SelectedPlayers()); } catch (Exception error) { FeatureError(error); } };
             builder.Click += delegate { try { ShowRoleBuilder(); } catch (Exception error) { FeatureError(error); } };
             rebuild();
             dialog.ShowDialog(this);

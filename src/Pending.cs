@@ -28,17 +28,6 @@ internal sealed class WorkspaceStore {
     public HashSet<uint> LoadShortlist() { throw new NotImplementedException(); }
 }
 internal static class MatchTacticsStore { public static DataTable Ensure(DataSet data) { throw new NotImplementedException(); } }
-sealed class CompareMetric { public string Name; public bool Higher, Attribute; public List<double?> Numbers = new List<double?>(); public List<string> Text = new List<string>(); }
-static class ComparisonService {
-    public static readonly DecisionCategory[] Categories = new DecisionCategory[0];
-    public static double? Category(DecisionPlayer p, DecisionCategory c, out int covered) { throw new NotImplementedException(); }
-    public static bool Different(List<int?> values) { throw new NotImplementedException(); }
-    public static string Development(DecisionPlayer p) { throw new NotImplementedException(); }
-    public static string Verdict(List<DecisionPlayer> players) { throw new NotImplementedException(); }
-}
-static class RoleService { public static Dictionary<string, int> Find(string name) { throw new NotImplementedException(); } }
-sealed class CompareRadar : Control { public List<DecisionPlayer> Players; public static readonly Color[] Colours = new Color[3]; }
-internal sealed class LensDecisionTabs : TabControl { }
 internal sealed class FoundationSheet : Form { public FoundationSheet(string title, int width) { throw new NotImplementedException(); } }
 static class GameText { public static string Label(object value) { throw new NotImplementedException(); } }
 static class LensChoice {
@@ -81,9 +70,6 @@ partial class LiveScout {
     void Export() { throw new NotImplementedException(); }
     string Csv(string value) { throw new NotImplementedException(); }
     string Like(string text) { throw new NotImplementedException(); }
-    void Compare() { throw new NotImplementedException(); }
-    void CompareRows(List<DataRow> rows) { throw new NotImplementedException(); }
-    void OpenCompare(DataRow player) { throw new NotImplementedException(); }
     void ShowRoleBuilder() { throw new NotImplementedException(); }
     void Detect() { throw new NotImplementedException(); }
     List<int> Games() { throw new NotImplementedException(); }

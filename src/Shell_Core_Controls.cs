@@ -191,6 +191,12 @@ internal static class RoleCatalog {
         return w;
     }
 }
+/// <summary>
+/// Looks up a built-in role by its catalogue name; unlike Preset, an unknown name gives null.
+/// </summary>
+internal static class RoleService {
+    public static Dictionary<string,int> Find(string name){ return Array.IndexOf(RoleCatalog.Names,name)>=0?RoleCatalog.Preset(name):null; }
+}
 internal sealed class RoleAssessment {
     public string Name;
     public Dictionary<string,int> Weights;

@@ -390,9 +390,9 @@ using System.Windows.Forms;
         {
             // Custom roles are listed first; built-in names are offered only when RoleService
             // knows them, while Goalkeeper is always offered.
-            foreach (var item in customRoles) yield return item.Key;
+            foreach (var item in customRoles) yield return "Custom: " + item.Key;
             yield return "Goalkeeper";
-            foreach (var name in new[] { "Centre-Back", "Full-Back", "Midfield", "Wide", "Attack", "Discipline", "Physical", "Mental", "Technical" })
+            foreach (var name in RoleCatalog.Names)
                 if (RoleService.Find(name) != null) yield return name;
         }
 
