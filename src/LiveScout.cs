@@ -71,13 +71,13 @@ internal partial class LiveScout : Form
     private Panel targetBody;
     private DataTable targetData;
     private string targetQuery = "";
-    private string targetStatus = "all";
-    private string targetPriority = "all";
-    private string targetPosition = "all";
+    private string targetStatus = "All statuses";
+    private string targetPriority = "All priorities";
+    private string targetPosition = "Any position";
     private string targetTag = "";
-    private string targetModel = "";
-    private string targetPresentation = "cards";
-    private string targetSort = "fit";
+    private string targetModel = "Any best role";
+    private string targetPresentation = "Table";
+    private string targetSort = "User priority, then role fit";
     private bool targetArchive;
     /// <summary>
     /// These are the target board's starting age and minimum fit values until the user changes

@@ -11,23 +11,12 @@ internal static class RecruitmentLogic {
     public static bool Meets(int? value, int min, int max) { throw new NotImplementedException(); }
     public static string Explain(Dictionary<string, int?> values, Dictionary<string, int> weights) { throw new NotImplementedException(); }
 }
-internal static class ScoutWorkspace { public const string DefaultListName = "Shortlist"; }
-internal sealed class WorkspaceStore {
-    public static readonly string[] Attributes = (string[])Schema.AttrNames.Clone();
-    public static string Root { get { throw new NotImplementedException(); } }
-    public string Name { get { throw new NotImplementedException(); } }
-    public string PathName { get { throw new NotImplementedException(); } }
-    public DataSet Data { get { throw new NotImplementedException(); } }
-    public static WorkspaceStore Open(string path) { throw new NotImplementedException(); }
-    public static WorkspaceStore Create(string name) { throw new NotImplementedException(); }
-    public void Commit(DataSet next) { throw new NotImplementedException(); }
-    public static string Delta(int? before, int? after) { throw new NotImplementedException(); }
+internal sealed partial class WorkspaceStore {
     public List<DataRow> ScoutingHistory(uint uid) { throw new NotImplementedException(); }
     public void Save(uint uid, string name, double score, string note) { throw new NotImplementedException(); }
     public void DeleteShortlist(uint uid) { throw new NotImplementedException(); }
     public HashSet<uint> LoadShortlist() { throw new NotImplementedException(); }
 }
-internal static class MatchTacticsStore { public static DataTable Ensure(DataSet data) { throw new NotImplementedException(); } }
 sealed class CompareMetric { public string Name; public bool Higher, Attribute; public List<double?> Numbers = new List<double?>(); public List<string> Text = new List<string>(); }
 static class ComparisonService {
     public static readonly DecisionCategory[] Categories = new DecisionCategory[0];
