@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Diagnostics;
 using System.Drawing;
 using System.Linq;
 using System.Runtime.InteropServices;
@@ -267,6 +268,41 @@ internal partial class LiveScout : Form {
             "Recent event codes:\r\n" + ProductLog.RecentEvents() + "\r\n" +
             "No keys, tokens, memory addresses, player records or save files are included.";
     }
+    /// <summary>
+    /// The process ids of running Football Manager instances (the game's executable is fm).
+    /// </summary>
+    List<int> Games() { List<int> ids = new List<int>(); foreach (Process game in Process.GetProcessesByName("fm")) using (game) ids.Add(game.Id); return ids; }
+    /// <summary>
+    /// Runs every 5 s and on Shown. Never guesses between several instances; a new FM process is read at once, and
+    /// otherwise a read starts only when nextAutoRead is due (ConnectionFailed and ConnectionSucceeded set it).
+    /// </summary>
+    void Detect() {
+        List<int> ids = Games(); detectedProcesses = ids.Count;
+        if (ids.Count != 1) { connectionProcessId = 0; if (table == null && !worker.IsBusy && connectionStage != ConnectionStage.Error) connectionStage = ConnectionStage.Disconnected; RefreshConnection(); return; }
+        if (ids[0] != connectionProcessId) { connectionProcessId = ids[0]; attempted = false; reconnectSchedule.Reset(); nextAutoRead = DateTime.MinValue; }
+        if (worker.IsBusy) return;
+        if (!attempted || DateTime.UtcNow >= nextAutoRead) { attempted = true; StartRead(); }
+    }
+    /// <summary>
+    /// Reads the one running FM process on the worker. A reload invalidates the cached squad, search and comparison
+    /// context and detaches the selected workspace before the new snapshot arrives.
+    /// </summary>
+    void StartRead() {
+        if (worker.IsBusy) return;
+        List<int> ids = Games(); detectedProcesses = ids.Count;
+        if (ids.Count != 1) { status.Text = ids.Count == 0 ? "Football Manager is not running. Start FM27, load a save and reload." : "Several FM27 instances are running. Close the extra instances and reload."; RefreshConnection(); return; }
+        connectionProcessId = ids[0]; attempted = true;
+        CancelSquadScan(); ResetDecisionSnapshot(); DetachWorkspace(); shortlist.Clear(); ClearSimilarity();
+        refresh.Enabled = false; connectionStage = ConnectionStage.Connecting; status.Text = "Connecting to Football Manager..."; RefreshConnection();
+        worker.RunWorkerAsync(ids[0]);
+    }
+    /// <summary>
+    /// After a failed read the previous table is cleared, so stale players are not shown as connected.
+    /// </summary>
+    void Clear() {
+        table = null; grid.DataSource = null; export.Enabled = false; attachedPid = 0; lastSummary = null; loadedGameDate = null;
+        ClearSimilarity(); ClearSquadSnapshot(); InvalidateDiscover(); ResetDecisionSnapshot(); Profile(); countLabel.Text = ""; UpdateSearchState(); QueueDashboard();
+    }
     private void ConnectionFailed(Exception error) {
         // A 64-hex-digit token in the error text is kept as the observed module hash, so the
         // diagnostics still show the module seen when the build check fails; the hash is
@@ -295,7 +331,7 @@ internal partial class LiveScout : Form {
         validatedBuild = snapshot.Build == null ? "Validated snapshot"
             : snapshot.Build.Name;
         lastSuccessfulRead = DateTime.UtcNow;
-        reconnectSchedule.Reset();
+        reconnectSchedule.Reset(); nextAutoRead = DateTime.MaxValue;
         // After a successful read no automatic retry is pending, and the back-off is reset so a
         // later failure starts from its first interval.
         nextAutoRead = DateTime.MaxValue;

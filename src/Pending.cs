@@ -53,10 +53,6 @@ partial class LiveScout {
     string Csv(string value) { throw new NotImplementedException(); }
     string Like(string text) { throw new NotImplementedException(); }
     void ShowRoleBuilder() { throw new NotImplementedException(); }
-    void Detect() { throw new NotImplementedException(); }
-    List<int> Games() { throw new NotImplementedException(); }
-    void StartRead() { throw new NotImplementedException(); }
-    void Clear() { throw new NotImplementedException(); }
     void HomeDestination(string destination) { throw new NotImplementedException(); }
     bool HasPersistedLicenceEnvelope() { throw new NotImplementedException(); }
     PlayerAnalysis AnalysisForRole(DataRow player, string roleName) { throw new NotImplementedException(); }
