@@ -1,0 +1,127 @@
+using System;
+using System.ComponentModel;
+using System.Data;
+using System.IO;
+using System.Reflection;
+using System.Windows.Forms;
+
+/// <summary>
+/// Shared test plumbing: a fresh data root, the form created as the program creates it, and a snapshot handed
+/// to the form through its worker's completion path (how a good read behind the fingerprint check arrives).
+/// </summary>
+internal static class TestSupport
+{
+    const BindingFlags Any = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Static;
+
+    public static string DataRoot()
+    {
+        string root = Path.Combine(Path.GetTempPath(), "obtavo-tests-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(root);
+        Environment.SetEnvironmentVariable("OBTAVO_DATA_ROOT", root);
+        return root;
+    }
+
+    /// <summary>The main form through its own (private) constructor; the caller disposes it.</summary>
+    public static LiveScout Form()
+    {
+        return (LiveScout)Activator.CreateInstance(typeof(LiveScout), true);
+    }
+
+    /// <summary>The form created and shown, with its Shown handlers run.</summary>
+    public static LiveScout ShownForm()
+    {
+        LiveScout form = Form();
+        form.Show();
+        Application.DoEvents();
+        return form;
+    }
+
+    public static T Get<T>(object target, string field)
+    {
+        return (T)Member(target.GetType(), field).GetValue(target);
+    }
+
+    public static void Set(object target, string field, object value)
+    {
+        Member(target.GetType(), field).SetValue(target, value);
+    }
+
+    public static object Call(object target, string method, params object[] args)
+    {
+        foreach (MethodInfo m in target.GetType().GetMethods(Any))
+            if (m.Name == method && m.GetParameters().Length == args.Length)
+                try { return m.Invoke(m.IsStatic ? null : target, args); }
+                catch (TargetInvocationException e) { throw e.InnerException; }
+        throw new MissingMethodException(target.GetType().Name, method);
+    }
+
+    static FieldInfo Member(Type type, string name)
+    {
+        for (; type != null; type = type.BaseType)
+        {
+            FieldInfo f = type.GetField(name, Any);
+            if (f != null) return f;
+        }
+        throw new MissingFieldException(name);
+    }
+
+    /// <summary>An empty table in Reader's own layout.</summary>
+    public static DataTable ReaderTable()
+    {
+        return (DataTable)typeof(Reader).GetMethod("NewTable", Any).Invoke(null, null);
+    }
+
+    /// <summary>
+    /// Eight players of different clubs, positions, feet, ages, genders and abilities. Attribute values follow a
+    /// per-player base so that players differ in every group; the first player's Pace is unmapped.
+    /// </summary>
+    public static Snapshot Players(string gameDate = "01 Jul 2027")
+    {
+        DataTable t = ReaderTable();
+        object[][] people =
+        {
+            new object[] { 1001u, "Ana Lima", "Porto", "Portugal", 19, "AML", "Left", "Female", 120, 170, 14 },
+            new object[] { 1002u, "Ben Carter", "Leeds", "England", 27, "ST", "Right", "Male", 150, 155, 15 },
+            new object[] { 1003u, "Carl Vos", "Ajax", "Netherlands", 17, "DC", "Right", "Male", 90, 160, 10 },
+            new object[] { 1004u, "Dan Moreau", "Lyon", "France", 31, "GK", "Right", "Male", 140, 142, 12 },
+            new object[] { 1005u, "Eva Novak", "Slavia", "Czech Republic", 22, "MC", "Either", "Female", 130, 150, 13 },
+            new object[] { 1006u, "Femi Ade", "Leeds", "Nigeria", 24, "DR, WBR", "Right", "Male", 125, 135, 12 },
+            new object[] { 1007u, "Gil Rocha", "Porto", "Brazil", 20, "AMC", "Left", "Male", 110, 165, 11 },
+            new object[] { 1008u, "Hugo Berg", "Malmo", "Sweden", 29, "DM", "Left", "Unknown", 135, 138, 13 },
+        };
+        for (int p = 0; p < people.Length; p++)
+        {
+            object[] x = people[p];
+            DataRow row = t.NewRow();
+            row["UID"] = x[0]; row["Name"] = x[1]; row["Club"] = x[2]; row["Nationality"] = x[3]; row["Age"] = x[4];
+            row["Position"] = x[5]; row["Foot"] = x[6]; row["Gender"] = x[7];
+            row["Gender source"] = (string)x[7] == "Unknown" ? "Unavailable" : "FM27 club category";
+            row["CA"] = x[8]; row["PA"] = x[9];
+            for (int a = 0; a < Schema.AttrNames.Length; a++)
+                row[Schema.AttrNames[a]] = Math.Max(1, Math.Min(20, (int)x[10] + ((a * 7 + p * 3) % 9) - 4));
+            t.Rows.Add(row);
+        }
+        t.Rows[0]["Pace"] = DBNull.Value;
+        return new Snapshot { Table = t, Pid = 4242, Summary = t.Rows.Count + " real player records loaded | 0 skipped | Game date " + gameDate + " | Experimental: compare at least two players against FM." };
+    }
+
+    /// <summary>Hands a snapshot to the form through its worker's RunWorkerCompleted path.</summary>
+    public static void Load(LiveScout form, Snapshot snapshot)
+    {
+        Complete(form, new RunWorkerCompletedEventArgs(snapshot, null, false));
+    }
+
+    /// <summary>Ends a read with an error through the same completion path.</summary>
+    public static void Fail(LiveScout form, Exception error)
+    {
+        Complete(form, new RunWorkerCompletedEventArgs(null, error, false));
+    }
+
+    static void Complete(LiveScout form, RunWorkerCompletedEventArgs args)
+    {
+        BackgroundWorker worker = Get<BackgroundWorker>(form, "worker");
+        try { typeof(BackgroundWorker).GetMethod("OnRunWorkerCompleted", Any).Invoke(worker, new object[] { args }); }
+        catch (TargetInvocationException e) { throw e.InnerException; }
+        Application.DoEvents();
+    }
+}
