@@ -4,13 +4,6 @@ using System.Data;
 using System.Drawing;
 using System.Windows.Forms;
 // Members still missing; each throws until its own issue fills it. This file is gone at the end.
-internal static class RecruitmentLogic {
-    public sealed class Result { public double Score; public double Coverage; }
-    public static Result Role(Dictionary<string, int?> values, Dictionary<string, int> weights) { throw new NotImplementedException(); }
-    public static Result Similarity(Dictionary<string, int?> source, Dictionary<string, int?> candidate) { throw new NotImplementedException(); }
-    public static bool Meets(int? value, int min, int max) { throw new NotImplementedException(); }
-    public static string Explain(Dictionary<string, int?> values, Dictionary<string, int> weights) { throw new NotImplementedException(); }
-}
 internal static class ScoutWorkspace { public const string DefaultListName = "Shortlist"; }
 internal sealed class WorkspaceStore {
     public static readonly string[] Attributes = (string[])Schema.AttrNames.Clone();
