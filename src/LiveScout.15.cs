@@ -118,6 +118,21 @@ static class NationalityInfo
     }
 }
 
+/// <summary>Words for FM's hidden 1–20 values, in the bands of the attribute colours.</summary>
+static class GameText
+{
+    /// <summary>
+    /// A value the reader does not map (null or DBNull) reads as "not mapped". Otherwise 15 and
+    /// above is High, 11–14 Medium and 10 or below Low, followed by the value: "High · 16/20".
+    /// </summary>
+    public static string Label(object value)
+    {
+        if (value == null || value is DBNull) { return "not mapped"; }
+        int n = Convert.ToInt32(value);
+        return (n >= 15 ? "High" : n >= 11 ? "Medium" : "Low") + " · " + n + "/20";
+    }
+}
+
 sealed class CompareSelection
 {
     /// <summary>

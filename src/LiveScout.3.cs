@@ -28,7 +28,7 @@ internal partial class LiveScout : Form
             if(e.RowIndex<0||e.ColumnIndex<1||e.RowIndex>=metrics.Count)return; CompareMetric m=metrics[e.RowIndex]; int index=e.ColumnIndex-1; if(index>=m.Numbers.Count)return;
             // Attribute rows take their colour from the rounded-down value, and the selection
             // colour is matched so the cue stays visible on selected rows.
-            double? value=m.Numbers[index]; if(m.Attribute&&value!=null){e.CellStyle.ForeColor=AttributeColor((int)value.Value);e.CellStyle.SelectionForeColor=e.CellStyle.ForeColor;}
+            double? value=m.Numbers[index]; if(m.Attribute&&value!=null){e.CellStyle.ForeColor=LensAttributeRow.RatingColour((int)value.Value);e.CellStyle.SelectionForeColor=e.CellStyle.ForeColor;}
             // The best-value highlight needs at least two players and a number for every one of
             // them. One missing value turns it off for the whole row, so a partial row never marks
             // a winner.

@@ -204,7 +204,7 @@ partial class LiveScout : Form
         // Keep full text instead of turning long rationale into unreadable narrow columns.
         RichTextBox body = new RichTextBox(); body.Multiline = true; body.ReadOnly = true; body.DetectUrls = false; body.BorderStyle = BorderStyle.None; body.BackColor = panel; body.ForeColor = text; body.Dock = DockStyle.Fill; body.ScrollBars = RichTextBoxScrollBars.Vertical; body.Font = new Font("Segoe UI", 10); body.Text = content;
         // Apply the same 1-20 attribute colouring to ratings in prose.
-        foreach (Match match in Regex.Matches(content, "\\b([1-9]|1[0-9]|20)/20\\b")) { body.Select(match.Groups[1].Index, match.Groups[1].Length); body.SelectionColor = AttributeColor(int.Parse(match.Groups[1].Value)); }
+        foreach (Match match in Regex.Matches(content, "\\b([1-9]|1[0-9]|20)/20\\b")) { body.Select(match.Groups[1].Index, match.Groups[1].Length); body.SelectionColor = LensAttributeRow.RatingColour(int.Parse(match.Groups[1].Value)); }
         // The caret moves back to the start and the selection is cleared after colouring, so no
         // rating is left highlighted.
         body.Select(0, 0);
@@ -304,9 +304,9 @@ partial class LiveScout : Form
                 // relies on that grid being Controls[0].
                 foreach (TabPage old in pages.TabPages) { old.Controls.Clear(); TableLayoutPanel pageLayout = new TableLayoutPanel(); pageLayout.Dock = DockStyle.Fill; pageLayout.ColumnCount = 2; pageLayout.RowCount = 2; old.Controls.Add(pageLayout); }
                 Func<int, TableLayoutPanel> page = index => (TableLayoutPanel)pages.TabPages[index].Controls[0];
-                page(0).Controls.Add(TextSection("Player", "Status · " + Lines(current.Status, "No notable status") + "\r\nInjury proneness: " + GameText.Label(player["InjuryProneness"]) + "\r\nConsistency: " + GameText.Label(player["Consistency"]) + "\r\nImportant consistency: " + GameText.Label(player["ImportantMatches"]), accent), 0, 0);
-                page(0).Controls.Add(TextSection("Development", "Stage · " + current.Stage + "\r\nPotential gap: " + (Convert.ToInt32(player["PA"]) - Convert.ToInt32(player["CA"])) + "\r\nReadiness " + Math.Round(current.Readiness, 1) + " · Upside " + Math.Round(current.Upside, 1) + " · Risk " + Math.Round(current.RiskPenalty, 1) + "\r\nAdmin notes: " + Convert.ToString(player["Notes"]), accent), 1, 0);
-                page(0).Controls.Add(TextSection("Decision", "Recommendation: " + current.Recommendation + "\r\nConfidence " + Math.Round(current.Confidence, 1) + "% · History " + workspace.ScoutingHistory(uid).Count + " report(s)\r\nRated talent if spotted: " + Rating(player) + " · Adaptability " + Rating(player, "Adaptability") + " · Ambition " + Rating(player, "Ambition"), orange), 0, 1);
+                page(0).Controls.Add(TextSection("Player", "Status · " + Lines(current.Status, "No notable status") + "\r\nInjury proneness: " + GameText.Label(Mapped(player, "InjuryProneness")) + "\r\nConsistency: " + GameText.Label(Mapped(player, "Consistency")) + "\r\nImportant consistency: " + GameText.Label(Mapped(player, "ImportantMatches")), accent), 0, 0);
+                page(0).Controls.Add(TextSection("Development", "Stage · " + current.Stage + "\r\nPotential gap: " + (Convert.ToInt32(player["PA"]) - Convert.ToInt32(player["CA"])) + "\r\nReadiness " + Math.Round(current.Readiness, 1) + " · Upside " + Math.Round(current.Upside, 1) + " · Risk " + Math.Round(current.RiskPenalty, 1) + "\r\nAdmin notes: " + Convert.ToString(Mapped(player, "Notes") ?? "not mapped"), accent), 1, 0);
+                page(0).Controls.Add(TextSection("Decision", "Recommendation: " + current.Recommendation + "\r\nConfidence " + Math.Round(current.Confidence, 1) + "% · History " + ProfileHistoryCount(player) + " report(s)\r\nRated talent if spotted: " + Rating(player) + " · Adaptability " + Rating(player, "Adaptability") + " · Ambition " + Rating(player, "Ambition"), orange), 0, 1);
                 page(1).Controls.Add(ProfileAttributeGroups(player));
                 // Attributes are ordered by value from highest to lowest. Ties are ordered by
                 // name, so the top-five list is stable.
@@ -328,20 +328,74 @@ partial class LiveScout : Form
             };
             save.Click += delegate {
                 if (workspace == null || table == null || !ReferenceEquals(player.Table, table)) { FeatureError(new InvalidOperationException("Snapshot changed")); return; }
-                // When the UID is already in the set, Add returns false and the click removes the
-                // player from the shortlist instead. The same button toggles both ways.
-                if (shortlist.Add(uid)) workspace.Save(uid, Convert.ToString(player["Name"]), analysis.Score, "Shortlisted from profile");
-                else workspace.DeleteShortlist(uid);
-                // The shortlist is reloaded from the workspace, and every row's Shortlist column
-                // is rewritten, so the grid matches what was stored.
-                shortlist = workspace.LoadShortlist(); foreach (DataRow r in table.Rows) r["Shortlist"] = shortlist.Contains(Convert.ToUInt32(r["UID"]));
-                grid.Refresh(); UpdateDetails(); UpdateDashboard(); localUpdate();
+                // The same button adds the player to the active list or removes it. SaveTargets
+                // commits the workspace and rewrites every row's Saved column from it, so the grid
+                // matches what was stored.
+                SaveTargets(new List<DataRow> { player }, true);
+                grid.Refresh(); Profile(); UpdateDashboard(); localUpdate();
             };
             compare.Click += delegate { try { ChooseProfileComparison(player, SelectedPlayers()); } catch (Exception error) { FeatureError(error); } };
-            builder.Click += delegate { try { ShowRoleBuilder(); } catch (Exception error) { FeatureError(error); } };
+            builder.Click += delegate { try { EditRole(); rebuild(); } catch (Exception error) { FeatureError(error); } };
+            entry.Click += delegate { localUpdate(); };
+            // The player's status on every list of the workspace where this player is a target.
+            IList<string> CurrentShortlistStatuses()
+            {
+                List<string> statuses = new List<string>();
+                if (workspace != null) foreach (DataRow list in workspace.Data.Tables["Lists"].Rows) { string id = Convert.ToString(list["ListId"]); DataRow target = workspace.Data.Tables["Targets"].Rows.Find(new object[] { id, uid }), meta = TargetWorkflow.Metadata(workspace.Data, id, uid); if (target != null && TargetWorkflow.Matches(target, meta, player)) statuses.Add(TargetWorkflow.Get(meta, "Status", "Watching")); }
+                return statuses;
+            }
+            string TargetStatusLabel(string status) { return status; }
+            // A player already on the active list opens its target workflow and notes; any other
+            // player is added to that list first.
+            void ShowTargetPicker()
+            {
+                if (workspace != null && workspace.Data.Tables["Targets"].Rows.Find(new object[] { activeList, uid }) != null) EditTargets(new List<uint> { uid });
+                else SaveTargets(new List<DataRow> { player }, false);
+            }
             rebuild();
             dialog.ShowDialog(this);
         }
+    }
+
+    /// <summary>
+    /// Re-scores the player for the named role, with the weights the squad models use for that name
+    /// (the active model when the name is unknown), and fills the profile's view of it.
+    /// </summary>
+    PlayerAnalysis AnalysisForRole(DataRow player, string roleName)
+    {
+        Dictionary<string, int> weights; if (!SquadModels().TryGetValue(roleName, out weights)) weights = model;
+        Dictionary<string, int?> values = Values(player); int? age = Number(player, "Age"); int ca = Convert.ToInt32(player["CA"]), pa = Convert.ToInt32(player["PA"]);
+        PlayerAnalysis result = PlayerAnalysisService.Analyse(values, roleName, weights, customRoles, attributeRules, age, ca, pa);
+        result.Position = Convert.ToString(player["Position"]); result.SelectedPrimaryRole = result.ActiveRole; result.Stage = ComparisonService.Development(new DecisionPlayer { Age = age, CA = ca, PA = pa });
+        result.Confidence = result.Coverage; result.Tactical = result.Score; result.Stamina = values["Stamina"] ?? 0; result.Values = result.Strongest;
+        result.ModelStrengths = result.Strengths; result.AttributeStrengths = result.Requirements; result.Risk = result.Concerns; result.Explanation = result.Verdict;
+        result.Upside = DiscoverService.GrowthScore(new DiscoverPlayer { Age = age, CA = ca, PA = pa });
+        result.Readiness = DiscoverService.ReadyScore(new DiscoverPlayer { Age = age, CA = ca, PA = pa, Fit = result.Score, FullRole = result.Coverage >= 99.999 });
+        // The risk is the weighted share of role inputs the concerns name: missing, or 10/20 and below.
+        double weighed = 0, risky = 0;
+        foreach (KeyValuePair<string, int> weight in weights) if (weight.Value > 0) { int? value; values.TryGetValue(weight.Key, out value); weighed += weight.Value; if (!value.HasValue || value.Value <= 10) risky += weight.Value; }
+        result.RiskPenalty = weighed == 0 ? 100 : 100 * risky / weighed;
+        return result;
+    }
+    LensMetricTile AbilityTile(string caption, string value) { return new LensMetricTile { Caption = caption, Value = value }; }
+    /// <summary>
+    /// Columns the reader does not make read as null, so the profile shows them as not mapped.
+    /// </summary>
+    object Mapped(DataRow player, string column) { return player.Table.Columns.Contains(column) ? player[column] : null; }
+    string Rating(DataRow player) { return "not mapped"; }
+    string Rating(DataRow player, string field) { object value = Mapped(player, field); return value == null || value is DBNull ? "not mapped" : Convert.ToInt32(value) + "/20"; }
+    /// <summary>
+    /// Each profile page is a two-by-two grid: the columns share the width, the rows holding sections
+    /// share the height and an empty row takes none, so a lone section fills its page. A section
+    /// added without a cell (row −1) lands in the first free cell, the top row.
+    /// </summary>
+    void SetProfilePageGrid(TableLayoutPanel grid)
+    {
+        if (grid == null) return;
+        grid.ColumnStyles.Clear(); grid.RowStyles.Clear();
+        for (int c = 0; c < grid.ColumnCount; c++) grid.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 50));
+        for (int r = 0; r < grid.RowCount; r++) { bool used = false; foreach (Control child in grid.Controls) if (Math.Max(0, grid.GetRow(child)) == r) used = true; grid.RowStyles.Add(used ? new RowStyle(SizeType.Percent, 50) : new RowStyle(SizeType.Absolute, 0)); }
+        if (grid.Controls.Count == 1) grid.SetColumnSpan(grid.Controls[0], grid.ColumnCount);
     }
 
     string Extremes(List<System.Collections.Generic.KeyValuePair<string, int>> attributes)

@@ -35,6 +35,11 @@ internal static class DiscoverService {
     /// gives 0.7 × 20 + 0.2 × 80 + 0.1 × 50 = 35.
     /// </summary>
     public static double GrowthScore(DiscoverPlayer p) { return 0.7 * p.Gap / 2.0 + 0.2 * p.PA / 2.0 + 0.1 * Youth(p, 23); }
+    /// <summary>
+    /// The Ready Now score: 90% CA/2 + 10% complete role fit, or CA/2 for that part when the fit is
+    /// incomplete. CA 160 with a complete fit of 70 gives 72 + 7 = 79.
+    /// </summary>
+    public static double ReadyScore(DiscoverPlayer p) { return .9 * p.CA / 2.0 + .1 * (p.FullRole && p.Fit.HasValue ? p.Fit.Value : p.CA / 2.0); }
     public static DiscoverSnapshot Analyse(List<DiscoverPlayer> source, string role) {
         DiscoverSnapshot result = new DiscoverSnapshot(); result.Role = role;
         // Only players whose CA and PA both lie in 1–200 are counted or ranked; the rest are
@@ -69,7 +74,7 @@ internal static class DiscoverService {
                     case "high-growth": matched = adult && x.Age.GetValueOrDefault() <= 23 && x.CA >= 40 && x.PA >= growthPa && x.Gap >= 25; score = GrowthScore(x); signal = "+" + x.Gap + " headroom · Age " + x.Age; break;
                     // When the complete role fit is missing, the 10% part falls back to CA/2, so
                     // such players are neither rewarded nor penalised against the CA-only ranking.
-                    case "ready-now": matched = x.CA >= eliteCa; score = .9 * x.CA / 2.0 + .1 * (x.FullRole && x.Fit.HasValue ? x.Fit.Value : x.CA / 2.0); signal = "CA " + x.CA + " · current quality"; break;
+                    case "ready-now": matched = x.CA >= eliteCa; score = ReadyScore(x); signal = "CA " + x.CA + " · current quality"; break;
                     case "elite": matched = x.CA >= supremeCa; score = x.CA / 2.0; signal = "CA " + x.CA + " · elite now"; break;
                     case "perfect-fits": matched = x.FullRole && x.Fit.HasValue && x.Fit.Value >= 80; score = x.Fit.HasValue ? x.Fit.Value : 0.0; signal = N(score) + "/100 role fit"; break;
                 }

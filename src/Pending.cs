@@ -4,14 +4,7 @@ using System.Data;
 using System.Drawing;
 using System.Windows.Forms;
 // Members still missing; each throws until its own issue fills it. This file is gone at the end.
-internal sealed partial class WorkspaceStore {
-    public List<DataRow> ScoutingHistory(uint uid) { throw new NotImplementedException(); }
-    public void Save(uint uid, string name, double score, string note) { throw new NotImplementedException(); }
-    public void DeleteShortlist(uint uid) { throw new NotImplementedException(); }
-    public HashSet<uint> LoadShortlist() { throw new NotImplementedException(); }
-}
 internal sealed class FoundationSheet : Form { public FoundationSheet(string title, int width) { throw new NotImplementedException(); } }
-static class GameText { public static string Label(object value) { throw new NotImplementedException(); } }
 static class LensChoice {
     public const string JumpToTeam = "jump-to-team", RecruitNew = "recruit-new", ReinforceArea = "reinforce-area", Replacement = "replacement", BackupCover = "backup-cover", FuturePlanning = "future-planning";
     public const string Conservative = "conservative", Balanced = "balanced", Speculative = "speculative", Development = "development", NeedsFirstScan = "needs-first-scan";
@@ -22,12 +15,6 @@ static class ExecutiveOnboarding {
     public sealed class Recommendation { public string Title, Reason, Field, Format, Destination; }
     public static Recommendation Recommend(string mode) { throw new NotImplementedException(); }
     public static string Notes(string evidence, string usefulness, bool createShortlist) { throw new NotImplementedException(); }
-}
-internal sealed partial class PlayerAnalysis {
-    public string Stage, Position, SelectedPrimaryRole, Explanation;
-    public List<string> Status, ModelStrengths, AttributeStrengths, Risk;
-    public double Readiness, Upside, RiskPenalty, Confidence, Tactical, Stamina;
-    public Dictionary<string, int> Values;
 }
 partial class LiveScout {
     void FormatCell(object sender, DataGridViewCellFormattingEventArgs e) { }
@@ -40,21 +27,10 @@ partial class LiveScout {
     void ResetFilters() { throw new NotImplementedException(); }
     DataRow Current() { throw new NotImplementedException(); }
     void Profile() { }
-    void UpdateDetails() { throw new NotImplementedException(); }
     void ShowProfile() { throw new NotImplementedException(); }
     void Export() { throw new NotImplementedException(); }
     string Csv(string value) { throw new NotImplementedException(); }
     string Like(string text) { throw new NotImplementedException(); }
-    void ShowRoleBuilder() { throw new NotImplementedException(); }
     void HomeDestination(string destination) { throw new NotImplementedException(); }
     bool HasPersistedLicenceEnvelope() { throw new NotImplementedException(); }
-    PlayerAnalysis AnalysisForRole(DataRow player, string roleName) { throw new NotImplementedException(); }
-    LensMetricTile AbilityTile(string caption, string value) { throw new NotImplementedException(); }
-    Color AttributeColor(int value) { throw new NotImplementedException(); }
-    string Rating(DataRow player) { throw new NotImplementedException(); }
-    string Rating(DataRow player, string field) { throw new NotImplementedException(); }
-    void SetProfilePageGrid(TableLayoutPanel grid) { throw new NotImplementedException(); }
-    IList<string> CurrentShortlistStatuses() { throw new NotImplementedException(); }
-    string TargetStatusLabel(string status) { throw new NotImplementedException(); }
-    void ShowTargetPicker() { throw new NotImplementedException(); }
 }

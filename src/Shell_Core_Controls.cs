@@ -202,13 +202,22 @@ internal sealed class RoleAssessment {
     public Dictionary<string,int> Weights;
     public RecruitmentLogic.Result Result;
 }
-internal sealed partial class PlayerAnalysis {
+internal sealed class PlayerAnalysis {
     public string ActiveRole, Grade, Recommendation, Verdict, BestRole, RequirementSummary;
     public double Score, Coverage;
     public bool HasScore;
     public List<string> Strengths=new List<string>(), Concerns=new List<string>(), Technical=new List<string>(), Mental=new List<string>(), Physical=new List<string>(), Requirements=new List<string>();
     public List<RoleAssessment> Roles=new List<RoleAssessment>();
     public List<KeyValuePair<string,int>> Strongest=new List<KeyValuePair<string,int>>(), Weakest=new List<KeyValuePair<string,int>>();
+    /// <summary>
+    /// The profile's view of one role, filled by LiveScout.AnalysisForRole: most members name the
+    /// values above (Confidence is Coverage, Tactical is Score, Risk is Concerns, Values is
+    /// Strongest); the reader maps no player status, so Status stays empty.
+    /// </summary>
+    public string Stage, Position, SelectedPrimaryRole, Explanation;
+    public List<string> Status=new List<string>(), ModelStrengths, AttributeStrengths, Risk;
+    public double Readiness, Upside, RiskPenalty, Confidence, Tactical, Stamina;
+    public List<KeyValuePair<string,int>> Values;
 }
 internal static class PlayerAnalysisService{
     public static string Grade(double score,double coverage){

@@ -17,7 +17,7 @@ internal static class ScoutWorkspace
 /// Targets and History always exist with their keys; other tables are added by their callers and
 /// are kept as they are.
 /// </summary>
-internal sealed partial class WorkspaceStore
+internal sealed class WorkspaceStore
 {
     /// <summary>
     /// History stores attribute i in column "A" + i, so this order is frozen: it is Schema.AttrNames

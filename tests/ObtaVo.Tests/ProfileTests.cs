@@ -1,0 +1,191 @@
+using System;
+using System.Collections.Generic;
+using System.Data;
+using System.Drawing;
+using System.Drawing.Imaging;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Threading;
+using System.Windows.Forms;
+using Xunit;
+
+public class ProfileTests
+{
+    readonly string root;
+    public ProfileTests() { root = TestSupport.DataRoot(); }
+
+    const string Title = " | ObtaVo recruitment profile";
+
+    /// <summary>
+    /// Opens the modal profile through open and hands it to act once a Timer finds it, then closes it. A second
+    /// Timer answers any other window that opens meanwhile (a confirmation, the recovery window) with OK or
+    /// closes it, and records its title.
+    /// </summary>
+    static List<string> WithProfile(Action open, Action<Form> act)
+    {
+        Exception failure = null; bool seen = false; var others = new List<Form>();
+        using (var profile = new System.Windows.Forms.Timer { Interval = 50 })
+        using (var answer = new System.Windows.Forms.Timer { Interval = 50 })
+        {
+            profile.Tick += delegate {
+                Form dialog = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Text.EndsWith(Title));
+                if (dialog == null) return;
+                profile.Stop(); seen = true;
+                try { act(dialog); } catch (Exception e) { failure = e; }
+                dialog.Close();
+            };
+            answer.Tick += delegate {
+                foreach (Form f in Application.OpenForms.Cast<Form>().ToList())
+                {
+                    if (f is LiveScout || f.Text.EndsWith(Title) || !f.Visible || others.Contains(f)) continue;
+                    others.Add(f); Button ok = Buttons(f).FirstOrDefault(b => b.Text == "OK");
+                    if (ok != null) ok.PerformClick(); else f.Close();
+                }
+            };
+            profile.Start(); answer.Start(); open();
+        }
+        if (failure != null) throw failure;
+        Assert.True(seen, "The profile did not open: " + string.Join(", ", others.Select(f => f.Text)));
+        return others.Select(f => f.Text).ToList();
+    }
+
+    static IEnumerable<Control> All(Control c) { foreach (Control child in c.Controls) { yield return child; foreach (Control inner in All(child)) yield return inner; } }
+    static IEnumerable<Button> Buttons(Control c) { return All(c).OfType<Button>(); }
+    static string PageText(TabPage page) { return string.Join("\n", All(page).OfType<RichTextBox>().Select(b => b.Text)).Replace("\r", ""); }
+
+    [Fact]
+    public void NameClickOpensTheProfileWithItsTabsAndThePlayersValuesWithoutAWorkspace()
+    {
+        using (LiveScout form = TestSupport.Form())
+        {
+            TestSupport.Load(form, TestSupport.Players());
+            DataGridView grid = TestSupport.Get<DataGridView>(form, "grid");
+            DataGridViewRow ben = grid.Rows.Cast<DataGridViewRow>().First(r => Convert.ToString(((DataRowView)r.DataBoundItem)["Name"]) == "Ben Carter");
+            var click = new DataGridViewCellMouseEventArgs(grid.Columns["Name"].Index, ben.Index, 5, 5, new MouseEventArgs(MouseButtons.Left, 1, 5, 5, 0));
+            MethodInfo raise = typeof(DataGridView).GetMethod("OnCellMouseClick", BindingFlags.NonPublic | BindingFlags.Instance);
+            string[] tabs = null; var pages = new Dictionary<string, string>(); string fit = null; bool saveEnabled = true; Dictionary<string, int?> shown = null;
+            List<string> others = WithProfile(() => raise.Invoke(grid, new object[] { click }), dialog => {
+                Assert.Equal("Ben Carter" + Title, dialog.Text);
+                TabControl tabControl = All(dialog).OfType<TabControl>().Single();
+                tabs = tabControl.TabPages.Cast<TabPage>().Select(p => p.Text).ToArray();
+                foreach (TabPage page in tabControl.TabPages) pages[page.Text] = PageText(page);
+                tabControl.SelectedIndex = 1; Application.DoEvents();
+                shown = All(tabControl.TabPages[1]).OfType<LensAttributeRow>().Where(r => r.Height > 0 && r.Bottom <= r.Parent.Height).ToDictionary(r => r.AttributeName, r => r.Value);
+                fit = All(dialog).OfType<LensMetricTile>().Single(t => t.Caption == "CUSTOM ROLE FIT").Value;
+                saveEnabled = Buttons(dialog).Single(b => b.Text == "Select stable save").Enabled;
+            });
+            Assert.Empty(others);
+            Assert.Equal(new[] { "Overview", "Attributes", "Roles", "Development", "Analysis", "Details" }, tabs);
+            DataRow row = ((DataRowView)ben.DataBoundItem).Row;
+            string role = Convert.ToString(TestSupport.Get<ComboBox>(form, "role").SelectedItem);
+            PlayerAnalysis expected = (PlayerAnalysis)TestSupport.Call(form, "AnalysisForRole", row, role);
+            Assert.Equal(Math.Round(expected.Score, 1) + " / 100", fit);
+            Assert.Equal(Schema.AttrNames.OrderBy(a => a), shown.Keys.OrderBy(a => a));
+            Assert.Equal(Convert.ToInt32(row["Finishing"]), shown["Finishing"]);
+            Assert.Contains("Injury proneness: not mapped\nConsistency: not mapped\nImportant consistency: not mapped", pages["Overview"]);
+            Assert.Contains("Admin notes: not mapped", pages["Overview"]);
+            Assert.Contains("History 0 report(s)", pages["Overview"]);
+            Assert.Contains("Adaptability not mapped · Ambition not mapped", pages["Overview"]);
+            Assert.Contains("Stage · At or near potential · CA 150", pages["Overview"]);
+            Assert.Contains("ST · " + role + "\nScore " + Math.Round(expected.Score, 1), pages["Roles"]);
+            Assert.Contains("Recommendation: " + expected.Recommendation, pages["Analysis"]);
+            Assert.False(saveEnabled);
+        }
+    }
+
+    [Fact]
+    public void AnalysisForRoleScoresThePresetAndTheCustomRoleByTheirOwnWeights()
+    {
+        Snapshot snapshot = TestSupport.Players();
+        DataRow ana = snapshot.Table.Rows[0];
+        foreach (string name in Schema.AttrNames) ana[name] = 12;
+        ana["Marking"] = 8; ana["Pace"] = DBNull.Value; ana["Stamina"] = 15; ana["CA"] = 140;
+        using (LiveScout form = TestSupport.Form())
+        {
+            TestSupport.Load(form, snapshot);
+            TestSupport.Get<Dictionary<string, Dictionary<string, int>>>(form, "customRoles")["Engine"] = new Dictionary<string, int> { { "Stamina", 5 }, { "Passing", 5 } };
+            DataRow row = TestSupport.Get<DataTable>(form, "table").Rows[0];
+
+            var back = (PlayerAnalysis)TestSupport.Call(form, "AnalysisForRole", row, "Centre-back");
+            // Weights 16; Pace (1) is missing and Marking (2) is 8/20: score 172/15 × 5.
+            Assert.Equal(172.0 / 15 * 5, back.Score, 6); Assert.Equal(back.Score, back.Tactical);
+            Assert.Equal(93.75, back.Confidence, 6); Assert.Equal(18.75, back.RiskPenalty, 6);
+            Assert.Equal(70, back.Readiness, 6); Assert.Equal(32.5, back.Upside, 6); Assert.Equal(15, back.Stamina);
+            Assert.Equal("Development prospect · +30 headroom", back.Stage);
+            Assert.Equal("AML · Centre-back", back.Position + " · " + back.SelectedPrimaryRole);
+            Assert.Equal(new[] { "Missing role inputs · 93.8% weighted coverage", "Marking 8/20 · weighted in Centre-back" }, back.Risk);
+            Assert.Equal("REVIEW DATA", back.Recommendation);
+            Assert.Equal(new KeyValuePair<string, int>("Stamina", 15), back.Values.First());
+            Assert.Equal(new[] { "Stamina 15/20" }, back.ModelStrengths);
+
+            var engine = (PlayerAnalysis)TestSupport.Call(form, "AnalysisForRole", row, "Custom: Engine");
+            Assert.Equal(67.5, engine.Score, 6); Assert.Equal(100, engine.Confidence, 6); Assert.Equal(0, engine.RiskPenalty, 6);
+            Assert.Equal(0.9 * 70 + 0.1 * 67.5, engine.Readiness, 6);
+            Assert.Empty(engine.Risk);
+            Assert.Equal("DEVELOP", engine.Recommendation);
+            Assert.StartsWith("Custom: Engine scores 67.5/100", engine.Explanation);
+        }
+    }
+
+    [Fact]
+    public void ShortlistButtonAddsAndRemovesThePlayerOnTheActiveList()
+    {
+        using (LiveScout form = TestSupport.Form())
+        {
+            TestSupport.Load(form, TestSupport.Players());
+            WorkspaceStore workspace = WorkspaceStore.Create("Career");
+            TestSupport.Set(form, "workspace", workspace); TestSupport.Call(form, "FillLists");
+            DataRow eva = TestSupport.Get<DataTable>(form, "table").Rows[4];
+            var texts = new List<string>(); bool added = false, saved = false;
+            List<string> others = WithProfile(() => TestSupport.Call(form, "OpenPlayerProfile", eva), dialog => {
+                Button save = Buttons(dialog).Single(b => b.Text == "Add to shortlist");
+                Button entry = Buttons(dialog).Single(b => b.Text == "Add to target list");
+                Assert.True(save.Enabled && entry.Enabled);
+                save.PerformClick();
+                added = WorkspaceStore.Open(workspace.PathName).Data.Tables["Targets"].Rows.Find(new object[] { ScoutWorkspace.DefaultListName, 1005u }) != null;
+                saved = (bool)eva["Saved"];
+                texts.Add(save.Text); texts.Add(entry.Text);
+                save.PerformClick();
+                texts.Add(save.Text); texts.Add(entry.Text);
+            });
+            Assert.True(added); Assert.True(saved);
+            Assert.Equal(new[] { "Remove shortlist", "Watching", "Add to shortlist", "Add to target list" }, texts);
+            Assert.Equal(new[] { "Update shortlist" }, others);
+            Assert.Equal(0, WorkspaceStore.Open(workspace.PathName).Data.Tables["Targets"].Rows.Count);
+            Assert.False((bool)eva["Saved"]);
+        }
+    }
+
+    [Fact]
+    public void PortraitsComeFromConfigMappingsOrUidFilenamesInsideTheChosenFolder()
+    {
+        string pack = Path.Combine(root, "pack"), faces = Path.Combine(root, "faces");
+        Directory.CreateDirectory(Path.Combine(pack, "people")); Directory.CreateDirectory(faces);
+        using (var image = new Bitmap(4, 6))
+        {
+            image.Save(Path.Combine(pack, "people", "ana.png"), ImageFormat.Png);
+            image.Save(Path.Combine(root, "outside.png"), ImageFormat.Png);
+            image.Save(Path.Combine(faces, "1002.png"), ImageFormat.Png);
+        }
+        File.WriteAllText(Path.Combine(pack, "config.xml"), "<record><list id=\"maps\">" +
+            "<record from=\"people/ana\" to=\"graphics/pictures/person/r-1001/portrait\"/>" +
+            "<record from=\"../outside.png\" to=\"graphics/pictures/person/r-1003/portrait\"/></list></record>");
+
+        FaceLibrary.Configure(pack);
+        Assert.Equal(pack, File.ReadAllText(Path.Combine(root, "portrait-folder.txt")));
+        for (int i = 0; i < 100 && !FaceLibrary.Status.Contains("indexed"); i++) Thread.Sleep(50);
+        Assert.StartsWith("1 mapped portraits indexed from 1 config file(s).", FaceLibrary.Status);
+        using (Image ana = FaceLibrary.Load(1001)) Assert.Equal(new Size(4, 6), ana.Size);
+        Assert.Null(FaceLibrary.Load(1003));
+
+        FaceLibrary.Configure(faces);
+        using (Image ben = FaceLibrary.Load(1002)) Assert.NotNull(ben);
+        Assert.Null(FaceLibrary.Load(1001));
+
+        var missing = Assert.Throws<DirectoryNotFoundException>(() => FaceLibrary.Configure(Path.Combine(root, "gone")));
+        Assert.Equal("The portrait folder is unavailable.", missing.Message);
+        Assert.Equal(faces, FaceLibrary.Folder);
+        FaceLibrary.Configure("");
+    }
+}
