@@ -370,8 +370,8 @@ internal partial class LiveScout : Form {
         // a pending restore skips a new update check.
         bool restore = ProductServices.Configuration.UpdatePublicKey.Length > 0 &&
             File.Exists(Path.Combine(AppPaths.Updates, "ready.jws"));
-        bool checkUpdate = !restore && ProductServices.Preferences.AutoUpdates &&
-            ProductServices.Configuration.UpdateUrl.Length > 0;
+        // With no feed configured the check only records that updates are not configured.
+        bool checkUpdate = !restore && ProductServices.Preferences.AutoUpdates;
         bool checkLicence = ProductServices.Configuration.LicenceUrl.Length > 0 &&
             ProductServices.Licences.Grant != null &&
             ProductServices.Licences.Grant.NextValidation < DateTime.UtcNow.AddDays(1);

@@ -90,4 +90,7 @@ partial class LiveScout
         // open.
         dialog.ShowDialog(this);
     }
+
+    /// <summary>True once an activation token is stored for this Windows user (the DPAPI cache file).</summary>
+    bool HasPersistedLicenceEnvelope() { return System.IO.File.Exists(AppPaths.In("licence-cache.bin")); }
 }

@@ -17,19 +17,7 @@ internal sealed partial class WorkspaceStore {
     public void DeleteShortlist(uint uid) { throw new NotImplementedException(); }
     public HashSet<uint> LoadShortlist() { throw new NotImplementedException(); }
 }
-internal sealed class FoundationSheet : Form { public FoundationSheet(string title, int width) { throw new NotImplementedException(); } }
 static class GameText { public static string Label(object value) { throw new NotImplementedException(); } }
-static class LensChoice {
-    public const string JumpToTeam = "jump-to-team", RecruitNew = "recruit-new", ReinforceArea = "reinforce-area", Replacement = "replacement", BackupCover = "backup-cover", FuturePlanning = "future-planning";
-    public const string Conservative = "conservative", Balanced = "balanced", Speculative = "speculative", Development = "development", NeedsFirstScan = "needs-first-scan";
-    public const string ReadyNow = "ready-now", NeedsCoaching = "needs-coaching", WatchlistOnly = "watchlist-only", Reject = "reject";
-    public static string[] Values(ComboBox box, string[] values) { throw new NotImplementedException(); }
-}
-static class ExecutiveOnboarding {
-    public sealed class Recommendation { public string Title, Reason, Field, Format, Destination; }
-    public static Recommendation Recommend(string mode) { throw new NotImplementedException(); }
-    public static string Notes(string evidence, string usefulness, bool createShortlist) { throw new NotImplementedException(); }
-}
 internal sealed partial class PlayerAnalysis {
     public string Stage, Position, SelectedPrimaryRole, Explanation;
     public List<string> Status, ModelStrengths, AttributeStrengths, Risk;
@@ -53,8 +41,6 @@ partial class LiveScout {
     string Csv(string value) { throw new NotImplementedException(); }
     string Like(string text) { throw new NotImplementedException(); }
     void ShowRoleBuilder() { throw new NotImplementedException(); }
-    void HomeDestination(string destination) { throw new NotImplementedException(); }
-    bool HasPersistedLicenceEnvelope() { throw new NotImplementedException(); }
     PlayerAnalysis AnalysisForRole(DataRow player, string roleName) { throw new NotImplementedException(); }
     LensMetricTile AbilityTile(string caption, string value) { throw new NotImplementedException(); }
     Color AttributeColor(int value) { throw new NotImplementedException(); }

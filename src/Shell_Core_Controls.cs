@@ -197,6 +197,46 @@ internal static class RoleCatalog {
 internal static class RoleService {
     public static Dictionary<string,int> Find(string name){ return Array.IndexOf(RoleCatalog.Names,name)>=0?RoleCatalog.Preset(name):null; }
 }
+/// <summary>
+/// Stable ids for the onboarding choices. BackupCover serves both the primary-mode and the
+/// usefulness lists, so the ids are plain names rather than list positions.
+/// </summary>
+internal static class LensChoice {
+    public const string JumpToTeam = "jump-to-team", RecruitNew = "recruit-new", ReinforceArea = "reinforce-area", Replacement = "replacement", BackupCover = "backup-cover", FuturePlanning = "future-planning";
+    public const string Conservative = "conservative", Balanced = "balanced", Speculative = "speculative", Development = "development", NeedsFirstScan = "needs-first-scan";
+    public const string ReadyNow = "ready-now", NeedsCoaching = "needs-coaching", WatchlistOnly = "watchlist-only", Reject = "reject";
+    /// <summary>
+    /// The ids for the combo's items, indexed like them; a list that does not match the items throws.
+    /// </summary>
+    public static string[] Values(ComboBox box, string[] values){ if(values.Length!=box.Items.Count) throw new InvalidOperationException("Choice ids do not match the list items."); return values; }
+}
+/// <summary>
+/// The onboarding recommendation: Field is a shortlist sort, Format a shortlist presentation and
+/// Destination the page NavigatePremium opens.
+/// </summary>
+internal static class ExecutiveOnboarding {
+    public sealed class Recommendation { public string Title, Reason, Field, Format, Destination; }
+    /// <summary>
+    /// mode is "scout:" or "team:" plus a LensChoice primary-mode id; any other target gives the dashboard.
+    /// </summary>
+    public static Recommendation Recommend(string mode){
+        string use=mode.StartsWith("team:")?"your club":"your shadow team";
+        switch(mode.Substring(mode.IndexOf(':')+1)){
+            case LensChoice.JumpToTeam: return new Recommendation{Title="Shadow team shortlist",Reason="Your targets for "+use+", grouped by position, in one place.",Field="User priority, then role fit",Format="Position groups",Destination="Shortlist"};
+            case LensChoice.RecruitNew: return new Recommendation{Title="Recruitment search",Reason="Search the loaded database and rank players by their fit for "+use+".",Field="Role fit",Format="Table",Destination="Players"};
+            case LensChoice.ReinforceArea: return new Recommendation{Title="Squad needs",Reason="Squad Intelligence shows the thin position groups of "+use+" before you search.",Field="Role fit",Format="Position groups",Destination="Squad"};
+            case LensChoice.Replacement: return new Recommendation{Title="Staff search",Reason="Find staff to replace those leaving "+use+".",Field="Current ability",Format="Table",Destination="Staff Search"};
+            case LensChoice.BackupCover: return new Recommendation{Title="Backup cover",Reason="Compare cover candidates for "+use+" side by side before deciding.",Field="Current ability",Format="Status board",Destination="Compare"};
+            case LensChoice.FuturePlanning: return new Recommendation{Title="Future planning",Reason="Discover young players with room to grow into "+use+".",Field="Headroom",Format="Status board",Destination="Discover"};
+            default: return new Recommendation{Title="Recruitment Centre",Reason="Start from the dashboard and choose a page when ready.",Field="Role fit",Format="Table",Destination="Dashboard"};
+        }
+    }
+    public static string Notes(string evidence, string usefulness, bool createShortlist){
+        string style=evidence==LensChoice.Conservative?"proven current ability":evidence==LensChoice.Speculative?"potential over current ability":evidence==LensChoice.Development?"young players to watch develop":evidence==LensChoice.NeedsFirstScan?"a first scan before any judgement":"a balance of ability and potential";
+        string use=usefulness==LensChoice.ReadyNow?"ready now":usefulness==LensChoice.BackupCover?"backup cover":usefulness==LensChoice.NeedsCoaching?"needs coaching":usefulness==LensChoice.WatchlistOnly?"watchlist only":"reject";
+        return "Evidence: "+style+" · Usefulness: "+use+" · Shortlist record: "+(createShortlist?"create or refresh":"unchanged");
+    }
+}
 internal sealed class RoleAssessment {
     public string Name;
     public Dictionary<string,int> Weights;
