@@ -1,10 +1,81 @@
+using System;
+using System.ComponentModel;
 using System.Data;
+using System.Diagnostics;
+using System.IO;
 using System.Windows.Forms;
 using Xunit;
 
 public class StartTests
 {
     public StartTests() { TestSupport.DataRoot(); }
+
+    [Fact]
+    public void RunStartsTheFormDisconnectedWithNoGame()
+    {
+        string pill = null, checks = null; bool onboarding = false;
+        Timer close = new Timer { Interval = 1500 };
+        close.Tick += delegate
+        {
+            close.Stop();
+            foreach (Form open in Application.OpenForms)
+                if (open is LiveScout main) { pill = TestSupport.Get<Label>(main, "connectionPill").Text; checks = (string)TestSupport.Call(main, "ConnectionChecks"); }
+                else onboarding |= open.Text.Contains("Welcome");
+            for (int i = Application.OpenForms.Count - 1; i >= 0; i--) Application.OpenForms[i].Close();
+        };
+        close.Start();
+        LiveScout.Run(new string[0]);
+        Assert.Equal("DISCONNECTED", pill);
+        Assert.Contains("FM process found: WARNING · start FM", checks);
+        Assert.True(onboarding);
+        Assert.Contains("app.start", File.ReadAllText(Path.Combine(AppPaths.Logs, "current.jsonl")));
+    }
+
+    [Fact]
+    public void DetectReadsTheOneGameAndStopsAtTheFingerprintCheck()
+    {
+        using (Process game = StartStandIn())
+        using (LiveScout form = TestSupport.Form())
+        {
+            try
+            {
+                BackgroundWorker worker = TestSupport.Get<BackgroundWorker>(form, "worker");
+                TestSupport.Call(form, "Detect");
+                Assert.Equal(1, TestSupport.Get<int>(form, "detectedProcesses"));
+                Assert.False(TestSupport.Get<Button>(form, "refresh").Enabled);
+                WaitFor(worker);
+                Assert.True(TestSupport.Get<Button>(form, "refresh").Enabled);
+                Assert.Equal("FOOTBALL MANAGER UPDATE NOT SUPPORTED", TestSupport.Get<ConnectionProblem>(form, "connectionProblem").Title);
+                Assert.Matches("^[0-9a-f]{64}$", TestSupport.Get<string>(form, "observedModuleHash"));
+                Assert.Contains("FOOTBALL MANAGER UPDATE NOT SUPPORTED", TestSupport.Get<Label>(form, "status").Text);
+                // An unsupported build is not retried automatically; Reload repeats the read.
+                TestSupport.Call(form, "Detect");
+                Assert.False(worker.IsBusy);
+                TestSupport.Call(form, "StartRead");
+                Assert.True(worker.IsBusy);
+                WaitFor(worker);
+                Assert.Null(TestSupport.Get<DataTable>(form, "table"));
+            }
+            finally { game.Kill(); game.WaitForExit(); }
+        }
+    }
+
+    [Fact]
+    public void FailedReadClearsTheTableAndShowsTheProblem()
+    {
+        using (LiveScout form = TestSupport.Form())
+        {
+            TestSupport.Load(form, TestSupport.Players());
+            TestSupport.Fail(form, new Exception("FM game_plugin.dll not loaded yet. Wait for the main game and retry."));
+            Assert.Null(TestSupport.Get<DataTable>(form, "table"));
+            Assert.Null(TestSupport.Get<DataGridView>(form, "grid").DataSource);
+            Assert.False(TestSupport.Get<Button>(form, "export").Enabled);
+            ConnectionProblem problem = TestSupport.Get<ConnectionProblem>(form, "connectionProblem");
+            Assert.True(problem.Retry);
+            Assert.StartsWith("SAVE NOT READY", TestSupport.Get<Label>(form, "status").Text);
+            Assert.True(TestSupport.Get<DateTime>(form, "nextAutoRead") > DateTime.UtcNow);
+        }
+    }
 
     [Fact]
     public void SnapshotHandedInBindsTheGrid()
@@ -15,6 +86,28 @@ public class StartTests
             DataGridView grid = TestSupport.Get<DataGridView>(form, "grid");
             Assert.Equal(8, grid.Rows.Count);
             Assert.Contains("8 real player records loaded", TestSupport.Get<Label>(form, "status").Text);
+            Assert.Equal(new DateTime(2027, 7, 1), TestSupport.Get<DateTime?>(form, "loadedGameDate"));
         }
+    }
+
+    static void WaitFor(BackgroundWorker worker)
+    {
+        for (int i = 0; i < 300 && worker.IsBusy; i++) { Application.DoEvents(); System.Threading.Thread.Sleep(50); }
+        Application.DoEvents();
+        Assert.False(worker.IsBusy);
+    }
+
+    /// <summary>The Football Manager stand-in (stubs/fm.c), built on first use.</summary>
+    static Process StartStandIn()
+    {
+        string dir = AppDomain.CurrentDomain.BaseDirectory;
+        while (!File.Exists(Path.Combine(dir, "stubs", "fm.c"))) dir = Path.GetDirectoryName(dir.TrimEnd('/'));
+        string fm = Path.Combine(dir, "stubs", "fm");
+        if (!File.Exists(fm)) Process.Start("gcc", "-O2 -o \"" + fm + "\" \"" + fm + ".c\"").WaitForExit();
+        string work = Path.Combine(AppPaths.Root, "fm");
+        Directory.CreateDirectory(work);
+        Process game = Process.Start(new ProcessStartInfo(fm) { WorkingDirectory = work, UseShellExecute = false, RedirectStandardOutput = true });
+        game.StandardOutput.ReadLine();
+        return game;
     }
 }
