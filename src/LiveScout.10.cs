@@ -21,6 +21,22 @@ partial class LiveScout : Form {
   // sort that is not in SortValues maps to the last label, which stands for any custom order.
   if(table!=null){syncingSearch=true;var current=table.DefaultView.Sort;int index=Array.IndexOf(SortValues,current);searchSort.SelectedIndex=index<0?SortLabels.Length-1:index;syncingSearch=false;}
  }
+ /// <summary>
+ /// Builds the grid's row filter from every search control, then applies a pending sort and refreshes the count, the
+ /// status line, the chips and the empty state. Nothing runs while the form is initializing; without a table only the
+ /// chips and the empty state follow the controls, and a pending sort waits for the next load.
+ /// </summary>
+ void Filter(){if(initializing)return;
+  if(table!=null){List<string> clauses=new List<string>();Action<string> add=delegate(string clause){if(clause.Length>0)clauses.Add("("+clause+")");};
+   add(SearchExpressions.Query(search.Text.Trim(),Convert.ToString(searchScope.SelectedItem)));if(club.Text.Trim().Length>0)add("Club LIKE '%"+Like(club.Text.Trim())+"%'");if(position.SelectedIndex>0)add(SearchExpressions.Position(Convert.ToString(position.SelectedItem)));if(foot.SelectedIndex>0)add("Foot = '"+foot.SelectedItem+"'");add(GenderInfo.Expression(Convert.ToString(gender.SelectedItem),table));
+   // A range applies only once either end leaves its default (0–100 age, 0–200 CA and PA), the rule ActiveFilterCount
+   // uses, so players without an age stay in an untouched search. A missing attribute fails its rule's comparisons.
+   if(ageMin.Value>0||ageMax.Value<100)add("Age >= "+(int)ageMin.Value+" AND Age <= "+(int)ageMax.Value);if(caMin.Value>0||caMax.Value<200)add("CA >= "+(int)caMin.Value+" AND CA <= "+(int)caMax.Value);if(paMin.Value>0||paMax.Value<200)add("PA >= "+(int)paMin.Value+" AND PA <= "+(int)paMax.Value);if(gapMin.Value>0)add("[Growth gap] >= "+(int)gapMin.Value);if(ratingMin.Value>0)add("[Role score] >= "+(int)ratingMin.Value);
+   foreach(KeyValuePair<string,int[]> rule in attributeRules)add("["+rule.Key+"] >= "+rule.Value[0]+" AND ["+rule.Key+"] <= "+rule.Value[1]);
+   if(similaritySource!=null)add("[Similarity] IS NOT NULL");if(tabs.SelectedIndex==1)add("Saved = true");add(DiscoverFilter());add(SquadSearchFilter());
+   table.DefaultView.RowFilter=string.Join(" AND ",clauses.ToArray());if(pendingSearchSort!=null){table.DefaultView.Sort=pendingSearchSort;pendingSearchSort=null;}
+   countLabel.Text=table.DefaultView.Count.ToString("N0")+" of "+table.Rows.Count.ToString("N0")+" players shown";if(lastSummary!=null)status.Text=lastSummary;}
+  RenderSearchChips();UpdateSearchState();QueueDashboard();}
  void RenderSearchChips(){
   // Old chips are disposed rather than only removed, so their handles and tooltips are freed.
   // Disposing also removes each chip from Controls, which is what ends the loop.
@@ -54,6 +70,14 @@ partial class LiveScout : Form {
  /// events don't each refilter; Filter then runs once.
  /// </summary>
  void SearchChip(string caption,Action remove){Button chip=new Button();SetupButton(chip,caption+"  ×",Math.Min(290,Math.Max(90,TextRenderer.MeasureText(caption,LensTheme.Small).Width+35)),delegate{initializing=true;try{remove();}finally{initializing=false;}Filter();});chip.Height=27;chip.Font=LensTheme.Small;chip.Margin=new Padding(0,0,7,2);premiumTips.SetToolTip(chip,"Remove filter: "+caption);searchChips.Controls.Add(chip);}
+ /// <summary>
+ /// The column view shows the overview columns plus its attribute group (all three for "All attributes"), and the
+ /// similarity columns while a similarity search is open. Widths and order are reset only when the table or the layout
+ /// (view, Discover category, squad mode) changes, so widths the user has set survive a plain refresh.
+ /// </summary>
+ void Columns(){if(grid.Columns.Count==0)return;string mode=Convert.ToString(view.SelectedItem);string layout=mode+"|"+activeDiscovery+"|"+(squadSearch==null?"":squadSearch.Mode);bool reset=!ReferenceEquals(searchLayoutTable,table)||searchLayoutMode!=layout;searchLayoutTable=table;searchLayoutMode=layout;
+  List<string> shown=new List<string>{"Saved","Name","Age","Position","Club","Nationality","Foot","Gender","CA","PA","Role score","Coverage","Growth gap"};foreach(DecisionCategory group in ComparisonService.Categories)if(mode=="All attributes"||mode==group.Name)shown.AddRange(group.Fields);if(similaritySource!=null){shown.Add("Similarity");shown.Add("Match coverage");}
+  foreach(DataGridViewColumn c in grid.Columns)c.Visible=shown.Contains(c.Name);ApplySearchColumns(reset);ApplyDiscoveryColumns();ApplySquadSearchColumns();}
  void ApplySearchColumns(bool reset){if(grid.Columns.Count==0)return;
   var headers=new Dictionary<string,string>{{"Saved","List"},{"Name","Player"},{"Position","Position"},{"Role score","Role fit /100"},{"Coverage","Coverage %"},{"Growth gap","CA → PA gap"},{"Match coverage","Match data %"}};
   // Numeric columns are right-aligned every time, but widths are only reset when reset is true, so
@@ -65,6 +89,10 @@ partial class LiveScout : Form {
   grid.RowTemplate.Height=27;grid.ColumnHeadersHeight=35;grid.CellBorderStyle=DataGridViewCellBorderStyle.SingleHorizontal;grid.ShowCellToolTips=true;
   if(grid.Columns.Contains("Name"))grid.Columns["Name"].ToolTipText="Click to open profile. Ctrl-click selects for comparison. Right-click for actions.";
  }
+ /// <summary>
+ /// Attribute cells take the 1–20 colours of the preview rows: plain to 10, orange 11–14, green 15–20.
+ /// </summary>
+ void FormatCell(object sender,DataGridViewCellFormattingEventArgs e){if(e.RowIndex<0||e.ColumnIndex<0||Array.IndexOf(Schema.AttrNames,grid.Columns[e.ColumnIndex].Name)<0)return;e.CellStyle.ForeColor=e.CellStyle.SelectionForeColor=LensAttributeRow.RatingColour(e.Value==null||e.Value==DBNull.Value?(int?)null:Convert.ToInt32(e.Value));}
  /// <summary>
  /// Each menu action is wrapped so that an exception is reported through FeatureError instead of
  /// escaping the menu click handler.
@@ -100,6 +128,10 @@ partial class LiveScout : Form {
   // This order is required. The model and scores are recalculated before Filter, so filtering sees
   // the restored role, and columns are laid out after the filtered view exists.
   SetModel();Recalculate();Filter();Columns();SetSearchCue();UpdateDiscoverView();UpdateSquadSearchBar();}
+ /// <summary>
+ /// A new preset holds exactly the reset state, so Reset filters also drops the Discover category and the squad scope.
+ /// </summary>
+ void ResetFilters(){ApplySearch(new SearchPreset());}
  /// <summary>
  /// A name that matches an existing one, ignoring case, replaces that entry in place after the user
  /// confirms. Names are trimmed first, and a blank name is refused.

@@ -396,6 +396,36 @@ internal partial class LiveScout : Form
         }
         finally { table.EndLoadData(); }
     }
+    /// <summary>
+    /// The active model follows the role combo: a "Custom: " entry uses a copy of that saved role, any other entry its
+    /// catalogue preset.
+    /// </summary>
+    private void SetModel()
+    {
+        string name = Convert.ToString(role.SelectedItem);
+        model = name.StartsWith("Custom: ") ? new Dictionary<string, int>(customRoles[name.Substring(8)]) : RoleCatalog.Preset(name);
+    }
+    private void Recalculate()
+    {
+        if (table == null) return;
+        table.BeginLoadData();
+        try
+        {
+            foreach (DataRow row in table.Rows)
+            {
+                RecruitmentLogic.Result result = RecruitmentLogic.Role(Values(row), model);
+                row["Growth gap"] = Convert.ToInt32(row["PA"]) - Convert.ToInt32(row["CA"]);
+                // With no weighted attribute present there is no score at all, which readers test with IsNull; a
+                // partial coverage still shows its score.
+                row["Role score"] = result.Coverage == 0 ? DBNull.Value : (object)(int)Math.Round(result.Score);
+                row["Coverage"] = (int)Math.Round(result.Coverage);
+                row["Saved"] = shortlist.Contains(Convert.ToUInt32(row["UID"]));
+            }
+        }
+        finally { table.EndLoadData(); }
+        // Discover reads Role score and the model, so its snapshot is invalidated and rebuilt after its delay.
+        RecalculateSimilarity(); InvalidateDiscover();
+    }
     private void ClearSimilarity()
     {
         similaritySource = null; similarityLabel.Text = ""; clearSimilarButton.Enabled = false;

@@ -145,6 +145,13 @@ partial class LiveScout : Form {
     return players;
   }
 
+  DataRow Current()
+  {
+    // The grid's current row, as the table's own DataRow, or null when no row is current.
+    DataRowView view=grid.CurrentRow==null ? null : grid.CurrentRow.DataBoundItem as DataRowView;
+    return view==null ? null : view.Row;
+  }
+
   void SaveTargets(List<DataRow> players, bool toggle)
   {
     if (!RequireProductFeature("shortlist")) return;
@@ -189,6 +196,31 @@ partial class LiveScout : Form {
     view.ReadOnly=true;
     view.CellFormatting += new DataGridViewCellFormattingEventHandler(GenderCell);
     return view;
+  }
+
+  void GenderCell(object sender, DataGridViewCellFormattingEventArgs e)
+  {
+    // Female names are light green in a Name or Player column. The gender comes from the bound row, or by UID from
+    // the loaded players when the row has no Gender column.
+    DataGridView view=(DataGridView)sender;
+    if (e.RowIndex<0 || e.ColumnIndex<0 || (view.Columns[e.ColumnIndex].Name!="Name" && view.Columns[e.ColumnIndex].Name!="Player")) return;
+    DataRowView row=view.Rows[e.RowIndex].DataBoundItem as DataRowView;
+    if (row==null) return;
+    string gender=row.Row.Table.Columns.Contains("Gender") ? GenderInfo.Read(row.Row) : GenderForDisplay(row.Row);
+    e.CellStyle.ForeColor=GenderInfo.NameColour(gender, e.CellStyle.ForeColor); e.CellStyle.SelectionForeColor=GenderInfo.NameColour(gender, e.CellStyle.SelectionForeColor);
+  }
+
+  string GenderForDisplay(DataRow target)
+  {
+    if (table==null || target==null || !target.Table.Columns.Contains("UID") || target.IsNull("UID")) return GenderInfo.Unknown;
+    // The UID index is rebuilt only when the loaded table is replaced or its row count changes.
+    if (!ReferenceEquals(genderSnapshot, table) || genderSnapshotCount!=table.Rows.Count) {
+      genderIndex.Clear();
+      foreach (DataRow row in table.Rows) genderIndex[Convert.ToUInt32(row["UID"])]=GenderInfo.Read(row);
+      genderSnapshot=table; genderSnapshotCount=table.Rows.Count;
+    }
+    string gender;
+    return genderIndex.TryGetValue(Convert.ToUInt32(target["UID"]), out gender) ? gender : GenderInfo.Unknown;
   }
 
   void ManageNotes()
@@ -248,6 +280,13 @@ partial class LiveScout : Form {
     return null;
   }
 
+  void Export()
+  {
+    // The rows the grid shows, in its order.
+    if (table==null) return;
+    ExportRows(table.DefaultView.ToTable(), "obtavo-results.csv");
+  }
+
   void ExportRows(DataTable rows, string filename)
   {
     if (!RequireProductFeature("export")) return;
@@ -269,6 +308,13 @@ partial class LiveScout : Form {
         }
       }
     }
+  }
+
+  string Csv(string value)
+  {
+    // A field holding a comma, a quote or a line break is quoted, with its quotes doubled.
+    if (value==null) return "";
+    return value.IndexOfAny(new char[] { ',', '"', '\r', '\n' })>=0 ? "\""+value.Replace("\"", "\"\"")+"\"" : value;
   }
 
   int? Number(DataRow row, string key)

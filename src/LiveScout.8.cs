@@ -40,6 +40,23 @@ partial class LiveScout : Form
         finally { arrangingPreview = false; }
     }
     /// <summary>
+    /// Fills the preview pane beside the grid from the current row: name, bio, the active role's score and one
+    /// attribute row per mapped attribute. With no current row the pane returns to "Select a player".
+    /// </summary>
+    void Profile()
+    {
+        DataRow player = Current();
+        attributes.SuspendLayout();
+        // Old rows are disposed, which also removes them from the panel.
+        while (attributes.Controls.Count > 0) attributes.Controls[0].Dispose();
+        playerName.Text = player == null ? "Select a player" : Convert.ToString(player["Name"]); playerName.ForeColor = GenderInfo.NameColour(GenderInfo.Read(player), text);
+        bio.Text = player == null ? "" : player["Club"] + " · Age " + (player.IsNull("Age") ? "—" : Convert.ToString(player["Age"])) + "\r\n" + player["Position"] + " · " + player["Foot"] + " foot · " + NationalityInfo.Read(player);
+        ratingLabel.Text = player == null ? "" : role.SelectedItem + "\r\n" + (player.IsNull("Role score") ? "No weighted data" : player["Role score"] + "/100 · " + player["Coverage"] + "% coverage") + " · CA " + player["CA"] + " / PA " + player["PA"];
+        if (player != null) for (int i = 0; i < Schema.AttrNames.Length; i++) attributes.Controls.Add(new LensAttributeRow { AttributeName = Schema.AttrNames[i], Value = Number(player, Schema.AttrNames[i]), Stripe = i % 2 == 0, Width = Math.Max(240, attributes.ClientSize.Width - SystemInformation.VerticalScrollBarWidth) });
+        attributes.ResumeLayout();
+    }
+    void UpdateDetails() { Profile(); }
+    /// <summary>
     /// Windows treats 96 DPI as 100% scaling, so 96 DPI gives 1.0 and 120 DPI gives 1.25.
     /// </summary>
     float DeviceDpiSafe() { using (var graphics = CreateGraphics()) return graphics.DpiX / 96f; }
@@ -233,6 +250,7 @@ partial class LiveScout : Form
         return area;
     }
 
+    void ShowProfile() { OpenPlayerProfile(Current()); }
     void OpenPlayerProfile(DataRow player)
     {
         try { OpenPlayerProfileCore(player); } catch (Exception error) { FeatureError(error); }

@@ -30,21 +30,6 @@ internal sealed partial class PlayerAnalysis {
     public Dictionary<string, int> Values;
 }
 partial class LiveScout {
-    void FormatCell(object sender, DataGridViewCellFormattingEventArgs e) { }
-    void GenderCell(object sender, DataGridViewCellFormattingEventArgs e) { }
-    string GenderForDisplay(DataRow target) { throw new NotImplementedException(); }
-    void Filter() { }
-    void Columns() { }
-    void SetModel() { }
-    void Recalculate() { }
-    void ResetFilters() { throw new NotImplementedException(); }
-    DataRow Current() { throw new NotImplementedException(); }
-    void Profile() { }
-    void UpdateDetails() { throw new NotImplementedException(); }
-    void ShowProfile() { throw new NotImplementedException(); }
-    void Export() { throw new NotImplementedException(); }
-    string Csv(string value) { throw new NotImplementedException(); }
-    string Like(string text) { throw new NotImplementedException(); }
     void ShowRoleBuilder() { throw new NotImplementedException(); }
     void HomeDestination(string destination) { throw new NotImplementedException(); }
     bool HasPersistedLicenceEnvelope() { throw new NotImplementedException(); }
