@@ -147,8 +147,8 @@ partial class LiveScout : Form {
 
   DataRow Current()
   {
-    // The grid's current row, as the table's own DataRow, or null when no row is current.
-    DataRowView view=grid.CurrentRow==null ? null : grid.CurrentRow.DataBoundItem as DataRowView;
+    // The grid's current row, as the table's own DataRow, while it is selected; after Clear selection there is none.
+    DataRowView view=grid.CurrentRow==null || !grid.CurrentRow.Selected ? null : grid.CurrentRow.DataBoundItem as DataRowView;
     return view==null ? null : view.Row;
   }
 
