@@ -217,8 +217,8 @@ internal partial class LiveScout : Form
     private bool syncingDiscover;
     private int discoveryGeneration;
     private string activeDiscovery;
-    private string discoveryGroup = "all";
-    private string discoveryAge = "any";
+    private string discoveryGroup = "ALL";
+    private string discoveryAge = "Any age";
     private Button discoverWhy;
     private SquadScanLease squadScan;
     private Snapshot squadSnapshot;
