@@ -1,0 +1,298 @@
+using System;
+using System.Collections.Generic;
+using System.Data;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Text;
+using System.Threading;
+using System.Windows.Forms;
+using Xunit;
+
+// Discover, Squad Intelligence and Staff Search through the form; the squad and staff readers behind the
+// fingerprint check over small memory images.
+public class DiscoverSquadStaffTests
+{
+    public DiscoverSquadStaffTests() { TestSupport.DataRoot(); }
+
+    // Sparse memory in 4 KB pages; touching a page nothing wrote fails like ReadProcessMemory.
+    sealed class Image
+    {
+        readonly Dictionary<long, byte[]> pages = new Dictionary<long, byte[]>();
+        long next = 0x20000000;
+        public byte[] Read(long at, int n)
+        {
+            var b = new byte[n]; byte[] page;
+            for (int i = 0; i < n; i++) { if (!pages.TryGetValue((at + i) >> 12, out page)) throw new Exception("Memory read failed."); b[i] = page[(at + i) & 4095]; }
+            return b;
+        }
+        public void Put(long at, params byte[] v)
+        {
+            byte[] page;
+            for (int i = 0; i < v.Length; i++) { if (!pages.TryGetValue((at + i) >> 12, out page)) pages[(at + i) >> 12] = page = new byte[4096]; page[(at + i) & 4095] = v[i]; }
+        }
+        public void Long(long at, long v) { Put(at, BitConverter.GetBytes(v)); }
+        public void Int(long at, uint v) { Put(at, BitConverter.GetBytes(v)); }
+        public void Short(long at, int v) { Put(at, BitConverter.GetBytes((short)v)); }
+        public long Alloc(int n) { long at = next; Put(at, new byte[n]); next += (n + 15) & ~15; return at; }
+        public long Text(string s) { byte[] raw = Encoding.UTF8.GetBytes(s); long at = Alloc(4 + raw.Length); Int(at, (uint)raw.Length); Put(at + 4, raw); return at; }
+        public long Pointer(long target) { long at = Alloc(8); Long(at, target); return at; }
+        public void Date(long at, int day, int year) { Short(at, day); Short(at + 2, year); }
+        // begin, end and capacity end of a pointer array
+        public void Vector(long at, IList<long> items)
+        {
+            long begin = Alloc(8 * items.Count + 8);
+            for (int i = 0; i < items.Count; i++) Long(begin + 8 * i, items[i]);
+            Long(at, begin); Long(at + 8, begin + 8 * items.Count); Long(at + 16, begin + 8 * items.Count);
+        }
+    }
+
+    const long Module = 0x10000000;
+    static readonly GameBuild Build = GameBuild.Previous;
+    static readonly uint[] Senior = { 1002, 1003, 1004, 1006, 1007 };
+
+    // One human manager of Leeds Rovers, whose senior team holds Senior; the other loaded players play elsewhere.
+    // Familiarity is 20 on each listed position, plus Eva (1005) 16 and Ana (1001) 15 at AMC. Records to skip: a staff
+    // record that is no human manager, an unreadable player pointer, and a senior player the snapshot did not load.
+    static Image SquadImage(DataTable players)
+    {
+        var m = new Image();
+        m.Date(Module + Build.GameDate, 182, 2027);
+        long club = m.Alloc(208), other = m.Alloc(208), team = m.Alloc(64), away = m.Alloc(64);
+        m.Int(club + 12, 77); m.Long(club + 192, m.Text("Leeds Rovers")); m.Long(club + 24, m.Pointer(team));
+        m.Int(other + 12, 78); m.Long(other + 192, m.Text("Porto"));
+        m.Long(team + 48, club); m.Long(away + 48, other);
+        m.Vector(Module + Build.Clubs, new[] { club, other });
+        long manager = m.Alloc(1304), coach = m.Alloc(1304), job = m.Alloc(40);
+        m.Long(manager, Module + 0x4CC086C); m.Int(manager + 1100, 5); m.Date(manager + 1224, 100, 1975);
+        m.Long(manager + 1256, job); m.Long(manager + 1152, m.Text("Max Power"));
+        m.Long(job + 8, manager + 1088); m.Long(job + 16, team); m.Put(job + 38, 16);
+        m.Vector(Module + Build.Staff, new[] { coach, manager });
+        var records = new List<long> { 0x30000000 };
+        Func<uint, int, int, bool, long> player = (uid, ca, pa, senior) =>
+        {
+            long r = m.Alloc(992); m.Int(r + 660, uid); m.Short(r + 612, ca); m.Short(r + 614, pa); m.Long(r + 304, senior ? team : away);
+            records.Add(r); return r;
+        };
+        foreach (DataRow row in players.Rows)
+        {
+            uint uid = (uint)row["UID"];
+            long r = player(uid, (int)row["CA"], (int)row["PA"], Senior.Contains(uid));
+            foreach (string p in Convert.ToString(row["Position"]).Split(new[] { ", " }, StringSplitOptions.None)) m.Put(r + 336 + Array.IndexOf(Schema.PositionNames, p), 20);
+            if (uid == 1005 || uid == 1001) m.Put(r + 336 + Array.IndexOf(Schema.PositionNames, "AMC"), (byte)(uid == 1005 ? 16 : 15));
+        }
+        player(9999, 100, 120, true);
+        m.Vector(Module + Build.Players, records);
+        return m;
+    }
+
+    static SquadEvidence Evidence(DataTable players, string summary)
+    {
+        return SquadReader.Detect(SquadImage(players).Read, Module, players, summary, delegate { });
+    }
+
+    static void Pump(Func<bool> done)
+    {
+        DateTime until = DateTime.UtcNow.AddSeconds(30);
+        while (!done()) { if (DateTime.UtcNow > until) throw new TimeoutException(); Application.DoEvents(); Thread.Sleep(10); }
+    }
+
+    static IEnumerable<Control> All(Control root) { foreach (Control c in root.Controls) { yield return c; foreach (Control d in All(c)) yield return d; } }
+    static string Texts(Control root) { return root.Text + "\n" + string.Join("\n", All(root).Select(c => c.Text)); }
+    static Button Button(Control root, string text) { return All(root).OfType<Button>().First(b => b.Text == text); }
+
+    // Runs open(), which shows a modal dialog, and hands that dialog to act once ready(dialog); returns the texts the
+    // dialog showed then. The dialog is closed afterwards unless act closed it.
+    static string Modal(Action open, Action<Form> act = null, Func<Form, bool> ready = null)
+    {
+        string seen = null;
+        var timer = new System.Windows.Forms.Timer { Interval = 50 };
+        timer.Tick += delegate
+        {
+            Form top = Application.OpenForms.Cast<Form>().LastOrDefault(f => f.Modal && f.Visible);
+            if (top == null || (ready != null && !ready(top))) return;
+            timer.Stop(); seen = Texts(top);
+            if (act != null) act(top);
+            if (!top.IsDisposed && top.Visible) top.Close();
+        };
+        timer.Start();
+        try { open(); } finally { timer.Stop(); timer.Dispose(); }
+        return seen;
+    }
+
+    static Process StandIn(string folder)
+    {
+        string root = AppDomain.CurrentDomain.BaseDirectory;
+        while (!File.Exists(Path.Combine(root, "stubs", "fm.c"))) root = Path.GetDirectoryName(root);
+        string fm = Path.Combine(root, "stubs", "fm");
+        if (!File.Exists(fm)) Process.Start("gcc", "-O2 -o \"" + fm + "\" \"" + fm + ".c\"").WaitForExit();
+        var process = Process.Start(new ProcessStartInfo(fm) { WorkingDirectory = folder, UseShellExecute = false, RedirectStandardOutput = true });
+        process.StandardOutput.ReadLine();
+        return process;
+    }
+
+    // A form with the test players loaded and a squad evidence handed in behind the check, as a good scan does.
+    static LiveScout SquadForm(WorkspaceStore workspace = null)
+    {
+        LiveScout form = TestSupport.Form();
+        Snapshot snapshot = TestSupport.Players();
+        TestSupport.Load(form, snapshot);
+        TestSupport.Set(form, "workspace", workspace);
+        TestSupport.Set(form, "squadScan", null);
+        TestSupport.Call(form, "AcceptSquadEvidence", Evidence(TestSupport.Get<DataTable>(form, "table"), snapshot.Summary));
+        return form;
+    }
+
+    static SquadPositionAnalysis Position(LiveScout form, string id)
+    {
+        return TestSupport.Get<SquadAnalysis>(form, "squadReport").Positions.Single(p => p.Position.Id == id);
+    }
+
+    [Fact]
+    public void SquadDetectFindsTheManagedClubAndItsPlayersSkippingWhatIsNotThem()
+    {
+        Snapshot snapshot = TestSupport.Players();
+        SquadEvidence evidence = Evidence(snapshot.Table, snapshot.Summary);
+        Assert.True(evidence.Valid);
+        ManagedSquad squad = Assert.Single(evidence.Clubs);
+        Assert.Equal("Leeds Rovers · Max Power · UID 77", squad.ToString());
+        Assert.Equal(Senior, squad.Senior.OrderBy(u => u));
+        Assert.Equal(1, squad.MissingSenior);
+        Assert.Equal(8, evidence.Players.Count);
+        Assert.Equal(16, evidence.Players[1005].Familiarity["AMC"]);
+        Assert.True(evidence.Players[1001].OwnershipKnown);
+        Assert.Contains("1 unreadable/unrecognised player-array entries", evidence.Diagnostic);
+
+        // another game day, or a player whose ability changed since the player read, is refused
+        Assert.Throws<InvalidDataException>(() => Evidence(snapshot.Table, TestSupport.Players("02 Jul 2027").Summary));
+        snapshot.Table.Rows[0]["CA"] = 121;
+        Assert.Throws<InvalidDataException>(() => SquadReader.Detect(SquadImage(TestSupport.Players().Table).Read, Module, snapshot.Table, snapshot.Summary, delegate { }));
+    }
+
+    // Twenty coaches, a human manager whose identity sits 832 bytes on (ratings stay in the first block), and a
+    // repeated UID that must be skipped.
+    static Image StaffImage(List<long> records)
+    {
+        var m = new Image();
+        m.Date(Module + Build.GameDate, 182, 2027);
+        long club = m.Alloc(208), participant = m.Alloc(64);
+        m.Long(club + 192, m.Text("Leeds Rovers")); m.Long(participant + 48, club);
+        Func<uint, string, long> staff = (uid, name) =>
+        {
+            long r = m.Alloc(432); m.Int(r + 268, uid); m.Date(r + 392, 100, 1970); m.Long(r + 352, m.Pointer(m.Text(name)));
+            m.Short(r + 218, 60 + (int)uid % 20); m.Short(r + 220, 120); m.Short(r + 214, 500); m.Put(r + 44, 73);
+            records.Add(r); return r;
+        };
+        for (uint i = 1; i <= 20; i++) staff(i, "Coach " + i);
+        long manager = m.Alloc(1264), job = m.Alloc(40);
+        m.Long(manager, Module + 0x4CC086C); m.Short(manager + 218, 150); m.Short(manager + 220, -9); m.Put(manager + 223, 29); m.Put(manager + 227, 99); m.Put(manager + 28, 17);
+        m.Int(manager + 832 + 268, 500); m.Date(manager + 832 + 392, 50, 1975); m.Long(manager + 832 + 424, job);
+        m.Long(manager + 832 + 336, m.Pointer(m.Text("Max"))); m.Long(manager + 832 + 344, m.Pointer(m.Text("Power")));
+        m.Long(job + 8, manager + 832 + 256); m.Put(job + 38, 17); m.Long(job + 16, participant);
+        records.Add(manager);
+        staff(7, "Coach again");
+        m.Vector(Module + Build.Staff, records);
+        return m;
+    }
+
+    [Fact]
+    public void StaffReadGivesOneRowPerValidStaffRecord()
+    {
+        var records = new List<long>();
+        Image m = StaffImage(records);
+        DataTable staff = StaffSearchReader.Read(m.Read, Module, Build);
+        Assert.Equal(21, staff.Rows.Count);
+        Assert.Equal("Coach 7", staff.Select("UID = 7").Single()["Name"]);
+        DataRow manager = staff.Select("UID = 500").Single();
+        Assert.Equal(new object[] { "Max Power", "Manager", "Leeds Rovers", "Contracted", 150, -9, 17, "4-2-3-1 DM AM Wide", "Formation #99" },
+            new[] { "Name", "Job", "Club", "Availability", "CA", "PA", "Working with Youngsters", "Preferred in possession", "Preferred out of possession" }.Select(c => manager[c]));
+        DataRow coach = staff.Select("UID = 1").Single();
+        Assert.Equal(new object[] { "Unattached", "Unknown", 15, 61, DBNull.Value }, new[] { "Availability", "Job", "Judging Player Ability", "CA", "Authority" }.Select(c => coach[c]));
+
+        // below twenty rows (or half the list) the scan is refused, and without a staff list there is nothing to read
+        m.Int(records[0] + 268, 0); m.Date(records[1] + 392, 0, 2027);
+        var error = Assert.Throws<InvalidDataException>(() => StaffSearchReader.Read(m.Read, Module, Build));
+        Assert.Equal("Too few staff records passed validation on this save.", error.Message);
+        m.Long(Module + Build.Staff, 0);
+        Assert.Throws<InvalidDataException>(() => StaffSearchReader.Read(m.Read, Module, Build));
+    }
+
+    [Fact]
+    public void StaffSearchScansTheOneFmProcessAndStopsAtItsUnsupportedBuild()
+    {
+        string folder = TestSupport.DataRoot();
+        using (LiveScout form = TestSupport.Form())
+        {
+            Func<Form, bool> scanned = dialog => !All(dialog).OfType<Button>().Any(b => b.Text == "Scan staff" && !b.Enabled) && !Texts(dialog).Contains("Reading staff");
+            string none = Modal(() => TestSupport.Call(form, "NavigatePremium", "Staff Search"), null, scanned);
+            Assert.Contains("Open one FM27 instance with a save loaded, then scan staff.", none);
+            Assert.Contains("Select a manager", none);
+            using (Process fm = StandIn(folder))
+                try
+                {
+                    string note = Modal(() => TestSupport.Call(form, "NavigatePremium", "Staff Search"), null, scanned);
+                    Assert.Contains("Unsupported game_plugin.dll fingerprint. Reader stopped before reading player records.", note);
+                }
+                finally { fm.Kill(); }
+        }
+    }
+
+    [Fact]
+    public void MatchTacticsShowAManagersObservationsFromTheWorkspace()
+    {
+        WorkspaceStore workspace = WorkspaceStore.Create("Career");
+        MatchTacticsStore.Ensure(workspace.Data).Rows.Add(500u, new DateTime(2027, 7, 1), 12, "In possession", "ST", "Leeds v Porto", "Max Power", "Home", "Leeds", "Ben Carter", "Advanced forward", "Observed", "1");
+        DataTable seen = MatchTacticsView.ForManager(workspace, 500, "Max Power");
+        Assert.Equal(3, seen.Rows.Count);
+        Assert.Equal(new object[] { "01 Jul 2027", "Ben Carter · ST", "Advanced forward" }, new[] { "Game date", "Player / slot", "Observed value" }.Select(c => seen.Rows[0][c]));
+        Assert.StartsWith("No observed match tactics", MatchTacticsView.ForManager(workspace, 501, "Other").Rows[0]["ObtaVo availability"].ToString());
+    }
+
+    [Fact]
+    public void SquadScanStopsAtTheFingerprintAndHandedInEvidenceFillsTheSquadPage()
+    {
+        using (Process fm = StandIn(TestSupport.DataRoot()))
+        using (LiveScout form = TestSupport.Form())
+            try
+            {
+                IntPtr handle = form.Handle;
+                Snapshot snapshot = TestSupport.Players(); snapshot.Pid = fm.Id;
+                TestSupport.Load(form, snapshot);
+                Pump(() => TestSupport.Get<object>(form, "squadScan") == null);
+                TestSupport.Call(form, "NavigatePremium", "Squad");
+                TabControl tabs = TestSupport.Get<TabControl>(form, "squadTabs");
+                Assert.Contains("Unsupported game_plugin.dll fingerprint", TestSupport.Get<SquadEvidence>(form, "squadEvidence").Diagnostic);
+                Assert.Contains("SQUAD ANALYSIS UNAVAILABLE", Texts(tabs));
+
+                TestSupport.Call(form, "AcceptSquadEvidence", Evidence(TestSupport.Get<DataTable>(form, "table"), snapshot.Summary));
+                Assert.Equal(new[] { "Overview", "Depth & succession", "Development & review", "Squad players" }, tabs.TabPages.Cast<TabPage>().Select(t => t.Text));
+                Assert.Equal(new[] { "5", "125.0" }, All(TestSupport.Get<TableLayoutPanel>(form, "squadStats")).OfType<LensMetricTile>().Select(t => t.Value).Where(v => v == "5" || v == "125.0"));
+                Assert.Equal("5 of 6 senior players loaded · 1 senior / 1 internal records missing · PROVISIONAL ANALYSIS", TestSupport.Get<Label>(form, "squadCoverageLabel").Text);
+                Assert.Equal("CM · CRITICAL", All(tabs.TabPages[0]).OfType<LensSquadCard>().Select(c => c.Analysis.Position.Id + " · " + c.Analysis.Status).First(t => t.StartsWith("CM")));
+            }
+            finally { fm.Kill(); }
+    }
+
+    [Fact]
+    public void APositionsPriorityIsSavedInTheWorkspaceAndSurvivesARestart()
+    {
+        WorkspaceStore workspace = WorkspaceStore.Create("Career");
+        using (LiveScout form = SquadForm(workspace))
+        {
+            string shown = Modal(() => TestSupport.Call(form, "OpenSquadPosition", Position(form, "ST")), dialog =>
+            {
+                All(dialog).OfType<ComboBox>().Single(c => c.Items.Contains("Lower")).SelectedItem = "Lower";
+                Button(dialog, "Save priority / role").PerformClick();
+            });
+            Assert.Contains("Striker · ", shown);
+            Assert.Equal("Lower", Position(form, "ST").UserPriority);
+        }
+        using (LiveScout form = SquadForm())
+        {
+            TestSupport.Set(form, "workspace", WorkspaceStore.Open(workspace.PathName));
+            TestSupport.Call(form, "NavigatePremium", "Squad");
+            Assert.Equal("Lower", Position(form, "ST").UserPriority);
+            Assert.Equal("Channel forward", Position(form, "ST").Role);
+        }
+    }
+}
