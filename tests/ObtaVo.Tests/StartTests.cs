@@ -14,21 +14,22 @@ public class StartTests
     public void RunStartsTheFormDisconnectedWithNoGame()
     {
         string pill = null, checks = null; bool onboarding = false;
-        Timer close = new Timer { Interval = 1500 };
+        Timer close = new Timer { Interval = 1000 };
         close.Tick += delegate
         {
-            close.Stop();
             foreach (Form open in Application.OpenForms)
-                if (open is LiveScout main) { pill = TestSupport.Get<Label>(main, "connectionPill").Text; checks = (string)TestSupport.Call(main, "ConnectionChecks"); }
+                if (open is LiveScout main) { if (pill == null) { pill = TestSupport.Get<Label>(main, "connectionPill").Text; checks = (string)TestSupport.Call(main, "ConnectionChecks"); } }
                 else onboarding |= open.Text.Contains("Welcome");
-            for (int i = Application.OpenForms.Count - 1; i >= 0; i--) Application.OpenForms[i].Close();
+            // One form a tick, the newest first, so a modal dialog's loop ends before the main form closes.
+            if (Application.OpenForms.Count > 0) Application.OpenForms[Application.OpenForms.Count - 1].Close();
         };
         close.Start();
         LiveScout.Run(new string[0]);
+        close.Dispose();
         Assert.Equal("DISCONNECTED", pill);
         Assert.Contains("FM process found: WARNING · start FM", checks);
         Assert.True(onboarding);
-        Assert.Contains("app.start", File.ReadAllText(Path.Combine(AppPaths.Logs, "current.jsonl")));
+        Assert.Contains("app.start", File.ReadAllText(Path.Combine(ProductLog.Folder, "current.jsonl")));
     }
 
     [Fact]
