@@ -98,26 +98,34 @@ public class DiscoverSquadStaffTests
     }
 
     static IEnumerable<Control> All(Control root) { foreach (Control c in root.Controls) { yield return c; foreach (Control d in All(c)) yield return d; } }
-    static string Texts(Control root) { return root.Text + "\n" + string.Join("\n", All(root).Select(c => c.Text)); }
+    static string Texts(Control root)
+    {
+        // Mono's message box paints its text itself
+        string message = root.GetType().Name == "MessageBoxForm" ? TestSupport.Get<string>(root, "msgbox_text") + "\n" : "";
+        return message + root.Text + "\n" + string.Join("\n", All(root).Select(c => c.Text));
+    }
     static Button Button(Control root, string text) { return All(root).OfType<Button>().First(b => b.Text == text); }
+    // The form is never shown (its Shown handlers would start reading), so its buttons are clicked through OnClick.
+    static void Click(Button button) { TestSupport.Call(button, "OnClick", EventArgs.Empty); }
 
-    // Runs open(), which shows a modal dialog, and hands that dialog to act once ready(dialog); returns the texts the
-    // dialog showed then. The dialog is closed afterwards unless act closed it.
+    // Runs open(), which shows a modal dialog, and hands that dialog to act once ready(dialog); any dialog opened
+    // after it is closed at once. Returns the texts the dialogs showed.
     static string Modal(Action open, Action<Form> act = null, Func<Form, bool> ready = null)
     {
-        string seen = null;
+        var seen = new List<string>(); Form first = null; Exception failed = null;
         var timer = new System.Windows.Forms.Timer { Interval = 50 };
         timer.Tick += delegate
         {
             Form top = Application.OpenForms.Cast<Form>().LastOrDefault(f => f.Modal && f.Visible);
-            if (top == null || (ready != null && !ready(top))) return;
-            timer.Stop(); seen = Texts(top);
-            if (act != null) act(top);
+            if (top == null || (first == null && ready != null && !ready(top))) return;
+            seen.Add(Texts(top));
+            if (first == null) { first = top; try { if (act != null) act(top); } catch (Exception e) { failed = e; } }
             if (!top.IsDisposed && top.Visible) top.Close();
         };
         timer.Start();
         try { open(); } finally { timer.Stop(); timer.Dispose(); }
-        return seen;
+        if (failed != null) System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(failed).Throw();
+        return string.Join("\n", seen);
     }
 
     static Process StandIn(string folder)
@@ -140,8 +148,15 @@ public class DiscoverSquadStaffTests
         TestSupport.Set(form, "workspace", workspace);
         TestSupport.Set(form, "squadScan", null);
         TestSupport.Call(form, "AcceptSquadEvidence", Evidence(TestSupport.Get<DataTable>(form, "table"), snapshot.Summary));
+        // Mono's grid makes no column for a table column added after binding (.NET's does), so the squad search
+        // columns are made up front and the grid bound again.
+        TestSupport.Call(form, "EnsureSquadSearchColumns");
+        Rebind(TestSupport.Get<DataGridView>(form, "grid"));
         return form;
     }
+
+    // Mono binds a grid only if it was parented when its data source was set.
+    static void Rebind(DataGridView grid) { object data = grid.DataSource; grid.DataSource = null; grid.DataSource = data; }
 
     static SquadPositionAnalysis Position(LiveScout form, string id)
     {
@@ -293,6 +308,104 @@ public class DiscoverSquadStaffTests
             TestSupport.Call(form, "NavigatePremium", "Squad");
             Assert.Equal("Lower", Position(form, "ST").UserPriority);
             Assert.Equal("Channel forward", Position(form, "ST").Role);
+        }
+    }
+
+    [Fact]
+    public void DiscoverCardsFollowTheLoadedPlayersAndACategoryOpensItsRefinedResults()
+    {
+        using (LiveScout form = TestSupport.Form())
+        {
+            Assert.Equal(0, (int)TestSupport.Call(form, "ActiveFilterCount"));
+            TestSupport.Load(form, TestSupport.Players());
+            TestSupport.Call(form, "NavigatePremium", "Discover");
+            Pump(() => TestSupport.Get<DiscoverSnapshot>(form, "discovery") != null);
+            var cards = TestSupport.Get<List<LensDiscoverCard>>(form, "discoverCards").ToDictionary(c => c.Category.Id);
+            Assert.Equal(new[] { "3 players", "Leading target: Carl Vos" }, new[] { cards["high-growth"].Count, cards["high-growth"].Preview });
+            Assert.Equal(new[] { "0 players", "No players meet these rules in this save." }, new[] { cards["wonderkids"].Count, cards["wonderkids"].Preview });
+            Assert.Equal("Data unavailable", cards["smart-buys"].Count);
+            Assert.Contains("Ben Carter", Texts(TestSupport.Get<FlowLayoutPanel>(form, "discoverTop")));
+
+            Click(cards["high-growth"]);
+            DataGridView grid = TestSupport.Get<DataGridView>(form, "grid");
+            Pump(() => grid.Rows.Count > 0);
+            Assert.Equal(new[] { "Carl Vos", "Ana Lima", "Gil Rocha" }, grid.Rows.Cast<DataGridViewRow>().Select(r => r.Cells["Name"].Value));
+            TestSupport.Get<ComboBox>(form, "discoverAge").SelectedItem = "U21";
+            TestSupport.Get<ComboBox>(form, "discoverPosition").SelectedItem = "ATT";
+            Assert.Equal(new[] { "Ana Lima" }, grid.Rows.Cast<DataGridViewRow>().Select(r => r.Cells["Name"].Value));
+            Assert.Contains("+50 headroom · Age 19", Modal(() => Click(TestSupport.Get<Button>(form, "discoverWhy"))));
+        }
+    }
+
+    [Fact]
+    public void EachTargetModeListsOutsidePlayersRankedWithTheirRationale()
+    {
+        using (LiveScout form = SquadForm())
+        {
+            Modal(() => TestSupport.Call(form, "OpenSquadPosition", Position(form, "AM")), dialog =>
+            {
+                All(dialog).OfType<ComboBox>().Single(c => c.Items.Contains("CA only")).SelectedItem = "CA only";
+                Button(dialog, "Upgrade targets").PerformClick();
+
+            });
+            DataGridView grid = TestSupport.Get<DataGridView>(form, "grid");
+            Func<string[]> shown = () =>
+            {
+                Pump(() => TestSupport.Get<string>(form, "squadReadyKey") == (string)TestSupport.Call(form, "SquadSearchKey"));
+                return grid.Rows.Cast<DataGridViewRow>().Select(r => r.Cells["Name"].Value + " " + r.Cells["Squad match score"].Value).ToArray();
+            };
+            Assert.Equal(new[] { "Eva Novak 80" }, shown());
+
+            Assert.Contains("Upgrade target · Eva Novak", Modal(() => TestSupport.Call(form, "ExplainSquadTarget")));
+            TestSupport.Call(form, "CompareSquadTarget");
+            Assert.Equal(new uint[] { 1007, 1005 }, TestSupport.Get<CompareSelection>(form, "decisionSelection").Ids);
+            Assert.Equal("Compare", TestSupport.Get<string>(form, "premiumPage"));
+            ComboBox mode = TestSupport.Get<ComboBox>(form, "squadModeChoice");
+            mode.SelectedItem = "Depth";
+            Assert.Equal(new[] { "Ana Lima 71.85", "Eva Novak 64.1" }, shown());
+            mode.SelectedItem = "Future";
+            Assert.Equal(new[] { "Ana Lima 44.62", "Eva Novak 33.69" }, shown());
+        }
+    }
+
+    [Fact]
+    public void TheSquadPlayersTableOpensTheRosterAndComparesItsPlayers()
+    {
+        using (LiveScout form = SquadForm())
+        {
+            IntPtr handle = form.Handle;
+            TestSupport.Call(form, "NavigatePremium", "Squad");
+            TabControl tabs = TestSupport.Get<TabControl>(form, "squadTabs");
+            TabPage page = tabs.TabPages[3]; tabs.SelectedTab = page;
+            DataGridView players = All(page).OfType<DataGridView>().Single();
+            Rebind(players);
+            Assert.Equal(5, players.Rows.Count);
+            players.Rows[0].Selected = players.Rows[1].Selected = true;
+            Click(Button(page, "Compare selected"));
+            Assert.Equal(2, TestSupport.Get<CompareSelection>(form, "decisionSelection").Ids.Count);
+            Click(Button(page, "Open squad in Recruitment Search"));
+            Pump(() => TestSupport.Get<string>(form, "squadReadyKey") == (string)TestSupport.Call(form, "SquadSearchKey"));
+            Assert.Equal(new[] { "Ben Carter", "Dan Moreau", "Femi Ade", "Gil Rocha", "Carl Vos" }, TestSupport.Get<DataGridView>(form, "grid").Rows.Cast<DataGridViewRow>().Select(r => r.Cells["Name"].Value));
+        }
+    }
+
+    [Fact]
+    public void TheUpgradeFinderListsBetterPlayersForTheChosenStarter()
+    {
+        using (LiveScout form = SquadForm())
+        {
+            DataGridView grid = TestSupport.Get<DataGridView>(form, "grid");
+            grid.CurrentCell = grid.Rows[0].Cells["Name"];
+            Assert.Contains("The starter needs every weighted attribute available for a fair comparison.", Modal(() => TestSupport.Call(form, "FindUpgrades")));
+            grid.CurrentCell = grid.Rows[2].Cells["Name"];
+            int rows = -1;
+            string shown = Modal(() => TestSupport.Call(form, "FindUpgrades"), dialog =>
+            {
+                All(dialog).OfType<CheckBox>().Single().Checked = false;
+                rows = ((DataTable)All(dialog).OfType<DataGridView>().Single().DataSource).DefaultView.Count;
+            });
+            Assert.Contains("Replace Carl Vos", shown);
+            Assert.Equal(6, rows); // all but the starter and Ana, whose Pace the winger model weighs
         }
     }
 }
