@@ -453,9 +453,9 @@ internal partial class LiveScout : Form {
         } finally { syncingDiscover = false; }
         bool result_mode = activeDiscovery.Length > 0 && premiumPage != "Discover";
         discoverResultBar.Visible = result_mode;
-        // The result bar row gets its height only in results mode, scaled by DPI; at zero it takes
-        // no space above the grid.
-        searchResultsLayout.RowStyles[3].Height = result_mode ? 58 * DeviceDpiSafe() : 0;
+        // The result bar row gets its height in results mode, scaled by DPI; at zero it takes no
+        // space above the grid. A squad scope shares the row, so it is left to UpdateSquadSearchBar.
+        if (result_mode || squadSearch == null) searchResultsLayout.RowStyles[3].Height = result_mode ? 58 * DeviceDpiSafe() : 0;
         LayoutDiscoverLanding();
     }
 }

@@ -346,7 +346,6 @@ public class DiscoverSquadStaffTests
             {
                 All(dialog).OfType<ComboBox>().Single(c => c.Items.Contains("CA only")).SelectedItem = "CA only";
                 Button(dialog, "Upgrade targets").PerformClick();
-
             });
             DataGridView grid = TestSupport.Get<DataGridView>(form, "grid");
             Func<string[]> shown = () =>
@@ -355,7 +354,9 @@ public class DiscoverSquadStaffTests
                 return grid.Rows.Cast<DataGridViewRow>().Select(r => r.Cells["Name"].Value + " " + r.Cells["Squad match score"].Value).ToArray();
             };
             Assert.Equal(new[] { "Eva Novak 80" }, shown());
-
+            // the squad bar keeps its row once the Discover analysis the search started has finished
+            Pump(() => TestSupport.Get<DiscoverSnapshot>(form, "discovery") != null);
+            Assert.True(TestSupport.Get<TableLayoutPanel>(form, "searchResultsLayout").RowStyles[3].Height > 0);
             Assert.Contains("Upgrade target · Eva Novak", Modal(() => TestSupport.Call(form, "ExplainSquadTarget")));
             TestSupport.Call(form, "CompareSquadTarget");
             Assert.Equal(new uint[] { 1007, 1005 }, TestSupport.Get<CompareSelection>(form, "decisionSelection").Ids);
