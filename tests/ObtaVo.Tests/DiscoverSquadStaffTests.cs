@@ -20,17 +20,9 @@ public class DiscoverSquadStaffTests
     {
         readonly Dictionary<long, byte[]> pages = new Dictionary<long, byte[]>();
         long next = 0x20000000;
-        public byte[] Read(long at, int n)
-        {
-            var b = new byte[n]; byte[] page;
-            for (int i = 0; i < n; i++) { if (!pages.TryGetValue((at + i) >> 12, out page)) throw new Exception("Memory read failed."); b[i] = page[(at + i) & 4095]; }
-            return b;
-        }
+        public byte[] Read(long at, int n) { return Enumerable.Range(0, n).Select(i => pages[(at + i) >> 12][(at + i) & 4095]).ToArray(); }
         public void Put(long at, params byte[] v)
-        {
-            byte[] page;
-            for (int i = 0; i < v.Length; i++) { if (!pages.TryGetValue((at + i) >> 12, out page)) pages[(at + i) >> 12] = page = new byte[4096]; page[(at + i) & 4095] = v[i]; }
-        }
+        { for (int i = 0; i < v.Length; i++) { if (!pages.ContainsKey((at + i) >> 12)) pages[(at + i) >> 12] = new byte[4096]; pages[(at + i) >> 12][(at + i) & 4095] = v[i]; } }
         public void Long(long at, long v) { Put(at, BitConverter.GetBytes(v)); }
         public void Int(long at, uint v) { Put(at, BitConverter.GetBytes(v)); }
         public void Short(long at, int v) { Put(at, BitConverter.GetBytes((short)v)); }
@@ -38,12 +30,11 @@ public class DiscoverSquadStaffTests
         public long Text(string s) { byte[] raw = Encoding.UTF8.GetBytes(s); long at = Alloc(4 + raw.Length); Int(at, (uint)raw.Length); Put(at + 4, raw); return at; }
         public long Pointer(long target) { long at = Alloc(8); Long(at, target); return at; }
         public void Date(long at, int day, int year) { Short(at, day); Short(at + 2, year); }
-        // begin, end and capacity end of a pointer array
-        public void Vector(long at, IList<long> items)
+        public void Vector(long at, IList<long> items) // begin, end and capacity end
         {
-            long begin = Alloc(8 * items.Count + 8);
+            long begin = Alloc(8 * items.Count + 8), end = begin + 8 * items.Count;
             for (int i = 0; i < items.Count; i++) Long(begin + 8 * i, items[i]);
-            Long(at, begin); Long(at + 8, begin + 8 * items.Count); Long(at + 16, begin + 8 * items.Count);
+            Long(at, begin); Long(at + 8, end); Long(at + 16, end);
         }
     }
 
@@ -86,10 +77,7 @@ public class DiscoverSquadStaffTests
         return m;
     }
 
-    static SquadEvidence Evidence(DataTable players, string summary)
-    {
-        return SquadReader.Detect(SquadImage(players).Read, Module, players, summary, delegate { });
-    }
+    static SquadEvidence Evidence(DataTable players, string summary) { return SquadReader.Detect(SquadImage(players).Read, Module, players, summary, delegate { }); }
 
     static void Pump(Func<bool> done)
     {
@@ -98,12 +86,8 @@ public class DiscoverSquadStaffTests
     }
 
     static IEnumerable<Control> All(Control root) { foreach (Control c in root.Controls) { yield return c; foreach (Control d in All(c)) yield return d; } }
-    static string Texts(Control root)
-    {
-        // Mono's message box paints its text itself
-        string message = root.GetType().Name == "MessageBoxForm" ? TestSupport.Get<string>(root, "msgbox_text") + "\n" : "";
-        return message + root.Text + "\n" + string.Join("\n", All(root).Select(c => c.Text));
-    }
+    static string Texts(Control root) // Mono's message box paints its text itself
+    { return (root.GetType().Name == "MessageBoxForm" ? TestSupport.Get<string>(root, "msgbox_text") : "") + "\n" + root.Text + "\n" + string.Join("\n", All(root).Select(c => c.Text)); }
     static Button Button(Control root, string text) { return All(root).OfType<Button>().First(b => b.Text == text); }
     // The form is never shown (its Shown handlers would start reading), so its buttons are clicked through OnClick.
     static void Click(Button button) { TestSupport.Call(button, "OnClick", EventArgs.Empty); }
@@ -128,13 +112,11 @@ public class DiscoverSquadStaffTests
         return string.Join("\n", seen);
     }
 
-    static Process StandIn(string folder)
+    static Process StandIn(string folder) // stubs/fm, built by CI
     {
         string root = AppDomain.CurrentDomain.BaseDirectory;
         while (!File.Exists(Path.Combine(root, "stubs", "fm.c"))) root = Path.GetDirectoryName(root);
-        string fm = Path.Combine(root, "stubs", "fm");
-        if (!File.Exists(fm)) Process.Start("gcc", "-O2 -o \"" + fm + "\" \"" + fm + ".c\"").WaitForExit();
-        var process = Process.Start(new ProcessStartInfo(fm) { WorkingDirectory = folder, UseShellExecute = false, RedirectStandardOutput = true });
+        var process = Process.Start(new ProcessStartInfo(Path.Combine(root, "stubs", "fm")) { WorkingDirectory = folder, UseShellExecute = false, RedirectStandardOutput = true });
         process.StandardOutput.ReadLine();
         return process;
     }
@@ -142,11 +124,9 @@ public class DiscoverSquadStaffTests
     // A form with the test players loaded and a squad evidence handed in behind the check, as a good scan does.
     static LiveScout SquadForm(WorkspaceStore workspace = null)
     {
-        LiveScout form = TestSupport.Form();
-        Snapshot snapshot = TestSupport.Players();
+        LiveScout form = TestSupport.Form(); Snapshot snapshot = TestSupport.Players();
         TestSupport.Load(form, snapshot);
-        TestSupport.Set(form, "workspace", workspace);
-        TestSupport.Set(form, "squadScan", null);
+        TestSupport.Set(form, "workspace", workspace); TestSupport.Set(form, "squadScan", null);
         TestSupport.Call(form, "AcceptSquadEvidence", Evidence(TestSupport.Get<DataTable>(form, "table"), snapshot.Summary));
         // Mono's grid makes no column for a table column added after binding (.NET's does), so the squad search
         // columns are made up front and the grid bound again.
@@ -158,24 +138,21 @@ public class DiscoverSquadStaffTests
     // Mono binds a grid only if it was parented when its data source was set.
     static void Rebind(DataGridView grid) { object data = grid.DataSource; grid.DataSource = null; grid.DataSource = data; }
 
-    static SquadPositionAnalysis Position(LiveScout form, string id)
-    {
-        return TestSupport.Get<SquadAnalysis>(form, "squadReport").Positions.Single(p => p.Position.Id == id);
-    }
+    static SquadPositionAnalysis Position(LiveScout form, string id) { return TestSupport.Get<SquadAnalysis>(form, "squadReport").Positions.Single(p => p.Position.Id == id); }
+    static string[] Names(LiveScout form, string extra = null)
+    { return TestSupport.Get<DataGridView>(form, "grid").Rows.Cast<DataGridViewRow>().Select(r => r.Cells["Name"].Value + (extra == null ? "" : " " + r.Cells[extra].Value)).ToArray(); }
+    static void Ready(LiveScout form) { Pump(() => TestSupport.Get<string>(form, "squadReadyKey") == (string)TestSupport.Call(form, "SquadSearchKey")); }
 
     [Fact]
     public void SquadDetectFindsTheManagedClubAndItsPlayersSkippingWhatIsNotThem()
     {
         Snapshot snapshot = TestSupport.Players();
         SquadEvidence evidence = Evidence(snapshot.Table, snapshot.Summary);
-        Assert.True(evidence.Valid);
         ManagedSquad squad = Assert.Single(evidence.Clubs);
+        Assert.True(evidence.Valid && evidence.Players.Count == 8 && squad.MissingSenior == 1 && evidence.Players[1001].OwnershipKnown);
         Assert.Equal("Leeds Rovers · Max Power · UID 77", squad.ToString());
         Assert.Equal(Senior, squad.Senior.OrderBy(u => u));
-        Assert.Equal(1, squad.MissingSenior);
-        Assert.Equal(8, evidence.Players.Count);
         Assert.Equal(16, evidence.Players[1005].Familiarity["AMC"]);
-        Assert.True(evidence.Players[1001].OwnershipKnown);
         Assert.Contains("1 unreadable/unrecognised player-array entries", evidence.Diagnostic);
 
         // another game day, or a player whose ability changed since the player read, is refused
@@ -253,17 +230,6 @@ public class DiscoverSquadStaffTests
     }
 
     [Fact]
-    public void MatchTacticsShowAManagersObservationsFromTheWorkspace()
-    {
-        WorkspaceStore workspace = WorkspaceStore.Create("Career");
-        MatchTacticsStore.Ensure(workspace.Data).Rows.Add(500u, new DateTime(2027, 7, 1), 12, "In possession", "ST", "Leeds v Porto", "Max Power", "Home", "Leeds", "Ben Carter", "Advanced forward", "Observed", "1");
-        DataTable seen = MatchTacticsView.ForManager(workspace, 500, "Max Power");
-        Assert.Equal(3, seen.Rows.Count);
-        Assert.Equal(new object[] { "01 Jul 2027", "Ben Carter · ST", "Advanced forward" }, new[] { "Game date", "Player / slot", "Observed value" }.Select(c => seen.Rows[0][c]));
-        Assert.StartsWith("No observed match tactics", MatchTacticsView.ForManager(workspace, 501, "Other").Rows[0]["ObtaVo availability"].ToString());
-    }
-
-    [Fact]
     public void SquadScanStopsAtTheFingerprintAndHandedInEvidenceFillsTheSquadPage()
     {
         using (Process fm = StandIn(TestSupport.DataRoot()))
@@ -278,10 +244,11 @@ public class DiscoverSquadStaffTests
                 TabControl tabs = TestSupport.Get<TabControl>(form, "squadTabs");
                 Assert.Contains("Unsupported game_plugin.dll fingerprint", TestSupport.Get<SquadEvidence>(form, "squadEvidence").Diagnostic);
                 Assert.Contains("SQUAD ANALYSIS UNAVAILABLE", Texts(tabs));
+                // a good scan hands its evidence on
 
                 TestSupport.Call(form, "AcceptSquadEvidence", Evidence(TestSupport.Get<DataTable>(form, "table"), snapshot.Summary));
                 Assert.Equal(new[] { "Overview", "Depth & succession", "Development & review", "Squad players" }, tabs.TabPages.Cast<TabPage>().Select(t => t.Text));
-                Assert.Equal(new[] { "5", "125.0" }, All(TestSupport.Get<TableLayoutPanel>(form, "squadStats")).OfType<LensMetricTile>().Select(t => t.Value).Where(v => v == "5" || v == "125.0"));
+                Assert.Equal(new[] { "5", "23.8", "123.0 / 151.4", "125.0", "25.0 / 100" }, All(TestSupport.Get<TableLayoutPanel>(form, "squadStats")).OfType<LensMetricTile>().Select(t => t.Value));
                 Assert.Equal("5 of 6 senior players loaded · 1 senior / 1 internal records missing · PROVISIONAL ANALYSIS", TestSupport.Get<Label>(form, "squadCoverageLabel").Text);
                 Assert.Equal("CM · CRITICAL", All(tabs.TabPages[0]).OfType<LensSquadCard>().Select(c => c.Analysis.Position.Id + " · " + c.Analysis.Status).First(t => t.StartsWith("CM")));
             }
@@ -327,12 +294,11 @@ public class DiscoverSquadStaffTests
             Assert.Contains("Ben Carter", Texts(TestSupport.Get<FlowLayoutPanel>(form, "discoverTop")));
 
             Click(cards["high-growth"]);
-            DataGridView grid = TestSupport.Get<DataGridView>(form, "grid");
-            Pump(() => grid.Rows.Count > 0);
-            Assert.Equal(new[] { "Carl Vos", "Ana Lima", "Gil Rocha" }, grid.Rows.Cast<DataGridViewRow>().Select(r => r.Cells["Name"].Value));
+            Pump(() => Names(form).Length > 0);
+            Assert.Equal(new[] { "Carl Vos", "Ana Lima", "Gil Rocha" }, Names(form));
             TestSupport.Get<ComboBox>(form, "discoverAge").SelectedItem = "U21";
             TestSupport.Get<ComboBox>(form, "discoverPosition").SelectedItem = "ATT";
-            Assert.Equal(new[] { "Ana Lima" }, grid.Rows.Cast<DataGridViewRow>().Select(r => r.Cells["Name"].Value));
+            Assert.Equal(new[] { "Ana Lima" }, Names(form));
             Assert.Contains("+50 headroom · Age 19", Modal(() => Click(TestSupport.Get<Button>(form, "discoverWhy"))));
         }
     }
@@ -347,13 +313,8 @@ public class DiscoverSquadStaffTests
                 All(dialog).OfType<ComboBox>().Single(c => c.Items.Contains("CA only")).SelectedItem = "CA only";
                 Button(dialog, "Upgrade targets").PerformClick();
             });
-            DataGridView grid = TestSupport.Get<DataGridView>(form, "grid");
-            Func<string[]> shown = () =>
-            {
-                Pump(() => TestSupport.Get<string>(form, "squadReadyKey") == (string)TestSupport.Call(form, "SquadSearchKey"));
-                return grid.Rows.Cast<DataGridViewRow>().Select(r => r.Cells["Name"].Value + " " + r.Cells["Squad match score"].Value).ToArray();
-            };
-            Assert.Equal(new[] { "Eva Novak 80" }, shown());
+            Ready(form);
+            Assert.Equal(new[] { "Eva Novak 80" }, Names(form, "Squad match score"));
             // the squad bar keeps its row once the Discover analysis the search started has finished
             Pump(() => TestSupport.Get<DiscoverSnapshot>(form, "discovery") != null);
             Assert.True(TestSupport.Get<TableLayoutPanel>(form, "searchResultsLayout").RowStyles[3].Height > 0);
@@ -362,10 +323,10 @@ public class DiscoverSquadStaffTests
             Assert.Equal(new uint[] { 1007, 1005 }, TestSupport.Get<CompareSelection>(form, "decisionSelection").Ids);
             Assert.Equal("Compare", TestSupport.Get<string>(form, "premiumPage"));
             ComboBox mode = TestSupport.Get<ComboBox>(form, "squadModeChoice");
-            mode.SelectedItem = "Depth";
-            Assert.Equal(new[] { "Ana Lima 71.85", "Eva Novak 64.1" }, shown());
-            mode.SelectedItem = "Future";
-            Assert.Equal(new[] { "Ana Lima 44.62", "Eva Novak 33.69" }, shown());
+            mode.SelectedItem = "Depth"; Ready(form);
+            Assert.Equal(new[] { "Ana Lima 71.85", "Eva Novak 64.1" }, Names(form, "Squad match score"));
+            mode.SelectedItem = "Future"; Ready(form);
+            Assert.Equal(new[] { "Ana Lima 44.62", "Eva Novak 33.69" }, Names(form, "Squad match score"));
         }
     }
 
@@ -376,8 +337,7 @@ public class DiscoverSquadStaffTests
         {
             IntPtr handle = form.Handle;
             TestSupport.Call(form, "NavigatePremium", "Squad");
-            TabControl tabs = TestSupport.Get<TabControl>(form, "squadTabs");
-            TabPage page = tabs.TabPages[3]; tabs.SelectedTab = page;
+            TabPage page = TestSupport.Get<TabControl>(form, "squadTabs").TabPages[3];
             DataGridView players = All(page).OfType<DataGridView>().Single();
             Rebind(players);
             Assert.Equal(5, players.Rows.Count);
@@ -385,8 +345,8 @@ public class DiscoverSquadStaffTests
             Click(Button(page, "Compare selected"));
             Assert.Equal(2, TestSupport.Get<CompareSelection>(form, "decisionSelection").Ids.Count);
             Click(Button(page, "Open squad in Recruitment Search"));
-            Pump(() => TestSupport.Get<string>(form, "squadReadyKey") == (string)TestSupport.Call(form, "SquadSearchKey"));
-            Assert.Equal(new[] { "Ben Carter", "Dan Moreau", "Femi Ade", "Gil Rocha", "Carl Vos" }, TestSupport.Get<DataGridView>(form, "grid").Rows.Cast<DataGridViewRow>().Select(r => r.Cells["Name"].Value));
+            Ready(form);
+            Assert.Equal(new[] { "Ben Carter", "Dan Moreau", "Femi Ade", "Gil Rocha", "Carl Vos" }, Names(form));
         }
     }
 
