@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.ComponentModel;
 using System.Data;
 using System.IO;
@@ -124,4 +125,69 @@ internal static class TestSupport
         catch (TargetInvocationException e) { throw e.InnerException; }
         Application.DoEvents();
     }
+}
+
+/// <summary>
+/// Drives the modal windows (dialogs, message boxes, file dialogs) a call opens, so a test never blocks: whenever
+/// another window comes on top, including a dialog coming back after its message box closed, the next step gets
+/// it; with no step left the window is closed. Seen lists each window's title, or a message box's text.
+/// </summary>
+internal sealed class Dialogs : IDisposable
+{
+    readonly Queue<Action<Form>> steps;
+    readonly Timer timer = new Timer { Interval = 50 };
+    Form top;
+    public readonly List<string> Seen = new List<string>();
+
+    public Dialogs(params Action<Form>[] actions)
+    {
+        steps = new Queue<Action<Form>>(actions);
+        timer.Tick += delegate
+        {
+            Form current = null;
+            foreach (Form form in Application.OpenForms) if (form.Modal && form.Visible) current = form;
+            if (current == null || current == top) return;
+            top = current;
+            Seen.Add(Text(current));
+            if (steps.Count > 0) steps.Dequeue()(current); else current.Close();
+        };
+        timer.Start();
+    }
+
+    /// <summary>A message box's text (Mono draws it; it is no control), else the window title.</summary>
+    public static string Text(Form form)
+    {
+        FieldInfo text = form.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance);
+        return text != null ? (string)text.GetValue(form) : form.Text;
+    }
+
+    /// <summary>The first control of type T under root that matches.</summary>
+    public static T Find<T>(Control root, Func<T, bool> match) where T : Control
+    {
+        foreach (Control child in root.Controls)
+        {
+            T found = child as T;
+            if (found != null && match(found)) return found;
+            found = Find(child, match);
+            if (found != null) return found;
+        }
+        return null;
+    }
+
+    /// <summary>Clicks the button with this caption once the current step has returned.</summary>
+    public static void Click(Form form, string caption)
+    {
+        Button button = Find<Button>(form, b => b.Text == caption);
+        if (button == null) throw new InvalidOperationException("No button " + caption + " in " + form.Text);
+        form.BeginInvoke((Action)button.PerformClick);
+    }
+
+    /// <summary>Saves a file dialog under this full path.</summary>
+    public static void SaveAs(Form form, string path)
+    {
+        Find<ComboBox>(form, c => c.DropDownStyle == ComboBoxStyle.DropDown && c.Text.EndsWith(".csv")).Text = path;
+        Click(form, "Save");
+    }
+
+    public void Dispose() { timer.Stop(); timer.Dispose(); }
 }
