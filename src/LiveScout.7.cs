@@ -57,7 +57,7 @@ internal partial class LiveScout : Form {
         if(!RequireWorkspace()) return;
         using(Form dialog=FeatureDialog("Development tracking",new Size(810,680),145,out FlowLayoutPanel commands,out Panel body,out FlowLayoutPanel footer)) {
             commands.Controls.Add(Note(workspace.Name+" | "+player["Name"]+"\nLoaded game date: "+(loadedGameDate.HasValue?loadedGameDate.Value.ToString("dd MMM yyyy"):"unknown")+". Captures use the currently loaded snapshot. Advance the game and reload players to track a new date.",765,65));
-            ComboBox before=new ComboBox(),after=new ComboBox();before.DropDownStyle=after.DropDownStyle=ComboBoxStyle.DropDownList;before.Width=after.Width=210;before.FormatString=after.FormatString="dd MMM yyyy";
+            ComboBox before=new ComboBox(),after=new ComboBox();before.DropDownStyle=after.DropDownStyle=ComboBoxStyle.DropDownList;before.Width=after.Width=210;before.FormattingEnabled=after.FormattingEnabled=true;before.FormatString=after.FormatString="dd MMM yyyy";
             commands.Controls.Add(Note("From",50,27));commands.Controls.Add(before);commands.Controls.Add(Note("To",30,27));commands.Controls.Add(after);
             Label summary=Note("",755,28);commands.Controls.Add(summary);
             DataTable display=new DataTable();display.Columns.Add("Field");display.Columns.Add("Before");display.Columns.Add("After");display.Columns.Add("Change");

@@ -130,13 +130,15 @@ internal static class TestSupport
 /// <summary>
 /// Drives the modal windows (dialogs, message boxes, file dialogs) a call opens, so a test never blocks: whenever
 /// another window comes on top, including a dialog coming back after its message box closed, the next step gets
-/// it; with no step left the window is closed. Seen lists each window's title, or a message box's text.
+/// it; with no step left, or after a step failed, the window is closed. Seen lists each window's title, or a
+/// message box's text; Dispose rethrows a failed step.
 /// </summary>
 internal sealed class Dialogs : IDisposable
 {
     readonly Queue<Action<Form>> steps;
     readonly Timer timer = new Timer { Interval = 50 };
     Form top;
+    Exception failure;
     public readonly List<string> Seen = new List<string>();
 
     public Dialogs(params Action<Form>[] actions)
@@ -149,7 +151,8 @@ internal sealed class Dialogs : IDisposable
             if (current == null || current == top) return;
             top = current;
             Seen.Add(Text(current));
-            if (steps.Count > 0) steps.Dequeue()(current); else current.Close();
+            try { if (failure == null && steps.Count > 0) steps.Dequeue()(current); else current.Close(); }
+            catch (Exception e) { failure = e; current.Close(); }
         };
         timer.Start();
     }
@@ -189,5 +192,9 @@ internal sealed class Dialogs : IDisposable
         Click(form, "Save");
     }
 
-    public void Dispose() { timer.Stop(); timer.Dispose(); }
+    public void Dispose()
+    {
+        timer.Stop(); timer.Dispose();
+        if (failure != null) throw new InvalidOperationException("A dialog step failed: " + failure.Message, failure);
+    }
 }
