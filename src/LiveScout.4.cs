@@ -73,6 +73,7 @@ internal partial class LiveScout : Form {
     foreach(DataRowView view in ordered) { string group=Convert.ToString(view["Position group"]); int rank; ranks.TryGetValue(group,out rank); ranks[group]=rank+1; view["Position rank"]=rank+1; }
   }
 
+  string Like(string text) { return SearchExpressions.Escape(text); }
   void FilterTargetData() {
     if(targetData==null) return;
     var clauses=new List<string>();

@@ -195,6 +195,7 @@ partial class LiveScout : Form
     /// A filled, left-aligned label; callers that need a fixed size reset Dock themselves.
     /// </summary>
     Label CardLabel(string value, int size, Color colour, bool bold) { return new Label { Text = value, Font = new Font("Segoe UI", size, bold ? FontStyle.Bold : FontStyle.Regular), ForeColor = colour, Dock = DockStyle.Fill, TextAlign = ContentAlignment.MiddleLeft }; }
+    Color AttributeColor(int value) { return LensAttributeRow.RatingColour(value); }
     Label ProfileText(string value, int size, Color colour, bool bold = false) { Label l = CardLabel(value, size, colour, bold); l.AutoEllipsis = true; return l; }
     Panel TextSection(string title, string content, Color titleColour)
     {

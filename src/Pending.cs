@@ -51,13 +51,11 @@ partial class LiveScout {
     void ShowProfile() { throw new NotImplementedException(); }
     void Export() { throw new NotImplementedException(); }
     string Csv(string value) { throw new NotImplementedException(); }
-    string Like(string text) { throw new NotImplementedException(); }
     void ShowRoleBuilder() { throw new NotImplementedException(); }
     void HomeDestination(string destination) { throw new NotImplementedException(); }
     bool HasPersistedLicenceEnvelope() { throw new NotImplementedException(); }
     PlayerAnalysis AnalysisForRole(DataRow player, string roleName) { throw new NotImplementedException(); }
     LensMetricTile AbilityTile(string caption, string value) { throw new NotImplementedException(); }
-    Color AttributeColor(int value) { throw new NotImplementedException(); }
     string Rating(DataRow player) { throw new NotImplementedException(); }
     string Rating(DataRow player, string field) { throw new NotImplementedException(); }
     void SetProfilePageGrid(TableLayoutPanel grid) { throw new NotImplementedException(); }
