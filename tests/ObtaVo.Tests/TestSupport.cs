@@ -65,6 +65,31 @@ internal static class TestSupport
         throw new MissingFieldException(name);
     }
 
+    /// <summary>
+    /// Runs an action that opens a modal dialog or message box; once it is open, handle (or Close) deals with it
+    /// from a Timer. Returns what the dialog said: a message box's message (Mono's MessageBoxForm), else its title.
+    /// </summary>
+    public static string Modal(Action action, Action<Form> handle = null)
+    {
+        string said = null;
+        var timer = new System.Windows.Forms.Timer { Interval = 50 };
+        timer.Tick += delegate
+        {
+            foreach (Form open in Application.OpenForms)
+                if (open.Modal)
+                {
+                    timer.Stop();
+                    FieldInfo message = open.GetType().GetField("msgbox_text", Any);
+                    said = message == null ? open.Text : (string)message.GetValue(open);
+                    if (handle != null) handle(open); else open.Close();
+                    break;
+                }
+        };
+        timer.Start();
+        try { action(); } finally { timer.Dispose(); }
+        return said;
+    }
+
     /// <summary>An empty table in Reader's own layout.</summary>
     public static DataTable ReaderTable()
     {
