@@ -4,13 +4,6 @@ using System.Data;
 using System.Drawing;
 using System.Windows.Forms;
 // Members still missing; each throws until its own issue fills it. This file is gone at the end.
-internal static class RecruitmentLogic {
-    public sealed class Result { public double Score; public double Coverage; }
-    public static Result Role(Dictionary<string, int?> values, Dictionary<string, int> weights) { throw new NotImplementedException(); }
-    public static Result Similarity(Dictionary<string, int?> source, Dictionary<string, int?> candidate) { throw new NotImplementedException(); }
-    public static bool Meets(int? value, int min, int max) { throw new NotImplementedException(); }
-    public static string Explain(Dictionary<string, int?> values, Dictionary<string, int> weights) { throw new NotImplementedException(); }
-}
 internal sealed partial class WorkspaceStore {
     public List<DataRow> ScoutingHistory(uint uid) { throw new NotImplementedException(); }
     public void Save(uint uid, string name, double score, string note) { throw new NotImplementedException(); }
@@ -37,20 +30,6 @@ internal sealed partial class PlayerAnalysis {
     public Dictionary<string, int> Values;
 }
 partial class LiveScout {
-    void FormatCell(object sender, DataGridViewCellFormattingEventArgs e) { }
-    void GenderCell(object sender, DataGridViewCellFormattingEventArgs e) { }
-    string GenderForDisplay(DataRow target) { throw new NotImplementedException(); }
-    void Filter() { }
-    void Columns() { }
-    void SetModel() { }
-    void Recalculate() { }
-    void ResetFilters() { throw new NotImplementedException(); }
-    DataRow Current() { throw new NotImplementedException(); }
-    void Profile() { }
-    void UpdateDetails() { throw new NotImplementedException(); }
-    void ShowProfile() { throw new NotImplementedException(); }
-    void Export() { throw new NotImplementedException(); }
-    string Csv(string value) { throw new NotImplementedException(); }
     void ShowRoleBuilder() { throw new NotImplementedException(); }
     void HomeDestination(string destination) { throw new NotImplementedException(); }
     bool HasPersistedLicenceEnvelope() { throw new NotImplementedException(); }
