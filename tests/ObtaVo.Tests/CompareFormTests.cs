@@ -2,7 +2,9 @@ using System;
 using System.Collections.Generic;
 using System.Data;
 using System.Drawing;
+using System.IO;
 using System.Linq;
+using System.Text;
 using System.Windows.Forms;
 using Xunit;
 
@@ -182,7 +184,6 @@ public class CompareFormTests
             Assert.Contains("Potential: Carl Vos (160)", summary);
             Assert.Contains("Youngest: Carl Vos (17)", summary);
 
-
             // Carl, Eva and Hugo hold equal values in 18 of the 27 attributes.
             DataGridView attributes = Tab(form, "Attributes");
             Assert.Equal(27, attributes.Rows.Count);
@@ -201,18 +202,23 @@ public class CompareFormTests
     [Fact]
     public void SharedRoleModelDrivesTheActiveRoleRows()
     {
+        // A saved custom role, loaded at start as "Custom: Runner" (stamina 3, work rate 2).
+        string weights = string.Join(",", Schema.AttrNames.Select(a => a == "Stamina" ? "3" : a == "Work Rate" ? "2" : "0"));
+        File.WriteAllText(AppPaths.In("custom-roles.tsv"), Convert.ToBase64String(Encoding.UTF8.GetBytes("Runner")) + "\t" + weights + "\n");
         using (LiveScout form = Loaded())
         {
             Select(form, "Carl Vos", "Eva Novak", "Hugo Berg");
             Menu(form, "Compare selected players (2–3)");
-            ComboBox shared = All<ComboBox>(Page(form)).Single(c => c.Items.Contains("Centre-back"));
-            shared.SelectedItem = "Centre-back";
-            Application.DoEvents();
-            Assert.Equal("Centre-back", Convert.ToString(TestSupport.Get<ComboBox>(form, "role").SelectedItem));
-            Assert.Equal(Row(Tab(form, "Roles"), "Centre-back /100"), Row(Tab(form, "Overview"), "TL score · active role /100"));
-            All<ComboBox>(Page(form)).Single(c => c.Items.Contains("Centre-back")).SelectedItem = "Holding midfielder";
-            Application.DoEvents();
-            Assert.Equal(Row(Tab(form, "Roles"), "Holding midfielder /100"), Row(Tab(form, "Overview"), "TL score · active role /100"));
+            foreach (string model in new[] { "Centre-back", "Custom: Runner" })
+            {
+                All<ComboBox>(Page(form)).Single(c => c.Items.Contains("Centre-back")).SelectedItem = model;
+                Application.DoEvents();
+                Assert.Equal(model, Convert.ToString(TestSupport.Get<ComboBox>(form, "role").SelectedItem));
+                string[] fits = Row(Tab(form, "Overview"), "TL score · active role /100");
+                Assert.Equal(Row(Tab(form, "Roles"), model + " /100"), fits);
+                Assert.DoesNotContain("—", fits);
+            }
+            Assert.NotEqual(Row(Tab(form, "Roles"), "Centre-back /100"), Row(Tab(form, "Overview"), "TL score · active role /100"));
         }
     }
 
