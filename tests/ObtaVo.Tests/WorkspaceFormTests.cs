@@ -48,12 +48,14 @@ public class WorkspaceFormTests
 
     /// <summary>
     /// The shown form (grids bind rows only once visible) with the players loaded and the named workspace chosen;
-    /// onboarding is marked done so that its dialog does not open over the form.
+    /// onboarding counts as done while it is shown, so that its dialog does not open over the form.
     /// </summary>
     static LiveScout Ready(string name = "Career")
     {
+        bool onboarded = ProductServices.Preferences.OnboardingComplete;
         ProductServices.Preferences.OnboardingComplete = true;
         LiveScout form = TestSupport.ShownForm();
+        ProductServices.Preferences.OnboardingComplete = onboarded;
         TestSupport.Load(form, TestSupport.Players());
         Choose(form, name);
         return form;
