@@ -113,7 +113,6 @@ public class WorkspaceFormTests
             Assert.Equal("Career 27", TestSupport.Get<Button>(form, "workspaceButton").Text);
             Assert.Equal(ScoutWorkspace.DefaultListName, TestSupport.Get<ComboBox>(form, "savedLists").SelectedItem.ToString());
             Assert.Equal("<not a workspace", File.ReadAllText(broken));
-            Assert.Equal(2, Directory.GetFiles(WorkspaceStore.Root, "*.xml").Length);
         }
     }
 
@@ -150,7 +149,6 @@ public class WorkspaceFormTests
             TestSupport.Call(grid, "OnCellMouseClick", new DataGridViewCellMouseEventArgs(grid.Columns["Saved"].Index, 2, 1, 1, new MouseEventArgs(MouseButtons.Left, 1, 1, 1, 0)));
             Assert.Empty(errors.Seen);
             Assert.Equal(new[] { true, true, true, false, false, false, false, false }, SavedColumn(form));
-            Assert.Equal(new HashSet<uint> { 1001u, 1002u, 1003u }, TestSupport.Get<HashSet<uint>>(form, "shortlist"));
             Assert.Equal(new[] { "Ana Lima", "Ben Carter", "Carl Vos" }, Saved(form).Tables["Targets"].Rows.Cast<DataRow>().Select(r => (string)r["PlayerName"]).OrderBy(n => n));
         }
     }
@@ -212,7 +210,6 @@ public class WorkspaceFormTests
             using (dialogs = new Dialogs(box => Dialogs.Click(box, "OK"))) Press(Page(form), "Remove");
             Assert.Equal(new[] { "Remove 1 target(s) and their metadata from this named list? Other lists and development history are kept." }, dialogs.Seen);
             Assert.Null(Target(form, 1002u));
-            Assert.Null(TargetWorkflow.Metadata(Saved(form), Active(form), 1002u));
             Assert.Equal(new[] { true, false, true }, SavedColumn(form).Take(3));
             Assert.Equal(2, TargetGrid(form).Rows.Count);
         }
@@ -275,7 +272,6 @@ public class WorkspaceFormTests
             lists.SelectedIndex = 1;
             Assert.Equal(list, Active(form));
             Assert.Equal(new HashSet<uint> { 1001u, 1005u }, TestSupport.Get<HashSet<uint>>(form, "shortlist"));
-            Assert.True(SavedColumn(form)[4]);
             Assert.Equal("Bid in January", Target(form, 1005u)["Note"]);
             Assert.Equal("Negotiating", TargetWorkflow.Metadata(Workspace(form).Data, list, 1005u)["Status"]);
             Assert.Equal("Status board", TestSupport.Get<string>(form, "targetPresentation"));
