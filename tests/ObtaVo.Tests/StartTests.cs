@@ -24,6 +24,8 @@ public class StartTests
             if (Application.OpenForms.Count > 0) Application.OpenForms[Application.OpenForms.Count - 1].Close();
         };
         close.Start();
+        // A first start: the preferences are loaded once per process, so earlier tests may have completed onboarding.
+        ProductServices.Preferences.OnboardingComplete = false;
         LiveScout.Run(new string[0]);
         close.Dispose();
         Assert.Equal("DISCONNECTED", pill);
