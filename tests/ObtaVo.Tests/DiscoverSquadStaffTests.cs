@@ -86,30 +86,17 @@ public class DiscoverSquadStaffTests
     }
 
     static IEnumerable<Control> All(Control root) { foreach (Control c in root.Controls) { yield return c; foreach (Control d in All(c)) yield return d; } }
-    static string Texts(Control root) // Mono's message box paints its text itself
-    { return (root.GetType().Name == "MessageBoxForm" ? TestSupport.Get<string>(root, "msgbox_text") : "") + "\n" + root.Text + "\n" + string.Join("\n", All(root).Select(c => c.Text)); }
-    static Button Button(Control root, string text) { return All(root).OfType<Button>().First(b => b.Text == text); }
+    static string Texts(Control root) { return (root is Form ? Dialogs.Text((Form)root) : "") + "\n" + string.Join("\n", All(root).Select(c => c.Text)); }
+    static Button Button(Control root, string text) { return Dialogs.Find<Button>(root, b => b.Text == text); }
     // The form is never shown (its Shown handlers would start reading), so its buttons are clicked through OnClick.
     static void Click(Button button) { TestSupport.Call(button, "OnClick", EventArgs.Empty); }
 
-    // Runs open(), which shows a modal dialog, and hands that dialog to act once ready(dialog); any dialog opened
-    // after it is closed at once. Returns the texts the dialogs showed.
-    static string Modal(Action open, Action<Form> act = null, Func<Form, bool> ready = null)
+    // The texts of the dialog open() shows, as they stand when it closes; act (if any) answers it, else it is closed.
+    static string Shown(Action open, Action<Form> act = null)
     {
-        var seen = new List<string>(); Form first = null; Exception failed = null;
-        var timer = new System.Windows.Forms.Timer { Interval = 50 };
-        timer.Tick += delegate
-        {
-            Form top = Application.OpenForms.Cast<Form>().LastOrDefault(f => f.Modal && f.Visible);
-            if (top == null || (first == null && ready != null && !ready(top))) return;
-            seen.Add(Texts(top));
-            if (first == null) { first = top; try { if (act != null) act(top); } catch (Exception e) { failed = e; } }
-            if (!top.IsDisposed && top.Visible) top.Close();
-        };
-        timer.Start();
-        try { open(); } finally { timer.Stop(); timer.Dispose(); }
-        if (failed != null) System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(failed).Throw();
-        return string.Join("\n", seen);
+        string seen = null;
+        using (new Dialogs(d => { d.FormClosing += delegate { seen = Texts(d); }; if (act != null) act(d); else d.Close(); })) open();
+        return seen;
     }
 
     static Process StandIn(string folder) // stubs/fm, built by CI
@@ -215,14 +202,15 @@ public class DiscoverSquadStaffTests
         string folder = TestSupport.DataRoot();
         using (LiveScout form = TestSupport.Form())
         {
-            Func<Form, bool> scanned = dialog => !All(dialog).OfType<Button>().Any(b => b.Text == "Scan staff" && !b.Enabled) && !Texts(dialog).Contains("Reading staff");
-            string none = Modal(() => TestSupport.Call(form, "NavigatePremium", "Staff Search"), null, scanned);
+            // the scan starts when the dialog shows and ends in one of these notes
+            Action<Form> scanned = d => { Pump(() => Texts(d).Contains("Open one FM27") || Texts(d).Contains("Actual SHA-256")); d.Close(); };
+            string none = Shown(() => TestSupport.Call(form, "NavigatePremium", "Staff Search"), scanned);
             Assert.Contains("Open one FM27 instance with a save loaded, then scan staff.", none);
             Assert.Contains("Select a manager", none);
             using (Process fm = StandIn(folder))
                 try
                 {
-                    string note = Modal(() => TestSupport.Call(form, "NavigatePremium", "Staff Search"), null, scanned);
+                    string note = Shown(() => TestSupport.Call(form, "NavigatePremium", "Staff Search"), scanned);
                     Assert.Contains("Unsupported game_plugin.dll fingerprint. Reader stopped before reading player records.", note);
                 }
                 finally { fm.Kill(); }
@@ -261,10 +249,10 @@ public class DiscoverSquadStaffTests
         WorkspaceStore workspace = WorkspaceStore.Create("Career");
         using (LiveScout form = SquadForm(workspace))
         {
-            string shown = Modal(() => TestSupport.Call(form, "OpenSquadPosition", Position(form, "ST")), dialog =>
+            string shown = Shown(() => TestSupport.Call(form, "OpenSquadPosition", Position(form, "ST")), d =>
             {
-                All(dialog).OfType<ComboBox>().Single(c => c.Items.Contains("Lower")).SelectedItem = "Lower";
-                Button(dialog, "Save priority / role").PerformClick();
+                Dialogs.Find<ComboBox>(d, c => c.Items.Contains("Lower")).SelectedItem = "Lower";
+                Dialogs.Click(d, "Save priority / role");
             });
             Assert.Contains("Striker · ", shown);
             Assert.Equal("Lower", Position(form, "ST").UserPriority);
@@ -299,7 +287,7 @@ public class DiscoverSquadStaffTests
             TestSupport.Get<ComboBox>(form, "discoverAge").SelectedItem = "U21";
             TestSupport.Get<ComboBox>(form, "discoverPosition").SelectedItem = "ATT";
             Assert.Equal(new[] { "Ana Lima" }, Names(form));
-            Assert.Contains("+50 headroom · Age 19", Modal(() => Click(TestSupport.Get<Button>(form, "discoverWhy"))));
+            Assert.Contains("+50 headroom · Age 19", Shown(() => Click(TestSupport.Get<Button>(form, "discoverWhy"))));
         }
     }
 
@@ -308,17 +296,17 @@ public class DiscoverSquadStaffTests
     {
         using (LiveScout form = SquadForm())
         {
-            Modal(() => TestSupport.Call(form, "OpenSquadPosition", Position(form, "AM")), dialog =>
+            Shown(() => TestSupport.Call(form, "OpenSquadPosition", Position(form, "AM")), d =>
             {
-                All(dialog).OfType<ComboBox>().Single(c => c.Items.Contains("CA only")).SelectedItem = "CA only";
-                Button(dialog, "Upgrade targets").PerformClick();
+                Dialogs.Find<ComboBox>(d, c => c.Items.Contains("CA only")).SelectedItem = "CA only";
+                Dialogs.Click(d, "Upgrade targets");
             });
             Ready(form);
             Assert.Equal(new[] { "Eva Novak 80" }, Names(form, "Squad match score"));
             // the squad bar keeps its row once the Discover analysis the search started has finished
             Pump(() => TestSupport.Get<DiscoverSnapshot>(form, "discovery") != null);
             Assert.True(TestSupport.Get<TableLayoutPanel>(form, "searchResultsLayout").RowStyles[3].Height > 0);
-            Assert.Contains("Upgrade target · Eva Novak", Modal(() => TestSupport.Call(form, "ExplainSquadTarget")));
+            Assert.Contains("Upgrade target · Eva Novak", Shown(() => TestSupport.Call(form, "ExplainSquadTarget")));
             TestSupport.Call(form, "CompareSquadTarget");
             Assert.Equal(new uint[] { 1007, 1005 }, TestSupport.Get<CompareSelection>(form, "decisionSelection").Ids);
             Assert.Equal("Compare", TestSupport.Get<string>(form, "premiumPage"));
@@ -357,13 +345,14 @@ public class DiscoverSquadStaffTests
         {
             DataGridView grid = TestSupport.Get<DataGridView>(form, "grid");
             grid.CurrentCell = grid.Rows[0].Cells["Name"];
-            Assert.Contains("The starter needs every weighted attribute available for a fair comparison.", Modal(() => TestSupport.Call(form, "FindUpgrades")));
+            Assert.Equal("The starter needs every weighted attribute available for a fair comparison.", TestSupport.Modal(() => TestSupport.Call(form, "FindUpgrades")));
             grid.CurrentCell = grid.Rows[2].Cells["Name"];
             int rows = -1;
-            string shown = Modal(() => TestSupport.Call(form, "FindUpgrades"), dialog =>
+            string shown = Shown(() => TestSupport.Call(form, "FindUpgrades"), d =>
             {
-                All(dialog).OfType<CheckBox>().Single().Checked = false;
-                rows = ((DataTable)All(dialog).OfType<DataGridView>().Single().DataSource).DefaultView.Count;
+                Dialogs.Find<CheckBox>(d, c => true).Checked = false;
+                rows = ((DataTable)Dialogs.Find<DataGridView>(d, g => true).DataSource).DefaultView.Count;
+                d.Close();
             });
             Assert.Contains("Replace Carl Vos", shown);
             Assert.Equal(6, rows); // all but the starter and Ana, whose Pace the winger model weighs
