@@ -21,7 +21,6 @@ partial class LiveScout {
     void ShowRoleBuilder() { throw new NotImplementedException(); }
     PlayerAnalysis AnalysisForRole(DataRow player, string roleName) { throw new NotImplementedException(); }
     LensMetricTile AbilityTile(string caption, string value) { throw new NotImplementedException(); }
-    Color AttributeColor(int value) { throw new NotImplementedException(); }
     string Rating(DataRow player) { throw new NotImplementedException(); }
     string Rating(DataRow player, string field) { throw new NotImplementedException(); }
     void SetProfilePageGrid(TableLayoutPanel grid) { throw new NotImplementedException(); }
