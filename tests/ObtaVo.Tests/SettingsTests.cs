@@ -18,55 +18,59 @@ public class SettingsTests
         ProductServices.Preferences.OnboardingComplete = true;
     }
 
-    const string Title = "Settings · 0.13.8-beta.1";
     static string Prefs { get { return AppPaths.In("preferences.xml"); } }
 
-    /// <summary>Runs the steps in order on the dialog titled title, each until it returns true; any other dialog fails.</summary>
-    static Func<Form, bool> Steps(string title, params Func<Form, bool>[] steps)
+    static IEnumerable<T> Each<T>(Control root) where T : Control
     {
-        int next = 0;
-        return f =>
+        foreach (Control c in root.Controls) { if (c is T t) yield return t; foreach (T d in Each<T>(c)) yield return d; }
+    }
+    static TabPage Tab(Form settings, string name) { return Dialogs.Find<TabPage>(settings, p => p.Text == name); }
+    static string Text<T>(Control root) where T : Control { return Each<T>(root).First().Text; }
+    static bool Shows(Control root, string text) { return Dialogs.Find<Control>(root, c => c.Text == text) != null; }
+    /// <summary>Clicks a button whose action opens no window, at once.</summary>
+    static void Press(Control root, string text) { Dialogs.Find<Button>(root, b => b.Text == text).PerformClick(); }
+    static void Idle(LiveScout form) { Until(() => !Get<bool>(form, "serviceBusy")); }
+    /// <summary>Pumps messages (service requests finish through BeginInvoke) until done holds.</summary>
+    static void Until(Func<bool> done)
+    {
+        for (DateTime end = DateTime.UtcNow.AddSeconds(10); !done(); Application.DoEvents())
         {
-            if (!f.Text.EndsWith(title)) throw new InvalidOperationException("Unexpected dialog: " + f.Text);
-            while (next < steps.Length && steps[next](f)) next++;
-            return next == steps.Length;
-        };
+            if (DateTime.UtcNow > end) throw new TimeoutException();
+            Thread.Sleep(10);
+        }
     }
-
-    static bool Answer(Control box, string button) { Click(box, button); return true; }
-
-    static bool SaveAs(Form dialog, string file)
+    static void SaveAs(Form dialog, string file)
     {
-        All(dialog).OfType<ComboBox>().First(c => c.Text.StartsWith("ObtaVo-")).Text = file;
-        return Answer(dialog, "Save");
+        Dialogs.Find<ComboBox>(dialog, c => c.Text.StartsWith("ObtaVo-")).Text = file;
+        Dialogs.Click(dialog, "Save");
     }
-
-    static TabPage Tab(Form settings, string name) { return All(settings).OfType<TabPage>().First(p => p.Text == name); }
-    static bool Shows(Control root, string text) { return All(root).Any(c => c.Text == text); }
-    static bool Idle(LiveScout form) { return !Get<bool>(form, "serviceBusy"); }
 
     [Fact]
     public void OnboardingKeepsChoicesOpensTheRecommendedPageAndStaysClosedAfterRestart()
     {
         ProductServices.Preferences.OnboardingComplete = false;
-        LiveScout first = null; DateTime chosen = DateTime.MaxValue;
-        Modal(() => first = ShownForm(), Steps("Welcome to ObtaVo",
-            f => { var c = All(f).OfType<ComboBox>().ToArray(); c[0].SelectedIndex = 1; c[1].SelectedIndex = 2; chosen = DateTime.UtcNow; return true; },
-            f => { if (DateTime.UtcNow < chosen.AddSeconds(1.2)) return false; Assert.Equal(new[] { 1, 2 }, All(f).OfType<ComboBox>().Take(2).Select(c => c.SelectedIndex)); return Answer(f, "Show my setup"); },
-            f =>
-            {
-                Label advice = All(f).OfType<Label>().FirstOrDefault(l => l.Text.StartsWith("Squad needs"));
-                if (advice == null) return false;
-                Assert.Contains("thin position groups of your club", advice.Text);
-                Assert.EndsWith("Field: Role fit · Format: Position groups", advice.Text);
-                return Answer(f, "Open workflow");
-            }));
+        LiveScout first = null; string advice = null;
+        using (new Dialogs(d =>
+        {
+            ComboBox[] choices = Each<ComboBox>(d).ToArray();
+            choices[0].SelectedIndex = 1; choices[1].SelectedIndex = 2;
+            DateTime later = DateTime.UtcNow.AddSeconds(1.2);
+            Until(() => DateTime.UtcNow > later); // the status refreshes twice a second
+            Assert.Equal(new[] { 1, 2 }, Each<ComboBox>(d).Take(2).Select(c => c.SelectedIndex));
+            Press(d, "Show my setup");
+            advice = Dialogs.Find<Label>(d, l => l.Text.StartsWith("Squad needs")).Text;
+            Dialogs.Click(d, "Open workflow");
+        }))
+            first = ShownForm();
         using (first) Assert.Equal("Squad", Get<string>(first, "premiumPage"));
+        Assert.Equal("Squad needs\r\nSquad Intelligence shows the thin position groups of your club before you search.\r\nField: Role fit · Format: Position groups", advice);
         Assert.True(UserPreferences.Load(Prefs).OnboardingComplete);
 
         // The next start loads preferences.xml from the same data root and shows no guide.
         ProductServices.Preferences.OnboardingComplete = UserPreferences.Load(Prefs).OnboardingComplete;
-        Modal(() => ShownForm().Dispose(), f => { throw new InvalidOperationException("Reopened: " + f.Text); });
+        Dialogs restart;
+        using (restart = new Dialogs()) ShownForm().Dispose();
+        Assert.Empty(restart.Seen);
     }
 
     [Fact]
@@ -75,35 +79,40 @@ public class SettingsTests
         UserPreferences prefs = ProductServices.Preferences;
         prefs.AutoUpdates = false; prefs.Diagnostics = true; prefs.UpdateChannel = "stable";
         File.WriteAllText(SavedSearchStore.FilePath, "<searches />");
-        int confirmations = 0; string summary = null;
-        Func<Form, bool> settings = Steps(Title,
-            f => Answer(f, "Reset UI preferences"),
-            f => { if (confirmations < 1) return false; Assert.False(prefs.AutoUpdates); return Answer(f, "Reset UI preferences"); },
-            f =>
+        string summary = null;
+        using (LiveScout form = ShownForm())
+        using (new Dialogs(
+            d => Dialogs.Click(d, "Reset UI preferences"),
+            box => Dialogs.Click(box, "Cancel"),
+            d => { Assert.False(prefs.AutoUpdates); Dialogs.Click(d, "Reset UI preferences"); },
+            box => Dialogs.Click(box, "OK"),
+            d =>
             {
-                if (!prefs.AutoUpdates) return false;
                 UserPreferences saved = UserPreferences.Load(Prefs);
                 Assert.True(saved.AutoUpdates && !saved.Diagnostics && saved.UpdateChannel == "beta");
-                return Answer(f, "Clear saved searches");
+                Dialogs.Click(d, "Clear saved searches");
             },
-            f => { if (File.Exists(SavedSearchStore.FilePath)) return false; Assert.True(File.Exists(SavedSearchStore.FilePath + ".before-clear.bak")); return Answer(f, "Reset onboarding"); },
-            f => !UserPreferences.Load(Prefs).OnboardingComplete && Answer(f, "Run onboarding"));
-        Func<Form, bool> onboarding = Steps("Welcome to ObtaVo",
-            f => { All(f).OfType<ComboBox>().ElementAt(2).SelectedIndex = 1; return Answer(f, "Show my setup"); },
-            f =>
+            box => Dialogs.Click(box, "OK"),
+            d =>
             {
-                if (!Shows(f, "Show summary")) return false;
-                ComboBox[] custom = All(f).OfType<ComboBox>().ToArray();
-                custom[0].SelectedIndex = 0; custom[1].SelectedIndex = 3;
-                All(f).OfType<CheckBox>().Single().Checked = true;
-                return Answer(f, "Show summary");
+                Assert.True(!File.Exists(SavedSearchStore.FilePath) && File.Exists(SavedSearchStore.FilePath + ".before-clear.bak"));
+                Press(d, "Reset onboarding");
+                Assert.False(UserPreferences.Load(Prefs).OnboardingComplete);
+                Dialogs.Click(d, "Run onboarding");
             },
-            f => { Label shown = All(f).OfType<Label>().FirstOrDefault(l => l.Text.StartsWith("Setup summary")); if (shown == null) return false; summary = shown.Text; return Answer(f, "Back"); },
-            f => Shows(f, "Skip setup") && Answer(f, "Skip setup"));
-        using (LiveScout form = ShownForm())
-            Modal(() => Call(form, "OpenFoundationSettings", "General"), f =>
-                f.Text == "Reset preferences" ? Answer(f, confirmations++ == 0 ? "Cancel" : "OK") :
-                f.Text == "Clear saved searches" ? Answer(f, "OK") : f.Text.EndsWith("Welcome to ObtaVo") ? onboarding(f) : settings(f));
+            d =>
+            {
+                Each<ComboBox>(d).ElementAt(2).SelectedIndex = 1;
+                Press(d, "Show my setup");
+                ComboBox[] custom = Each<ComboBox>(d).ToArray();
+                custom[0].SelectedIndex = 0; custom[1].SelectedIndex = 3;
+                Dialogs.Find<CheckBox>(d, c => true).Checked = true;
+                Press(d, "Show summary");
+                summary = Dialogs.Find<Label>(d, l => l.Text.StartsWith("Setup summary")).Text;
+                Press(d, "Back");
+                Dialogs.Click(d, "Skip setup");
+            }))
+            Call(form, "OpenFoundationSettings", "General");
         Assert.Equal("Setup summary · Evidence: proven current ability · Usefulness: watchlist only · Shortlist record: create or refresh", summary);
         Assert.True(UserPreferences.Load(Prefs).OnboardingComplete);
     }
@@ -113,20 +122,26 @@ public class SettingsTests
     {
         using (LiveScout form = ShownForm())
         {
-            Func<Form, bool> licence = Steps(Title,
-                f =>
+            using (new Dialogs(
+                d =>
                 {
-                    if (!Idle(form)) return false;
-                    string status = All(Tab(f, "Licence")).OfType<RichTextBox>().First().Text;
+                    Idle(form);
+                    string status = Text<RichTextBox>(Tab(d, "Licence"));
                     Assert.StartsWith("Plan: Beta preview (not activated)\r\nStatus: Not activated", status);
                     Assert.Contains("Activation service is not configured for this build.", status);
-                    return Answer(Tab(f, "Licence"), "Activate");
+                    Press(d, "Activate");
+                    Until(() => Shows(d, "Enter your licence key."));
+                    Dialogs.Find<TextBox>(d, t => t.UseSystemPasswordChar).Text = "OBTAVO-TRY";
+                    Press(d, "Activate");
+                    Until(() => Shows(d, "Online activation is not configured for this beta. Preview features remain available."));
+                    Assert.Null(Dialogs.Find<TextBox>(d, t => t.Text.Length > 0));
+                    Press(d, "Refresh licence");
+                    Until(() => Shows(d, "Activate a licence first."));
+                    Dialogs.Click(d, "Deactivate this device");
                 },
-                f => { if (!Shows(f, "Enter your licence key.")) return false; All(f).OfType<TextBox>().Single(t => t.UseSystemPasswordChar).Text = "OBTAVO-TRY"; return Answer(f, "Activate"); },
-                f => Shows(f, "Online activation is not configured for this beta. Preview features remain available.") && All(f).OfType<TextBox>().All(t => t.Text == "") && Answer(f, "Refresh licence"),
-                f => Shows(f, "Activate a licence first.") && Answer(f, "Deactivate this device"),
-                f => { if (!Shows(f, "This device has no stored activation.")) return false; f.Close(); return true; });
-            Modal(() => Call(form, "OpenFoundationSettings", "Licence"), f => f.Text == "Deactivate" ? Answer(f, "OK") : licence(f));
+                box => Dialogs.Click(box, "OK"),
+                d => { Until(() => Shows(d, "This device has no stored activation.")); d.Close(); }))
+                Call(form, "OpenFoundationSettings", "Licence");
             Call(form, "RefreshLicenceNavigation");
             Assert.DoesNotContain(Get<List<LensNavButton>>(form, "navigation"), n => n.Locked);
             Assert.All(ProductFeatures.All, feature => Assert.True(ProductServices.Licences.Allows(feature)));
@@ -142,12 +157,8 @@ public class SettingsTests
             using (LiveScout form = ShownForm())
             {
                 string tab = null, status = null;
-                Modal(() => Call(form, "NavigatePremium", "Compare"), f =>
-                {
-                    tab = All(f).OfType<TabControl>().First().SelectedTab.Text;
-                    status = All(Tab(f, "Licence")).OfType<RichTextBox>().First().Text;
-                    f.Close(); return true;
-                });
+                using (new Dialogs(d => { tab = Dialogs.Find<TabControl>(d, t => true).SelectedTab.Text; status = Text<RichTextBox>(Tab(d, "Licence")); d.Close(); }))
+                    Call(form, "NavigatePremium", "Compare");
                 Assert.Equal("Licence", tab);
                 Assert.StartsWith("Plan: Not activated", status);
                 Assert.Contains("Signed licence permissions enforced", status);
@@ -167,23 +178,22 @@ public class SettingsTests
         ProductServices.Updates.State = "Not checked";
         using (LiveScout form = ShownForm())
         {
-            for (int i = 0; i < 100 && ProductServices.Updates.State == "Not checked"; i++) { Thread.Sleep(20); Application.DoEvents(); }
+            Until(() => ProductServices.Updates.State != "Not checked");
             Assert.Equal("Updates are not configured for this beta", ProductServices.Updates.State);
             ProductServices.Updates.State = "Not checked";
-            Modal(() => Call(form, "OpenFoundationSettings", "Updates"), Steps(Title,
-                f => Idle(form) && Answer(Tab(f, "Updates"), "Check for updates"),
-                f =>
-                {
-                    if (!Shows(Tab(f, "Updates"), "Updates are not configured for this beta")) return false;
-                    Assert.Contains("Status: Updates are not configured for this beta", All(Tab(f, "Updates")).OfType<RichTextBox>().First().Text);
-                    return Answer(Tab(f, "Updates"), "Download update");
-                },
-                f =>
-                {
-                    if (Get<string>(form, "toastValue") != "Check for an available update first.") return false;
-                    All(Tab(f, "Updates")).OfType<CheckBox>().Single().Checked = false;
-                    f.Close(); return true;
-                }));
+            using (new Dialogs(d =>
+            {
+                TabPage updates = Tab(d, "Updates");
+                Idle(form);
+                Press(updates, "Check for updates");
+                Until(() => Shows(updates, "Updates are not configured for this beta"));
+                Assert.Contains("Status: Updates are not configured for this beta", Text<RichTextBox>(updates));
+                Press(updates, "Download update");
+                Assert.Equal("Check for an available update first.", Get<string>(form, "toastValue"));
+                Dialogs.Find<CheckBox>(updates, c => true).Checked = false;
+                d.Close();
+            }))
+                Call(form, "OpenFoundationSettings", "Updates");
             Assert.False(UserPreferences.Load(Prefs).AutoUpdates);
             ProductServices.Preferences.AutoUpdates = true;
         }
@@ -198,11 +208,18 @@ public class SettingsTests
             using (LiveScout form = ShownForm())
             {
                 Load(form, Players());
-                Func<Form, bool> settings = Steps(Title,
-                    f => { report = All(Tab(f, "Diagnostics")).OfType<RichTextBox>().First().Text; Clipboard.Clear(); return Answer(Tab(f, "Diagnostics"), "Copy diagnostics"); },
-                    f => { if (!Clipboard.ContainsText()) return false; All(Tab(f, "Diagnostics")).OfType<CheckBox>().Single().Checked = true; return Answer(Tab(f, "Diagnostics"), "Save report"); },
-                    f => { if (!File.Exists(saved)) return false; f.Close(); return true; });
-                Modal(() => Call(form, "OpenFoundationSettings", "Diagnostics"), f => f.Text == "Save As" ? SaveAs(f, saved) : settings(f));
+                using (new Dialogs(
+                    d =>
+                    {
+                        TabPage page = Tab(d, "Diagnostics");
+                        report = Text<RichTextBox>(page);
+                        Press(page, "Copy diagnostics");
+                        Dialogs.Find<CheckBox>(page, c => true).Checked = true;
+                        Dialogs.Click(d, "Save report");
+                    },
+                    save => SaveAs(save, saved),
+                    d => d.Close()))
+                    Call(form, "OpenFoundationSettings", "Diagnostics");
                 foreach (string line in new[] { "FM processes detected: " + Get<int>(form, "detectedProcesses"), "Reader state: Ready",
                     "Validated build: Validated snapshot", "Player database: 8", "Licence: Not activated", "Updates: ", "reader.snapshot_ready" })
                     Assert.Contains(line, report);
@@ -226,10 +243,8 @@ public class SettingsTests
         string zip = AppPaths.In("ObtaVo-Backup-test.zip");
         using (LiveScout form = ShownForm())
         {
-            Func<Form, bool> settings = Steps(Title,
-                f => Answer(f, "Export ObtaVo data"),
-                f => { if (!File.Exists(zip)) return false; f.Close(); return true; });
-            Modal(() => Call(form, "OpenFoundationSettings", "General"), f => f.Text == "Save As" ? SaveAs(f, zip) : settings(f));
+            using (new Dialogs(d => Dialogs.Click(d, "Export ObtaVo data"), save => SaveAs(save, zip), d => d.Close()))
+                Call(form, "OpenFoundationSettings", "General");
             Assert.Equal("ObtaVo data backup exported. No full FM database included.", Get<string>(form, "toastValue"));
         }
         using (var archive = ZipFile.OpenRead(zip))
@@ -240,27 +255,18 @@ public class SettingsTests
     [Fact]
     public void AFailingActionShowsTheRecoveryViewAndACrashAddsRestart()
     {
-        string[] buttons = null;
+        string[] buttons = null; string title = null;
         using (LiveScout form = ShownForm())
-        {
-            Func<Form, bool> settings = Steps(Title,
-                f => Idle(form) && Answer(Tab(f, "Updates"), "Restart & update"),
-                f => { if (buttons == null) return false; f.Close(); return true; });
-            Modal(() => Call(form, "OpenFoundationSettings", "Updates"), f =>
-            {
-                if (f.Text != "ObtaVo · Recovery") return settings(f);
-                buttons = All(f).OfType<Button>().Select(b => b.Text).ToArray();
-                Assert.True(Shows(f, "THIS ACTION COULD NOT FINISH"));
-                f.Close(); return true;
-            });
-        }
+        using (new Dialogs(
+            d => { Idle(form); Dialogs.Click(d, "Restart & update"); },
+            view => { buttons = Each<Button>(view).Select(b => b.Text).ToArray(); title = Text<Label>(view); view.Close(); },
+            d => d.Close()))
+            Call(form, "OpenFoundationSettings", "Updates");
+        Assert.Equal("THIS ACTION COULD NOT FINISH", title);
         Assert.Equal(new[] { "Copy diagnostics", "Open logs", "Close" }, buttons);
         Assert.Contains("action.failed", ProductLog.RecentEvents());
-        Modal(() => ProductProblemView.Show(null, "OBTAVO STOPPED UNEXPECTEDLY", "Restart ObtaVo to continue.", "diagnostics", true), f =>
-        {
-            buttons = All(f).OfType<Button>().Select(b => b.Text).ToArray();
-            return Answer(f, "Copy diagnostics") && Answer(f, "Close ObtaVo");
-        });
+        using (new Dialogs(view => { buttons = Each<Button>(view).Select(b => b.Text).ToArray(); Press(view, "Copy diagnostics"); view.Close(); }))
+            ProductProblemView.Show(null, "OBTAVO STOPPED UNEXPECTEDLY", "Restart ObtaVo to continue.", "diagnostics", true);
         Assert.Equal(new[] { "Copy diagnostics", "Open logs", "Restart", "Close ObtaVo" }, buttons);
         Assert.Equal("diagnostics", Clipboard.GetText());
     }

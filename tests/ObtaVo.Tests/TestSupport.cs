@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.ComponentModel;
 using System.Data;
 using System.IO;
-using System.Linq;
 using System.Reflection;
 using System.Windows.Forms;
 
@@ -142,42 +141,6 @@ internal static class TestSupport
     public static void Fail(LiveScout form, Exception error)
     {
         Complete(form, new RunWorkerCompletedEventArgs(null, error, false));
-    }
-
-    /// <summary>
-    /// Runs show, which opens modal dialogs, while a UI timer offers every newly opened dialog (any form but the main one) to act until act returns
-    /// true (act closes what it handles; clicks go through Click so a nested dialog never opens inside the timer).
-    /// After 20 s, or when act throws, the dialogs are closed and the test fails instead of blocking.
-    /// </summary>
-    public static void Modal(Action show, Func<Form, bool> act)
-    {
-        var done = new HashSet<Form>(Application.OpenForms.Cast<Form>());
-        Exception failure = null; DateTime end = DateTime.UtcNow.AddSeconds(20);
-        using (var timer = new Timer { Interval = 100 })
-        {
-            timer.Tick += delegate {
-                foreach (Form f in Application.OpenForms.Cast<Form>().ToArray())
-                    if (!(f is LiveScout) && !done.Contains(f))
-                        try { if (failure != null || DateTime.UtcNow > end) { f.Close(); done.Add(f); } else if (act(f)) done.Add(f); }
-                        catch (Exception e) { failure = e; }
-            };
-            timer.Start(); show(); timer.Stop();
-        }
-        if (failure != null) throw new InvalidOperationException("A dialog step failed: " + failure.Message, failure);
-        if (DateTime.UtcNow > end) throw new TimeoutException("A dialog was still open after 20 s.");
-    }
-
-    /// <summary>Every control under root, depth first.</summary>
-    public static IEnumerable<Control> All(Control root)
-    {
-        foreach (Control c in root.Controls) { yield return c; foreach (Control d in All(c)) yield return d; }
-    }
-
-    /// <summary>Posts a click on the button under root with this text.</summary>
-    public static void Click(Control root, string text)
-    {
-        Button button = All(root).OfType<Button>().First(b => b.Text == text);
-        root.BeginInvoke((Action)delegate { button.PerformClick(); });
     }
 
     static void Complete(LiveScout form, RunWorkerCompletedEventArgs args)
