@@ -40,6 +40,23 @@ partial class LiveScout : Form
         finally { arrangingPreview = false; }
     }
     /// <summary>
+    /// Fills the preview pane beside the grid from the current row: name, bio, the active role's score and one
+    /// attribute row per mapped attribute. With no current row the pane returns to "Select a player".
+    /// </summary>
+    void Profile()
+    {
+        DataRow player = Current();
+        attributes.SuspendLayout();
+        // Old rows are disposed, which also removes them from the panel.
+        while (attributes.Controls.Count > 0) attributes.Controls[0].Dispose();
+        playerName.Text = player == null ? "Select a player" : Convert.ToString(player["Name"]); playerName.ForeColor = GenderInfo.NameColour(GenderInfo.Read(player), text);
+        bio.Text = player == null ? "" : player["Club"] + " · Age " + (player.IsNull("Age") ? "—" : Convert.ToString(player["Age"])) + "\r\n" + player["Position"] + " · " + player["Foot"] + " foot · " + NationalityInfo.Read(player);
+        ratingLabel.Text = player == null ? "" : role.SelectedItem + "\r\n" + (player.IsNull("Role score") ? "No weighted data" : player["Role score"] + "/100 · " + player["Coverage"] + "% coverage") + " · CA " + player["CA"] + " / PA " + player["PA"];
+        if (player != null) for (int i = 0; i < Schema.AttrNames.Length; i++) attributes.Controls.Add(new LensAttributeRow { AttributeName = Schema.AttrNames[i], Value = Number(player, Schema.AttrNames[i]), Stripe = i % 2 == 0, Width = Math.Max(240, attributes.ClientSize.Width - SystemInformation.VerticalScrollBarWidth) });
+        attributes.ResumeLayout();
+    }
+    void UpdateDetails() { Profile(); }
+    /// <summary>
     /// Windows treats 96 DPI as 100% scaling, so 96 DPI gives 1.0 and 120 DPI gives 1.25.
     /// </summary>
     float DeviceDpiSafe() { using (var graphics = CreateGraphics()) return graphics.DpiX / 96f; }
@@ -195,6 +212,7 @@ partial class LiveScout : Form
     /// A filled, left-aligned label; callers that need a fixed size reset Dock themselves.
     /// </summary>
     Label CardLabel(string value, int size, Color colour, bool bold) { return new Label { Text = value, Font = new Font("Segoe UI", size, bold ? FontStyle.Bold : FontStyle.Regular), ForeColor = colour, Dock = DockStyle.Fill, TextAlign = ContentAlignment.MiddleLeft }; }
+    Color AttributeColor(int value) { return LensAttributeRow.RatingColour(value); }
     Label ProfileText(string value, int size, Color colour, bool bold = false) { Label l = CardLabel(value, size, colour, bold); l.AutoEllipsis = true; return l; }
     Panel TextSection(string title, string content, Color titleColour)
     {
@@ -204,7 +222,7 @@ partial class LiveScout : Form
         // Keep full text instead of turning long rationale into unreadable narrow columns.
         RichTextBox body = new RichTextBox(); body.Multiline = true; body.ReadOnly = true; body.DetectUrls = false; body.BorderStyle = BorderStyle.None; body.BackColor = panel; body.ForeColor = text; body.Dock = DockStyle.Fill; body.ScrollBars = RichTextBoxScrollBars.Vertical; body.Font = new Font("Segoe UI", 10); body.Text = content;
         // Apply the same 1-20 attribute colouring to ratings in prose.
-        foreach (Match match in Regex.Matches(content, "\\b([1-9]|1[0-9]|20)/20\\b")) { body.Select(match.Groups[1].Index, match.Groups[1].Length); body.SelectionColor = LensAttributeRow.RatingColour(int.Parse(match.Groups[1].Value)); }
+        foreach (Match match in Regex.Matches(content, "\\b([1-9]|1[0-9]|20)/20\\b")) { body.Select(match.Groups[1].Index, match.Groups[1].Length); body.SelectionColor = AttributeColor(int.Parse(match.Groups[1].Value)); }
         // The caret moves back to the start and the selection is cleared after colouring, so no
         // rating is left highlighted.
         body.Select(0, 0);
@@ -233,6 +251,7 @@ partial class LiveScout : Form
         return area;
     }
 
+    void ShowProfile() { OpenPlayerProfile(Current()); }
     void OpenPlayerProfile(DataRow player)
     {
         try { OpenPlayerProfileCore(player); } catch (Exception error) { FeatureError(error); }
@@ -332,7 +351,7 @@ partial class LiveScout : Form
                 // commits the workspace and rewrites every row's Saved column from it, so the grid
                 // matches what was stored.
                 SaveTargets(new List<DataRow> { player }, true);
-                grid.Refresh(); Profile(); UpdateDashboard(); localUpdate();
+                grid.Refresh(); UpdateDetails(); UpdateDashboard(); localUpdate();
             };
             compare.Click += delegate { try { ChooseProfileComparison(player, SelectedPlayers()); } catch (Exception error) { FeatureError(error); } };
             builder.Click += delegate { try { EditRole(); rebuild(); } catch (Exception error) { FeatureError(error); } };

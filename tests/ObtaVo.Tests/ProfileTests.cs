@@ -17,41 +17,7 @@ public class ProfileTests
 
     const string Title = " | ObtaVo recruitment profile";
 
-    /// <summary>
-    /// Opens the modal profile through open and hands it to act once a Timer finds it, then closes it. A second
-    /// Timer answers any other window that opens meanwhile (a confirmation, the recovery window) with OK or
-    /// closes it, and records its title.
-    /// </summary>
-    static List<string> WithProfile(Action open, Action<Form> act)
-    {
-        Exception failure = null; bool seen = false; var others = new List<Form>();
-        using (var profile = new System.Windows.Forms.Timer { Interval = 50 })
-        using (var answer = new System.Windows.Forms.Timer { Interval = 50 })
-        {
-            profile.Tick += delegate {
-                Form dialog = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Text.EndsWith(Title));
-                if (dialog == null) return;
-                profile.Stop(); seen = true;
-                try { act(dialog); } catch (Exception e) { failure = e; }
-                dialog.Close();
-            };
-            answer.Tick += delegate {
-                foreach (Form f in Application.OpenForms.Cast<Form>().ToList())
-                {
-                    if (f is LiveScout || f.Text.EndsWith(Title) || !f.Visible || others.Contains(f)) continue;
-                    others.Add(f); Button ok = Buttons(f).FirstOrDefault(b => b.Text == "OK");
-                    if (ok != null) ok.PerformClick(); else f.Close();
-                }
-            };
-            profile.Start(); answer.Start(); open();
-        }
-        if (failure != null) throw failure;
-        Assert.True(seen, "The profile did not open: " + string.Join(", ", others.Select(f => f.Text)));
-        return others.Select(f => f.Text).ToList();
-    }
-
     static IEnumerable<Control> All(Control c) { foreach (Control child in c.Controls) { yield return child; foreach (Control inner in All(child)) yield return inner; } }
-    static IEnumerable<Button> Buttons(Control c) { return All(c).OfType<Button>(); }
     static string PageText(TabPage page) { return string.Join("\n", All(page).OfType<RichTextBox>().Select(b => b.Text)).Replace("\r", ""); }
 
     [Fact]
@@ -65,17 +31,18 @@ public class ProfileTests
             var click = new DataGridViewCellMouseEventArgs(grid.Columns["Name"].Index, ben.Index, 5, 5, new MouseEventArgs(MouseButtons.Left, 1, 5, 5, 0));
             MethodInfo raise = typeof(DataGridView).GetMethod("OnCellMouseClick", BindingFlags.NonPublic | BindingFlags.Instance);
             string[] tabs = null; var pages = new Dictionary<string, string>(); string fit = null; bool saveEnabled = true; Dictionary<string, int?> shown = null;
-            List<string> others = WithProfile(() => raise.Invoke(grid, new object[] { click }), dialog => {
-                Assert.Equal("Ben Carter" + Title, dialog.Text);
+            Dialogs dialogs;
+            using (dialogs = new Dialogs(dialog => {
                 TabControl tabControl = All(dialog).OfType<TabControl>().Single();
                 tabs = tabControl.TabPages.Cast<TabPage>().Select(p => p.Text).ToArray();
                 foreach (TabPage page in tabControl.TabPages) pages[page.Text] = PageText(page);
                 tabControl.SelectedIndex = 1; Application.DoEvents();
                 shown = All(tabControl.TabPages[1]).OfType<LensAttributeRow>().Where(r => r.Height > 0 && r.Bottom <= r.Parent.Height).ToDictionary(r => r.AttributeName, r => r.Value);
                 fit = All(dialog).OfType<LensMetricTile>().Single(t => t.Caption == "CUSTOM ROLE FIT").Value;
-                saveEnabled = Buttons(dialog).Single(b => b.Text == "Select stable save").Enabled;
-            });
-            Assert.Empty(others);
+                saveEnabled = Dialogs.Find<Button>(dialog, b => b.Text == "Select stable save").Enabled;
+                dialog.Close();
+            })) raise.Invoke(grid, new object[] { click });
+            Assert.Equal(new[] { "Ben Carter" + Title }, dialogs.Seen);
             Assert.Equal(new[] { "Overview", "Attributes", "Roles", "Development", "Analysis", "Details" }, tabs);
             DataRow row = ((DataRowView)ben.DataBoundItem).Row;
             string role = Convert.ToString(TestSupport.Get<ComboBox>(form, "role").SelectedItem);
@@ -138,20 +105,23 @@ public class ProfileTests
             TestSupport.Set(form, "workspace", workspace); TestSupport.Call(form, "FillLists");
             DataRow eva = TestSupport.Get<DataTable>(form, "table").Rows[4];
             var texts = new List<string>(); bool added = false, saved = false;
-            List<string> others = WithProfile(() => TestSupport.Call(form, "OpenPlayerProfile", eva), dialog => {
-                Button save = Buttons(dialog).Single(b => b.Text == "Add to shortlist");
-                Button entry = Buttons(dialog).Single(b => b.Text == "Add to target list");
-                Assert.True(save.Enabled && entry.Enabled);
-                save.PerformClick();
-                added = WorkspaceStore.Open(workspace.PathName).Data.Tables["Targets"].Rows.Find(new object[] { ScoutWorkspace.DefaultListName, 1005u }) != null;
-                saved = (bool)eva["Saved"];
-                texts.Add(save.Text); texts.Add(entry.Text);
-                save.PerformClick();
-                texts.Add(save.Text); texts.Add(entry.Text);
-            });
+            Func<Form, string> buttons = d => Dialogs.Find<Button>(d, b => b.Text.Contains("shortlist")).Text + " · " + Dialogs.Find<Button>(d, b => b.Text == "Compare").Parent.Controls.OfType<Button>().Last().Text;
+            Dialogs dialogs;
+            using (dialogs = new Dialogs(
+                profile => {
+                    texts.Add(buttons(profile));
+                    Dialogs.Find<Button>(profile, b => b.Text == "Add to shortlist").PerformClick();
+                    added = WorkspaceStore.Open(workspace.PathName).Data.Tables["Targets"].Rows.Find(new object[] { ScoutWorkspace.DefaultListName, 1005u }) != null;
+                    saved = (bool)eva["Saved"];
+                    texts.Add(buttons(profile));
+                    Dialogs.Click(profile, "Remove shortlist");
+                },
+                confirm => Dialogs.Click(confirm, "OK"),
+                profile => { texts.Add(buttons(profile)); profile.Close(); }))
+                TestSupport.Call(form, "OpenPlayerProfile", eva);
             Assert.True(added); Assert.True(saved);
-            Assert.Equal(new[] { "Remove shortlist", "Watching", "Add to shortlist", "Add to target list" }, texts);
-            Assert.Equal(new[] { "Update shortlist" }, others);
+            Assert.Equal(new[] { "Add to shortlist · Add to target list", "Remove shortlist · Watching", "Add to shortlist · Add to target list" }, texts);
+            Assert.Equal(3, dialogs.Seen.Count); Assert.StartsWith("Remove 1 existing target(s)", dialogs.Seen[1]);
             Assert.Equal(0, WorkspaceStore.Open(workspace.PathName).Data.Tables["Targets"].Rows.Count);
             Assert.False((bool)eva["Saved"]);
         }
