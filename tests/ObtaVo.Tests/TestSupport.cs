@@ -67,28 +67,16 @@ internal static class TestSupport
     }
 
     /// <summary>
-    /// Runs an action that opens a modal dialog or message box; once it is open, handle (or Close) deals with it
-    /// from a Timer. Returns what the dialog said: a message box's message (Mono's MessageBoxForm), else its title.
+    /// Runs an action that opens a modal dialog or message box; handle (or Close) deals with it. Returns what the
+    /// first dialog said: a message box's message, else its title.
     /// </summary>
     public static string Modal(Action action, Action<Form> handle = null)
     {
-        string said = null;
-        var timer = new System.Windows.Forms.Timer { Interval = 50 };
-        timer.Tick += delegate
+        using (Dialogs dialogs = new Dialogs(handle ?? (form => form.Close())))
         {
-            foreach (Form open in Application.OpenForms)
-                if (open.Modal)
-                {
-                    timer.Stop();
-                    FieldInfo message = open.GetType().GetField("msgbox_text", Any);
-                    said = message == null ? open.Text : (string)message.GetValue(open);
-                    if (handle != null) handle(open); else open.Close();
-                    break;
-                }
-        };
-        timer.Start();
-        try { action(); } finally { timer.Dispose(); }
-        return said;
+            action();
+            return dialogs.Seen.Count > 0 ? dialogs.Seen[0] : null;
+        }
     }
 
     /// <summary>An empty table in Reader's own layout.</summary>
