@@ -277,7 +277,7 @@ internal partial class LiveScout : Form {
     /// otherwise a read starts only when nextAutoRead is due (ConnectionFailed and ConnectionSucceeded set it).
     /// </summary>
     void Detect() {
-        List<int> ids = Games(); detectedProcesses = ids.Count;
+        List<int> ids = Games(); detectedProcesses = ids.Count; ProductLog.Write("DEBUG", "reader.detect", null, ids.Count);
         if (ids.Count != 1) { connectionProcessId = 0; if (table == null && !worker.IsBusy && connectionStage != ConnectionStage.Error) connectionStage = ConnectionStage.Disconnected; RefreshConnection(); return; }
         if (ids[0] != connectionProcessId) { connectionProcessId = ids[0]; attempted = false; reconnectSchedule.Reset(); nextAutoRead = DateTime.MinValue; }
         if (worker.IsBusy) return;
@@ -289,7 +289,7 @@ internal partial class LiveScout : Form {
     /// </summary>
     void StartRead() {
         if (worker.IsBusy) return;
-        List<int> ids = Games(); detectedProcesses = ids.Count;
+        List<int> ids = Games(); detectedProcesses = ids.Count; ProductLog.Write("DEBUG", "reader.start", null, ids.Count);
         if (ids.Count != 1) { status.Text = ids.Count == 0 ? "Football Manager is not running. Start FM27, load a save and reload." : "Several FM27 instances are running. Close the extra instances and reload."; RefreshConnection(); return; }
         connectionProcessId = ids[0]; attempted = true;
         CancelSquadScan(); ResetDecisionSnapshot(); DetachWorkspace(); shortlist.Clear(); ClearSimilarity();

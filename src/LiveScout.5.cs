@@ -423,8 +423,9 @@ internal partial class LiveScout : Form
             }
         }
         finally { table.EndLoadData(); }
-        // Discover reads Role score and the model, so its snapshot is invalidated and rebuilt after its delay.
-        RecalculateSimilarity(); InvalidateDiscover();
+        // Discover reads Role score and the model, so its snapshot is invalidated and rebuilt after its delay. The squad
+        // search columns exist before the grid binds, as Discover's do, and the preview shows the new score.
+        EnsureSquadSearchColumns(); RecalculateSimilarity(); InvalidateDiscover(); UpdateDetails();
     }
     private void ClearSimilarity()
     {

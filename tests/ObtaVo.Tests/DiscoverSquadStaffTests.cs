@@ -115,10 +115,6 @@ public class DiscoverSquadStaffTests
         TestSupport.Load(form, snapshot);
         TestSupport.Set(form, "workspace", workspace); TestSupport.Set(form, "squadScan", null);
         TestSupport.Call(form, "AcceptSquadEvidence", Evidence(TestSupport.Get<DataTable>(form, "table"), snapshot.Summary));
-        // Mono's grid makes no column for a table column added after binding (.NET's does), so the squad search
-        // columns are made up front and the grid bound again.
-        TestSupport.Call(form, "EnsureSquadSearchColumns");
-        Rebind(TestSupport.Get<DataGridView>(form, "grid"));
         return form;
     }
 

@@ -126,16 +126,18 @@ public class SearchFormTests
     }
 
     [Fact]
-    public void RoleProfileDrivesRoleScoreAndCoverage()
+    public void RoleProfileDrivesRoleScoreCoverageAndThePreview()
     {
         using (LiveScout f = Loaded())
         {
+            Select(f, "Ben Carter");
             // The winger weighs Pace, which Ana lacks: a partial coverage still carries a score.
             Assert.Equal(new object[] { 75, 92, 50 }, new[] { "Role score", "Coverage", "Growth gap" }.Select(c => Row(f, "Ana Lima")[c]));
             Assert.Equal(71, Row(f, "Ben Carter")["Role score"]);
             Box(f, "role").SelectedItem = "Advanced playmaker";
             Assert.Equal(new object[] { 65, 100 }, new[] { "Role score", "Coverage" }.Select(c => Row(f, "Ana Lima")[c]));
             Assert.Equal(72, Row(f, "Ben Carter")["Role score"]);
+            Assert.StartsWith("Advanced playmaker\r\n72/100 · 100% coverage", Get<Label>(f, "ratingLabel").Text);
         }
     }
 

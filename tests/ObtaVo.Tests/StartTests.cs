@@ -2,7 +2,9 @@ using System;
 using System.ComponentModel;
 using System.Data;
 using System.Diagnostics;
+using System.Drawing;
 using System.IO;
+using System.Linq;
 using System.Windows.Forms;
 using Xunit;
 
@@ -64,11 +66,38 @@ public class StartTests
     }
 
     [Fact]
-    public void FailedReadClearsTheTableAndShowsTheProblem()
+    public void VerboseDiagnosticsLogTheDetectionAndTheReadOnlyWhenTicked()
+    {
+        string log = Path.Combine(ProductLog.Folder, "current.jsonl");
+        Func<string> debug = () => string.Join("\n", File.ReadAllLines(log).Where(line => line.Contains("\"level\":\"DEBUG\"")));
+        using (Process game = StartStandIn())
+        using (LiveScout form = TestSupport.Form())
+        {
+            try
+            {
+                BackgroundWorker worker = TestSupport.Get<BackgroundWorker>(form, "worker");
+                string before = debug();
+                TestSupport.Call(form, "Detect"); WaitFor(worker);
+                Assert.Equal(before, debug());
+                // Settings › Diagnostics › Verbose diagnostic events sets this.
+                ProductLog.DebugEnabled = true;
+                TestSupport.Call(form, "StartRead"); WaitFor(worker); TestSupport.Call(form, "Detect");
+                string added = debug().Substring(before.Length);
+                foreach (string code in new[] { "reader.start", "reader.progress", "reader.detect" }) Assert.Contains("\"event\":\"" + code + "\"", added);
+            }
+            finally { ProductLog.DebugEnabled = false; game.Kill(); game.WaitForExit(); }
+        }
+    }
+
+    [Fact]
+    public void FailedReadClearsTheTableShowsTheProblemAndTheEmptyGridStillPaints()
     {
         using (LiveScout form = TestSupport.Form())
         {
             TestSupport.Load(form, TestSupport.Players());
+            DataGridView grid = TestSupport.Get<DataGridView>(form, "grid");
+            // Selecting a name scrolls Mono's grid sideways, past columns that the failed read then removes.
+            grid.CurrentCell = grid.Rows[2].Cells["Name"];
             TestSupport.Fail(form, new Exception("FM game_plugin.dll not loaded yet. Wait for the main game and retry."));
             Assert.Null(TestSupport.Get<DataTable>(form, "table"));
             Assert.Null(TestSupport.Get<DataGridView>(form, "grid").DataSource);
@@ -77,6 +106,8 @@ public class StartTests
             Assert.True(problem.Retry);
             Assert.StartsWith("SAVE NOT READY", TestSupport.Get<Label>(form, "status").Text);
             Assert.True(TestSupport.Get<DateTime>(form, "nextAutoRead") > DateTime.UtcNow);
+            using (Bitmap image = new Bitmap(200, 100)) using (Graphics g = Graphics.FromImage(image))
+                TestSupport.Call(grid, "OnPaint", new PaintEventArgs(g, new Rectangle(0, 0, 200, 100)));
         }
     }
 
