@@ -69,7 +69,7 @@ public class StartTests
     public void VerboseDiagnosticsLogTheDetectionAndTheReadOnlyWhenTicked()
     {
         string log = Path.Combine(ProductLog.Folder, "current.jsonl");
-        Func<string> debug = () => string.Join("\n", File.ReadAllLines(log).Where(line => line.Contains("\"level\":\"DEBUG\"")));
+        Func<string> debug = () => File.Exists(log) ? string.Join("\n", File.ReadAllLines(log).Where(line => line.Contains("\"level\":\"DEBUG\""))) : "";
         using (Process game = StartStandIn())
         using (LiveScout form = TestSupport.Form())
         {
