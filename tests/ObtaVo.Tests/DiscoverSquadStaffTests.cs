@@ -99,15 +99,6 @@ public class DiscoverSquadStaffTests
         return seen;
     }
 
-    static Process StandIn(string folder) // stubs/fm, built by CI
-    {
-        string root = AppDomain.CurrentDomain.BaseDirectory;
-        while (!File.Exists(Path.Combine(root, "stubs", "fm.c"))) root = Path.GetDirectoryName(root);
-        var process = Process.Start(new ProcessStartInfo(Path.Combine(root, "stubs", "fm")) { WorkingDirectory = folder, UseShellExecute = false, RedirectStandardOutput = true });
-        process.StandardOutput.ReadLine();
-        return process;
-    }
-
     // A form with the test players loaded and a squad evidence handed in behind the check, as a good scan does.
     static LiveScout SquadForm(WorkspaceStore workspace = null)
     {
@@ -195,7 +186,6 @@ public class DiscoverSquadStaffTests
     [Fact]
     public void StaffSearchScansTheOneFmProcessAndStopsAtItsUnsupportedBuild()
     {
-        string folder = TestSupport.DataRoot();
         using (LiveScout form = TestSupport.Form())
         {
             // the scan starts when the dialog shows and ends in one of these notes
@@ -203,7 +193,7 @@ public class DiscoverSquadStaffTests
             string none = Shown(() => TestSupport.Call(form, "NavigatePremium", "Staff Search"), scanned);
             Assert.Contains("Open one FM27 instance with a save loaded, then scan staff.", none);
             Assert.Contains("Select a manager", none);
-            using (Process fm = StandIn(folder))
+            using (Process fm = TestSupport.Game())
                 try
                 {
                     string note = Shown(() => TestSupport.Call(form, "NavigatePremium", "Staff Search"), scanned);
@@ -216,7 +206,7 @@ public class DiscoverSquadStaffTests
     [Fact]
     public void SquadScanStopsAtTheFingerprintAndHandedInEvidenceFillsTheSquadPage()
     {
-        using (Process fm = StandIn(TestSupport.DataRoot()))
+        using (Process fm = TestSupport.Game())
         using (LiveScout form = TestSupport.Form())
             try
             {

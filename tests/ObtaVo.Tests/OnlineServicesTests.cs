@@ -19,14 +19,13 @@ public sealed class StandInServices : IDisposable
 
     public StandInServices()
     {
-        string root = AppDomain.CurrentDomain.BaseDirectory, home = Path.Combine(Folder, "home");
-        while (!File.Exists(Path.Combine(root, "stubs", "services", "Program.cs"))) root = Path.GetDirectoryName(root.TrimEnd('/'));
+        string stubs = TestSupport.Stubs(), home = Path.Combine(Folder, "home");
         Directory.CreateDirectory(home);
         byte[] installer = new byte[4096];
         new Random().NextBytes(installer); installer[0] = (byte)'M'; installer[1] = (byte)'Z';
         File.WriteAllBytes(Installer, installer);
-        string program = Path.Combine(root, "stubs", "services", "bin", "Debug", "net10.0", "services.dll");
-        if (!File.Exists(program)) Process.Start("dotnet", "build \"" + Path.Combine(root, "stubs", "services") + "\"").WaitForExit();
+        string program = Path.Combine(stubs, "services", "bin", "Debug", "net10.0", "services.dll");
+        if (!File.Exists(program)) Process.Start("dotnet", "build \"" + Path.Combine(stubs, "services") + "\"").WaitForExit();
         server = Process.Start(new ProcessStartInfo("dotnet", "\"" + program + "\" --installer \"" + Installer + "\" --out \"" + Folder + "\"") { UseShellExecute = false });
         string services = Path.Combine(Folder, "ObtaVo.services.xml");
         for (int i = 0; i < 300 && !File.Exists(services); i++) Thread.Sleep(100);

@@ -39,7 +39,7 @@ public class StartTests
     [Fact]
     public void DetectReadsTheOneGameAndStopsAtTheFingerprintCheck()
     {
-        using (Process game = StartStandIn())
+        using (Process game = TestSupport.Game())
         using (LiveScout form = TestSupport.Form())
         {
             try
@@ -70,7 +70,7 @@ public class StartTests
     {
         string log = Path.Combine(ProductLog.Folder, "current.jsonl");
         Func<string> debug = () => File.Exists(log) ? string.Join("\n", File.ReadAllLines(log).Where(line => line.Contains("\"level\":\"DEBUG\""))) : "";
-        using (Process game = StartStandIn())
+        using (Process game = TestSupport.Game())
         using (LiveScout form = TestSupport.Form())
         {
             try
@@ -129,19 +129,5 @@ public class StartTests
         for (int i = 0; i < 300 && worker.IsBusy; i++) { Application.DoEvents(); System.Threading.Thread.Sleep(50); }
         Application.DoEvents();
         Assert.False(worker.IsBusy);
-    }
-
-    /// <summary>The Football Manager stand-in (stubs/fm.c), built on first use.</summary>
-    static Process StartStandIn()
-    {
-        string dir = AppDomain.CurrentDomain.BaseDirectory;
-        while (!File.Exists(Path.Combine(dir, "stubs", "fm.c"))) dir = Path.GetDirectoryName(dir.TrimEnd('/'));
-        string fm = Path.Combine(dir, "stubs", "fm");
-        if (!File.Exists(fm)) Process.Start("gcc", "-O2 -o \"" + fm + "\" \"" + fm + ".c\"").WaitForExit();
-        string work = Path.Combine(AppPaths.Root, "fm");
-        Directory.CreateDirectory(work);
-        Process game = Process.Start(new ProcessStartInfo(fm) { WorkingDirectory = work, UseShellExecute = false, RedirectStandardOutput = true });
-        game.StandardOutput.ReadLine();
-        return game;
     }
 }

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Data;
+using System.Diagnostics;
 using System.IO;
 using System.Reflection;
 using System.Windows.Forms;
@@ -77,6 +78,25 @@ internal static class TestSupport
             action();
             return dialogs.Seen.Count > 0 ? dialogs.Seen[0] : null;
         }
+    }
+
+    /// <summary>The checkout's stubs folder, found upwards from the test binaries.</summary>
+    public static string Stubs()
+    {
+        string dir = AppDomain.CurrentDomain.BaseDirectory;
+        while (!File.Exists(Path.Combine(dir, "stubs", "fm.c"))) dir = Path.GetDirectoryName(dir.TrimEnd('/'));
+        return Path.Combine(dir, "stubs");
+    }
+
+    /// <summary>The Football Manager stand-in (stubs/fm.c), built on first use, running in the data root.</summary>
+    public static Process Game()
+    {
+        string fm = Path.Combine(Stubs(), "fm"), work = Path.Combine(AppPaths.Root, "fm");
+        if (!File.Exists(fm)) Process.Start("gcc", "-O2 -o \"" + fm + "\" \"" + fm + ".c\"").WaitForExit();
+        Directory.CreateDirectory(work);
+        Process game = Process.Start(new ProcessStartInfo(fm) { WorkingDirectory = work, UseShellExecute = false, RedirectStandardOutput = true });
+        game.StandardOutput.ReadLine();
+        return game;
     }
 
     /// <summary>An empty table in Reader's own layout.</summary>
