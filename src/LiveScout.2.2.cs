@@ -87,8 +87,8 @@ partial class LiveScout
         render();
         watch.Start();
         // The modal loop keeps pumping messages, so the timer keeps ticking while the dialog is
-        // open.
-        dialog.ShowDialog(this);
+        // open. A closed modal dialog is not disposed by Close, so it is disposed here.
+        using (dialog) dialog.ShowDialog(this);
     }
 
     /// <summary>True once an activation token is stored for this Windows user (the DPAPI cache file).</summary>

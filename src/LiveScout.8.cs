@@ -221,8 +221,9 @@ partial class LiveScout : Form
         layout.Controls.Add(ProfileText(title, 11, titleColour, true), 0, 0);
         // Keep full text instead of turning long rationale into unreadable narrow columns.
         RichTextBox body = new RichTextBox(); body.Multiline = true; body.ReadOnly = true; body.DetectUrls = false; body.BorderStyle = BorderStyle.None; body.BackColor = panel; body.ForeColor = text; body.Dock = DockStyle.Fill; body.ScrollBars = RichTextBoxScrollBars.Vertical; body.Font = new Font("Segoe UI", 10); body.Text = content;
-        // Apply the same 1-20 attribute colouring to ratings in prose.
-        foreach (Match match in Regex.Matches(content, "\\b([1-9]|1[0-9]|20)/20\\b")) { body.Select(match.Groups[1].Index, match.Groups[1].Length); body.SelectionColor = AttributeColor(int.Parse(match.Groups[1].Value)); }
+        // Apply the same 1-20 attribute colouring to ratings in prose. The box counts each line
+        // break as one character, so ratings are found in the text with line breaks as \n.
+        foreach (Match match in Regex.Matches(content.Replace("\r\n", "\n"), "\\b([1-9]|1[0-9]|20)/20\\b")) { body.Select(match.Groups[1].Index, match.Groups[1].Length); body.SelectionColor = AttributeColor(int.Parse(match.Groups[1].Value)); }
         // The caret moves back to the start and the selection is cleared after colouring, so no
         // rating is left highlighted.
         body.Select(0, 0);
@@ -294,7 +295,7 @@ partial class LiveScout : Form
                 // indicator drawn below.
                 Rectangle show = new Rectangle(bounds.X, bounds.Y, bounds.Width - 1, bounds.Height - 3);
                 using (SolidBrush indicator = new SolidBrush(accent)) if (active) e.Graphics.FillRectangle(indicator, new Rectangle(bounds.X, bounds.Bottom - 3, bounds.Width, 3));
-                using (SolidBrush foreground = new SolidBrush(active ? accent : muted)) e.Graphics.DrawString(candidate.Text, new Font("Segoe UI", 9), foreground, show, new StringFormat { Alignment = StringAlignment.Center, LineAlignment = StringAlignment.Center });
+                using (SolidBrush foreground = new SolidBrush(active ? accent : muted)) using (Font font = new Font("Segoe UI", 9)) using (StringFormat format = new StringFormat { Alignment = StringAlignment.Center, LineAlignment = StringAlignment.Center }) e.Graphics.DrawString(candidate.Text, font, foreground, show, format);
             };
             string[] pageNames = { "Overview", "Attributes", "Roles", "Development", "Analysis", "Details" };
             foreach (string pageName in pageNames) { TabPage page = new TabPage(pageName); page.BackColor = navy; page.ForeColor = text; page.Padding = new Padding(10); pages.TabPages.Add(page); }
