@@ -346,14 +346,14 @@ partial class LiveScout : Form
                 for (int i = 0; i < pages.TabPages.Count; i++) if (pages.TabPages[i].Text == selected) pages.SelectedIndex = i;
                 localUpdate();
             };
-            save.Click += delegate {
+            save.Click += delegate { try {
                 if (workspace == null || table == null || !ReferenceEquals(player.Table, table)) { FeatureError(new InvalidOperationException("Snapshot changed")); return; }
                 // The same button adds the player to the active list or removes it. SaveTargets
                 // commits the workspace and rewrites every row's Saved column from it, so the grid
                 // matches what was stored.
                 SaveTargets(new List<DataRow> { player }, true);
                 grid.Refresh(); UpdateDetails(); UpdateDashboard(); localUpdate();
-            };
+            } catch (Exception error) { FeatureError(error); } };
             compare.Click += delegate { try { ChooseProfileComparison(player, SelectedPlayers()); } catch (Exception error) { FeatureError(error); } };
             builder.Click += delegate { try { EditRole(); rebuild(); } catch (Exception error) { FeatureError(error); } };
             entry.Click += delegate { localUpdate(); };

@@ -117,12 +117,22 @@ public class ProfileTests
                     Dialogs.Click(profile, "Remove shortlist");
                 },
                 confirm => Dialogs.Click(confirm, "OK"),
-                profile => { texts.Add(buttons(profile)); profile.Close(); }))
+                profile => {
+                    texts.Add(buttons(profile));
+                    // The list now holds UID 1005 under another player's identity (a workspace of another save).
+                    workspace.Commit(TargetWorkflow.Add(workspace.Data.Copy(), ScoutWorkspace.DefaultListName, 1005u, "Eva Novakova", "", "", "MC", DateTime.UtcNow).Table.DataSet);
+                    Dialogs.Click(profile, "Add to shortlist");
+                },
+                confirm => Dialogs.Click(confirm, "OK"),
+                recovery => recovery.Close(),
+                profile => profile.Close()))
                 TestSupport.Call(form, "OpenPlayerProfile", eva);
             Assert.True(added); Assert.True(saved);
             Assert.Equal(new[] { "Add to shortlist · Add to target list", "Remove shortlist · Watching", "Add to shortlist · Add to target list" }, texts);
-            Assert.Equal(3, dialogs.Seen.Count); Assert.StartsWith("Remove 1 existing target(s)", dialogs.Seen[1]);
-            Assert.Equal(0, WorkspaceStore.Open(workspace.PathName).Data.Tables["Targets"].Rows.Count);
+            Assert.Equal(6, dialogs.Seen.Count); Assert.StartsWith("Remove 1 existing target(s)", dialogs.Seen[1]);
+            // The other identity's entry is refused in the recovery view, and the profile stays open.
+            Assert.Equal("ObtaVo · Recovery", dialogs.Seen[4]);
+            Assert.Equal("Eva Novakova", WorkspaceStore.Open(workspace.PathName).Data.Tables["Targets"].Rows.Cast<DataRow>().Single()["PlayerName"]);
             Assert.False((bool)eva["Saved"]);
         }
     }
