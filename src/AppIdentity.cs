@@ -6,7 +6,7 @@ internal static class AppIdentity {
  public const string Mutex="Local\\ObtaVo.App";
  public static string Channel{get{return "beta";}}
  public static string Version{get{return BuildInfo.Version;}}
- public static string Display{get{return Product+" 0.13.8-beta.1 · beta";}}
+ public static string Display{get{return Product+" "+Version+" · "+Channel;}}
  /// <summary>
  /// The resource icon is cloned so the result outlives the disposed stream. Any failure falls back
  /// to the system application icon.

@@ -43,7 +43,7 @@ static class Bootstrap
             report = Path.Combine(directory, "startup-error.txt");
             // WriteAllText overwrites the file, so only the latest failure is kept. It records a
             // UTC round-trip timestamp and the full exception text.
-            File.WriteAllText(report, "ObtaVo 0.13.8-beta.1\r\n" + DateTime.UtcNow.ToString("o") + "\r\n" + error.ToString());
+            File.WriteAllText(report, "ObtaVo " + BuildInfo.Version + "\r\n" + DateTime.UtcNow.ToString("o") + "\r\n" + error.ToString());
             message += "\r\n\r\nStartup report saved to:\r\n" + report + "\r\n\r\nYou can share that file with support.";
         }
         catch
