@@ -18,7 +18,7 @@ internal sealed class UserPreferences
     public static UserPreferences Load(string path)
     {
         UserPreferences value = new UserPreferences();
-        if (!System.IO.File.Exists(path)) return value;
+        if (!File.Exists(path)) return value;
         try
         {
             XmlDocument document = AppPaths.Xml(path, 65536);
