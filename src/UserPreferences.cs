@@ -25,7 +25,7 @@ internal sealed class UserPreferences
             XmlElement root = document.DocumentElement;
             // Only schema "1" with the expected root is accepted; anything else is treated as
             // unreadable rather than partially applied.
-            if (root == null || root.Name != "ObtaVoPreferences" || root.GetAttribute("schema") != "1") throw new InvalidDataException();
+            if (root == null || root.Name != "ObtaVoPreferences" || root.GetAttribute("schema") != Schema.ToString()) throw new InvalidDataException();
             value.OnboardingComplete = root.GetAttribute("onboarding") == "true";
             // Updates default to on, so only an explicit "false" disables them.
             value.AutoUpdates = root.GetAttribute("updates") != "false";
