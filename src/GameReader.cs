@@ -29,8 +29,8 @@ internal sealed class GameBuild {
     public static readonly GameBuild Previous = new GameBuild(
         "bc940e472418fc5c214208d7cf30fecf600f689b6f9d71c11ba19a2df0fe057f",
         "FM27 Steam 26227640",
-        Schema.Players, Schema.GameDate, 0x5703818,
-        0x5703988, false);
+        Schema.Players, Schema.GameDate, SquadReader.Staff,
+        SquadReader.Clubs, false);
     public static readonly GameBuild November = new GameBuild(
         "252ff8fb5b7a4a5a5464db6ba632e309eef9b6e65ffa992ae20575a189e66c6a",
         "FM27 Steam 26340721",
@@ -131,7 +131,7 @@ internal sealed class GameBuild {
 
     internal bool Human(Func<long, int, byte[]> read, long address,
                         long module, long vtable) {
-        if (!StructuralIdentity) return vtable == module + 0x4CC086C;
+        if (!StructuralIdentity) return vtable == module + SquadReader.HumanClass;
         int a = NameScore(read, address, 0x010C, 0x0140, 0x0150, 0x0158, 0);
         int b = NameScore(read, address, 0x010C, 0x0140, 0x0150, 0x0158,
                           0x340);
