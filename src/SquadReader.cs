@@ -64,7 +64,7 @@ internal static class SquadReader {
         // date, a birth year of 1900 or earlier, or an age under 16 at game date. A zero id, a
         // repeated record or no employment also skips one. Two records sharing one id, or any
         // failed contract, club or senior-team link, throws instead.
-        for(int stride=0;stride<staffVector.Length;stride+=8){long record=I64(staffVector,stride);if(!Memory.Valid(record))continue;long typed;try{typed=I64(read(record,8),0);}catch{continue;}if(!build.Human(read,record,module,typed))continue;byte[] person=read(record,1304);DateTime birth;try{birth=PackedDate(person,1224);}catch{continue;}if(birth.Year<=1900||birth>today.AddYears(-16))continue;uint id=U32(person,1100);if(id==0||!seen.Add(record))continue;if(!ids.Add(id))throw new InvalidDataException("Ambiguous duplicate human-manager identity.");long employment=I64(person,1256);if(employment==0)continue;if(!Memory.Valid(employment))throw new InvalidDataException("Malformed human-manager employment link.");byte[] contract=read(employment,40);if(I64(contract,8)!=record+1088||contract[38]!=16)throw new InvalidDataException("Human-manager contract ownership or job could not be validated.");long teamAddress=I64(contract,16),clubAddress=Pointer(read,teamAddress+48);if(!known.Contains(clubAddress))throw new InvalidDataException("Managed club is absent from the club identity array.");byte[] club=read(clubAddress,208);uint clubId=U32(club,12);string clubName=Name(read,I64(club,192));if(clubName.Length==0)clubName=Name(read,I64(club,200));if(clubId==0||clubName.Length==0)throw new InvalidDataException("Managed club identity is incomplete.");long seniorPointer=Pointer(read,clubAddress+24),senior=Pointer(read,seniorPointer);if(teamAddress!=senior)throw new InvalidDataException("Manager employment does not resolve to the club's senior team.");string name=Name(read,I64(person,1152));if(name.Length==0){long first=I64(person,1168),last=I64(person,1176);name=(Name(read,Memory.Valid(first)?Pointer(read,first):0)+" "+Name(read,Memory.Valid(last)?Pointer(read,last):0)).Trim();}if(name.Length==0)throw new InvalidDataException("Human-manager name could not be read.");
+        for(int stride=0;stride<staffVector.Length;stride+=8){long record=I64(staffVector,stride);if(!Memory.Valid(record))continue;long typed;try{typed=I64(read(record,8),0);}catch{continue;}if(!build.Human(read,record,module,typed))continue;byte[] person=read(record,1304);DateTime birth;try{birth=PackedDate(person,1224);}catch{continue;}if(birth.Year<=1900||birth>today.AddYears(-16))continue;uint id=U32(person,1100);if(id==0||!seen.Add(record))continue;if(!ids.Add(id))throw new InvalidDataException("Ambiguous duplicate human-manager identity.");long employment=I64(person,1256);if(employment==0)continue;if(!Memory.Valid(employment))throw new InvalidDataException("Malformed human-manager employment link.");byte[] contract=read(employment,40);if(I64(contract,8)!=record+1088||contract[38]!=16)throw new InvalidDataException("Human-manager contract ownership or job could not be validated.");long teamAddress=I64(contract,16),clubAddress=Pointer(read,teamAddress+Schema.TeamClub);if(!known.Contains(clubAddress))throw new InvalidDataException("Managed club is absent from the club identity array.");byte[] club=read(clubAddress,208);uint clubId=U32(club,12);string clubName=Name(read,I64(club,Schema.ClubName));if(clubName.Length==0)clubName=Name(read,I64(club,200));if(clubId==0||clubName.Length==0)throw new InvalidDataException("Managed club identity is incomplete.");long seniorPointer=Pointer(read,clubAddress+24),senior=Pointer(read,seniorPointer);if(teamAddress!=senior)throw new InvalidDataException("Manager employment does not resolve to the club's senior team.");string name=Name(read,I64(person,1152));if(name.Length==0){long first=I64(person,1168),last=I64(person,1176);name=(Name(read,Memory.Valid(first)?Pointer(read,first):0)+" "+Name(read,Memory.Valid(last)?Pointer(read,last):0)).Trim();}if(name.Length==0)throw new InvalidDataException("Human-manager name could not be read.");
             // These bytes drove the manager decision, so they are stored and re-read at the end.
             // Any change means the result mixes two game states.
             protectedRegions.Add(new KeyValuePair<long,byte[]>(record,Part(person,0,8)));protectedRegions.Add(new KeyValuePair<long,byte[]>(record+1100,Part(person,1100,4)));protectedRegions.Add(new KeyValuePair<long,byte[]>(record+1256,Part(person,1256,8)));protectedRegions.Add(new KeyValuePair<long,byte[]>(employment,contract));protectedRegions.Add(new KeyValuePair<long,byte[]>(clubAddress+12,Part(club,12,4)));protectedRegions.Add(new KeyValuePair<long,byte[]>(clubAddress+24,read(clubAddress+24,8)));protectedRegions.Add(new KeyValuePair<long,byte[]>(Pointer(read,clubAddress+24),BitConverter.GetBytes(senior)));
@@ -72,40 +72,40 @@ internal static class SquadReader {
             // Breadth-first walk of reserve clubs from the managed club. ClubGroup.Add skips clubs
             // already visited, so cycles end. The group may hold at most 128 clubs, all in the
             // club array.
-            while(queue.Count>0){long current=queue.Dequeue();if(!squad.ClubGroup.Add(current))continue;if(squad.ClubGroup.Count>128||!known.Contains(current))throw new InvalidDataException("Invalid reserve-club graph.");byte[] reserves=Vector(read,current+48,128,out a,out b);protectedRegions.Add(new KeyValuePair<long,byte[]>(current+48,read(current+48,16)));if(reserves.Length>0)protectedRegions.Add(new KeyValuePair<long,byte[]>(a,reserves));for(int offset=0;offset<reserves.Length;offset+=8){long team=I64(reserves,offset);if(!Memory.Valid(team))throw new InvalidDataException("Invalid reserve-team identity.");long reserveClub=Pointer(read,team+48);protectedRegions.Add(new KeyValuePair<long,byte[]>(team+48,BitConverter.GetBytes(reserveClub)));queue.Enqueue(reserveClub);}}
+            while(queue.Count>0){long current=queue.Dequeue();if(!squad.ClubGroup.Add(current))continue;if(squad.ClubGroup.Count>128||!known.Contains(current))throw new InvalidDataException("Invalid reserve-club graph.");byte[] reserves=Vector(read,current+48,128,out a,out b);protectedRegions.Add(new KeyValuePair<long,byte[]>(current+48,read(current+48,16)));if(reserves.Length>0)protectedRegions.Add(new KeyValuePair<long,byte[]>(a,reserves));for(int offset=0;offset<reserves.Length;offset+=8){long team=I64(reserves,offset);if(!Memory.Valid(team))throw new InvalidDataException("Invalid reserve-team identity.");long reserveClub=Pointer(read,team+Schema.TeamClub);protectedRegions.Add(new KeyValuePair<long,byte[]>(team+Schema.TeamClub,BitConverter.GetBytes(reserveClub)));queue.Enqueue(reserveClub);}}
             // Re-read now so a manager whose links moved during the walk is rejected before being
             // added.
             if(I64(read(record,8),0)!=typed || U32(read(record+1100,4),0)!=id || I64(read(record+1256,8),0)!=employment || !Same(contract,read(employment,40)))throw new InvalidDataException("Manager identity changed during squad detection.");output.Clubs.Add(squad);
         }
         if(output.Clubs.Count==0)throw new InvalidDataException("No employed human manager passed the identity checks. Unemployed or unsupported saves cannot provide a managed squad.");
         // The UID column must hold boxed uint values, or the unboxing cast throws.
-        var table=new Dictionary<uint,DataRow>();foreach(DataRow row in players.Rows)table[(uint)row["UID"]]=row;byte[] vector=Vector(read,module+build.Players,1000000,out a,out b);int unreadable=0;
+        var rowsById=new Dictionary<uint,DataRow>();foreach(DataRow row in players.Rows)rowsById[(uint)row["UID"]]=row;byte[] vector=Vector(read,module+build.Players,1000000,out a,out b);int unreadable=0;
         for(int i=0;i<vector.Length;i+=8)
         {
             // Progress fires once per 1,000 pointers, since 8000 bytes make 1,000 entries.
             if(i%8000==0)progress("Validating squad memberships: "+(i/8).ToString("N0")+" / "+(vector.Length/8).ToString("N0"));
-            long r=I64(vector,i); if(!Memory.Valid(r)){unreadable++;continue;} int offset; byte[] p;try{p=build.Player(read,r,module,out offset);}catch{unreadable++;continue;}
-            uint id=U32(p,660);DataRow row;bool loaded;loaded=table.TryGetValue(id,out row);if(id==0)continue;
+            long r=I64(vector,i); if(!Memory.Valid(r)){unreadable++;continue;} int shift; byte[] p;try{p=build.Player(read,r,module,out shift);}catch{unreadable++;continue;}
+            uint id=U32(p,Schema.Uid);DataRow row;bool loaded=rowsById.TryGetValue(id,out row);if(id==0)continue;
             // Current and potential ability must match the player scan, so both scans saw the same
             // records.
-            if(loaded && (Convert.ToInt32(row["CA"])!=BitConverter.ToUInt16(p,612) || Convert.ToInt32(row["PA"])!=BitConverter.ToUInt16(p,614)))throw new InvalidDataException("Player ability changed between scans. Pause FM and reload.");
-            long team=I64(p,304); long playerClub=0;
+            if(loaded && (Convert.ToInt32(row["CA"])!=BitConverter.ToUInt16(p,Schema.CA) || Convert.ToInt32(row["PA"])!=BitConverter.ToUInt16(p,Schema.PA)))throw new InvalidDataException("Player ability changed between scans. Pause FM and reload.");
+            long team=I64(p,Schema.Team); long playerClub=0;
             // A bad team link is fatal only for loaded players. Unloaded ones are skipped.
-            if(team!=0){if(!Memory.Valid(team)){if(loaded)throw new InvalidDataException("Current-team identity is invalid for a loaded player.");continue;}try{playerClub=Pointer(read,team+48);}catch{if(loaded)throw;continue;}}
+            if(team!=0){if(!Memory.Valid(team)){if(loaded)throw new InvalidDataException("Current-team identity is invalid for a loaded player.");continue;}try{playerClub=Pointer(read,team+Schema.TeamClub);}catch{if(loaded)throw;continue;}}
             if(!loaded){
                 // Unloaded players are counted as missing, never as members.
                 foreach(ManagedSquad managed in output.Clubs){if(team==managed.SeniorTeam)managed.MissingSenior++;if(managed.ClubGroup.Contains(playerClub))managed.MissingInternal++;}
                 continue;
             }
             if(output.Players.ContainsKey(id))throw new InvalidDataException("Duplicate player identity in membership scan.");
-            SquadLink link=new SquadLink{Id=id,Team=team,Club=playerClub}; for(int posIndex=0;posIndex<Schema.PositionNames.Length;posIndex++){int code=p[336+posIndex];if(code<0||code>20)throw new InvalidDataException("Invalid position familiarity in membership snapshot.");link.Familiarity[Schema.PositionNames[posIndex]]=code;}
+            SquadLink link=new SquadLink{Id=id,Team=team,Club=playerClub}; for(int posIndex=0;posIndex<Schema.PositionNames.Length;posIndex++){int code=p[Schema.Positions+posIndex];if(code<0||code>20)throw new InvalidDataException("Invalid position familiarity in membership snapshot.");link.Familiarity[Schema.PositionNames[posIndex]]=code;}
             // A null contract pointer counts as known ownership with OwnerClub left at its
             // default.
             long contractPointer=I64(p,816);link.OwnershipKnown=contractPointer==0;
             // The contract must point back into this player record. A null owner means known
             // ownership with no club. An owner outside the club array, or any read failure, makes
             // ownership unknown.
-            if(Memory.Valid(contractPointer)){try{byte[] contract=read(contractPointer,24);if(I64(contract,8)!=r+648+offset)throw new InvalidDataException("Player contract owner differs.");long owner=I64(contract,16);if(owner==0){link.OwnerClub=0;link.OwnershipKnown=true;}else{link.OwnerClub=Pointer(read,owner+48);link.OwnershipKnown=known.Contains(link.OwnerClub);}}catch{link.OwnershipKnown=false;}}
+            if(Memory.Valid(contractPointer)){try{byte[] contract=read(contractPointer,24);if(I64(contract,8)!=r+Schema.Person+shift)throw new InvalidDataException("Player contract owner differs.");long owner=I64(contract,16);if(owner==0){link.OwnerClub=0;link.OwnershipKnown=true;}else{link.OwnerClub=Pointer(read,owner+Schema.TeamClub);link.OwnershipKnown=known.Contains(link.OwnerClub);}}catch{link.OwnershipKnown=false;}}
             output.Players.Add(id,link);
             foreach(ManagedSquad managed in output.Clubs)
             {
@@ -113,8 +113,8 @@ internal static class SquadReader {
                 {
                     // Only links behind a managed-squad membership are protected for the final
                     // re-check.
-                    protectedRegions.Add(new KeyValuePair<long,byte[]>(r+304,Part(p,304,8)));
-                    protectedRegions.Add(new KeyValuePair<long,byte[]>(team+48,BitConverter.GetBytes(playerClub)));
+                    protectedRegions.Add(new KeyValuePair<long,byte[]>(r+Schema.Team,Part(p,Schema.Team,8)));
+                    protectedRegions.Add(new KeyValuePair<long,byte[]>(team+Schema.TeamClub,BitConverter.GetBytes(playerClub)));
                 }
             }
             foreach(ManagedSquad managed in output.Clubs){if(team==managed.SeniorTeam)managed.Senior.Add(id);if(managed.ClubGroup.Contains(playerClub))managed.Internal.Add(id);if(link.OwnershipKnown&&managed.ClubGroup.Contains(link.OwnerClub))managed.Owned.Add(id);}
@@ -123,7 +123,7 @@ internal static class SquadReader {
         foreach(KeyValuePair<long,byte[]> region in protectedRegions)if(!Same(region.Value,read(region.Key,region.Value.Length)))throw new InvalidDataException("Managed identity, reserve graph or current squad links changed during detection. Pause and reload.");
         // The game date and the four array headers must be unchanged since the start.
         if(!Same(date,read(module+build.GameDate,4))||!Same(pi,read(module+build.Players,24))||!Same(si,read(module+build.Staff,16))||!Same(ci,read(module+build.Clubs,16)))throw new InvalidDataException("FM changed date or entity arrays during squad detection. Pause and reload.");
-        // Each loaded row needs exactly one membership. Line 70 rejects duplicates, so equal
+        // Each loaded row needs exactly one membership. The scan rejects duplicates, so equal
         // counts mean full coverage.
         if(output.Players.Count!=players.Rows.Count)throw new InvalidDataException("Squad membership coverage does not match the loaded player snapshot.");
         output.Valid=true;output.Diagnostic="Managed club identity: validated human-manager person block + UID + valid DOB + owned Manager contract + senior team + club-array membership.\r\n"+output.Clubs.Count+" managed club(s); "+output.Players.Count.ToString("N0")+" loaded player memberships.\r\n"+unreadable+" unreadable/unrecognised player-array entries were excluded by the snapshot; counts are loaded records, not registration lists.\r\nScope: current senior team; internal successors include current youth/reserve club-group records. Current and contract-owner clubs distinguish incoming/outgoing players. Unknown ownership excludes external targets.\r\nInjuries, fitness, availability, squad status, finance, contracts and tactics are not assessed.\r\nExact supported module SHA-256: "+build.Hash+"\r\nBuild profile: "+build.Name;return output;
