@@ -100,7 +100,7 @@ internal static class StaffSearchReader
         table.Columns.Add("Preferred in possession");
         table.Columns.Add("Preferred out of possession");
         foreach (string column in Attributes) table.Columns.Add(column,typeof(int));
-        HashSet<uint> seen = new HashSet<uint>(); Dictionary<long,string> teams = new Dictionary<long,string>();
+        HashSet<uint> seen = new HashSet<uint>(); Dictionary<long,string> clubs = new Dictionary<long,string>();
         for (int offset=0; offset<pointers.Length; offset+=8)
         {
             long pointer=Pointer(pointers,offset);
@@ -161,17 +161,17 @@ internal static class StaffSearchReader
                             // and 1 are looked up unchanged.
                             if (Jobs.TryGetValue(shared>1?shared&~1:shared,out job)) row["Job"]=job;
                             row["Availability"]="Contracted";
-                            long participant=Pointer(worker,16);
-                            if (Memory.Valid(participant))
+                            long team=Pointer(worker,16);
+                            if (Memory.Valid(team))
                             {
-                                long team=Pointer(read(participant+46+2,8),0);
-                                if (Memory.Valid(team))
+                                long club=Pointer(read(team+Schema.TeamClub,8),0);
+                                if (Memory.Valid(club))
                                 {
-                                    // Club names are cached per team pointer for this scan only.
-                                    if (!teams.TryGetValue(team,out string value))
+                                    // Club names are cached per club pointer for this scan only.
+                                    if (!clubs.TryGetValue(club,out string value))
                                     {
-                                        value=GameBuild.Text(read,Pointer(read(team+192,8),0));
-                                        teams[team]=value;
+                                        value=GameBuild.Text(read,Pointer(read(club+Schema.ClubName,8),0));
+                                        clubs[club]=value;
                                     }
                                     row["Club"]=value;
                                 }
