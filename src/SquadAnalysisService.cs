@@ -12,7 +12,7 @@ internal static class SquadAnalysisService {
  public static SquadPosition Position(string id){foreach(SquadPosition p in Positions)if(p.Id==id)return p;return null;}
  public static double Median(List<int> values){if(values.Count==0)return 0;values.Sort();int m=values.Count/2;return values.Count%2==1?values[m]:(values[m-1]+values[m])/2.0;}
  public static double? Fit(SquadPlayer player,string role){RecruitmentLogic.Result r;if(player==null||role.Length==0||!player.Roles.TryGetValue(role,out r)||r.Coverage<99.999)return null;return r.Score;}
- public static double CurrentQuality(SquadPlayer player,string role){double? fit=Fit(player,role);return fit==null?player.Player.CA/2.0:.85*player.Player.CA/2.0+CoverageWeight*fit.Value;}
+ public static double CurrentQuality(SquadPlayer player,string role){double? fit=Fit(player,role);return fit==null?player.Player.CA/2.0:.85*player.Player.CA/2.0+.15*fit.Value;}
  public static string Status(double need){return need>=80?"CRITICAL":need>=60?"PRIORITY":need>=40?"IMPROVE":need>=20?"ADEQUATE":"STRONG";}
  private static string N(double n){return n.ToString("0.0",System.Globalization.CultureInfo.InvariantCulture);}
  public static SquadAnalysis Analyse(List<SquadPlayer> senior,List<SquadPlayer> internalPlayers,Dictionary<string,Dictionary<string,int>> models,Dictionary<string,SquadPreference> preferences){
@@ -58,7 +58,7 @@ internal static class SquadAnalysisService {
    // caPart 100, and role fit 45 gives fitPart (70−45)×4 = 100.
    double caPart=Clamp((result.Baseline-starterCa)*100.0/35),fitPart=fit==null?0:Clamp((70-fit.Value)*4),depthPart=span.Backup==null?100:Clamp((result.Baseline-12-backupCa)*100.0/35),coveragePart=Clamp((denominator-span.Coverage)/denominator*100);
    // The same 85/15 split as CurrentQuality blends the CA gap with the role-fit shortfall.
-   caPart=.85*caPart+CoverageWeight*fitPart;
+   caPart=.85*caPart+.15*fitPart;
    double ageRiskThreshold=position.Id=="GK"?34:32;span.AgeRisk=span.Starter!=null&&span.Starter.Player.Age.HasValue&&span.Starter.Player.Age.Value>=ageRiskThreshold;
    // An ageing starter scores 100 if the backup is missing, has unknown age or is 30 or older, and
    // 50 otherwise.
