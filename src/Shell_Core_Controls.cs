@@ -273,11 +273,11 @@ internal static class PlayerAnalysisService{
     public static PlayerAnalysis Analyse(Dictionary<string,int?> values,string active,Dictionary<string,int> weights,Dictionary<string,Dictionary<string,int>> custom,
         Dictionary<string,int[]> requirements,int? age,int ca,int pa){
         PlayerAnalysis result=new PlayerAnalysis(); result.ActiveRole=active;
-        RecruitmentLogic.Result active_result=RecruitmentLogic.Role(values,weights);
+        RecruitmentLogic.Result activeResult=RecruitmentLogic.Role(values,weights);
         // HasScore is false only when no weighted input was present at all. A partial score is
         // still shown, but the grade reports incomplete data.
-        result.Score=active_result.Score; result.Coverage=active_result.Coverage; result.HasScore=active_result.Coverage>0; result.Grade=Grade(result.Score,result.Coverage);
-        foreach(string names in RoleCatalog.Names){ Dictionary<string,int> preset=RoleCatalog.Preset(names); result.Roles.Add(new RoleAssessment{Name=names,Weights=preset,Result=RecruitmentLogic.Role(values,preset)}); }
+        result.Score=activeResult.Score; result.Coverage=activeResult.Coverage; result.HasScore=activeResult.Coverage>0; result.Grade=Grade(result.Score,result.Coverage);
+        foreach(string name in RoleCatalog.Names){ Dictionary<string,int> preset=RoleCatalog.Preset(name); result.Roles.Add(new RoleAssessment{Name=name,Weights=preset,Result=RecruitmentLogic.Role(values,preset)}); }
         // Custom roles get a "Custom: " prefix so they stay apart from preset names in the sort
         // and in BestRole. The weights are copied into the assessment.
         foreach(KeyValuePair<string,Dictionary<string,int>> item in custom) result.Roles.Add(new RoleAssessment{Name="Custom: "+item.Key,Weights=new Dictionary<string,int>(item.Value),Result=RecruitmentLogic.Role(values,item.Value)});
@@ -452,8 +452,6 @@ internal class LensScoreBadge : Control {
         e.Graphics.Clear(BackColor);
         using(Pen border = new Pen(LensTheme.Border))
             e.Graphics.DrawRectangle(border, 0, 0, Width - 1, Height - 1);
-        // This holds the control height. The footer line is placed 25 px above the bottom edge.
-        int centre = Height;
         TextRenderer.DrawText(e.Graphics, "OBTAVO SCORE", LensTheme.Small,
             new Rectangle(8, 8, Width - 16, 20), LensTheme.Secondary, TextFormatFlags.HorizontalCenter);
         // Shows a dash when there is no analysis or no weighted input. Otherwise the score is
@@ -466,6 +464,6 @@ internal class LensScoreBadge : Control {
             new Rectangle(6, 76, Width - 12, 22), LensTheme.Teal,
             TextFormatFlags.EndEllipsis | TextFormatFlags.HorizontalCenter);
         TextRenderer.DrawText(e.Graphics, "ROLE-BASED · /100", LensTheme.Small,
-            new Rectangle(6, centre - 25, Width - 12, 20), LensTheme.Secondary, TextFormatFlags.HorizontalCenter);
+            new Rectangle(6, Height - 25, Width - 12, 20), LensTheme.Secondary, TextFormatFlags.HorizontalCenter);
     }
 }
