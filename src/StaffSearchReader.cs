@@ -156,10 +156,10 @@ internal static class StaffSearchReader
                         // block plus 256.
                         if (Pointer(worker,8)==pointer+shift+256)
                         {
-                            int shared=worker[38]; string job;
+                            int jobId=worker[38]; string job;
                             // Above 1 the low bit is cleared, so 17 and 16 both map to Manager. 0
                             // and 1 are looked up unchanged.
-                            if (Jobs.TryGetValue(shared>1?shared&~1:shared,out job)) row["Job"]=job;
+                            if (Jobs.TryGetValue(jobId>1?jobId&~1:jobId,out job)) row["Job"]=job;
                             row["Availability"]="Contracted";
                             long team=Pointer(worker,16);
                             if (Memory.Valid(team))
