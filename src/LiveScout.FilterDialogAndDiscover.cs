@@ -200,9 +200,9 @@ internal partial class LiveScout : Form {
         Button refine = new Button();
         SetupButton(refine, "Criteria / Refine", 135, (s, e) => ShowDiscoveryCriteria());
         discoverResultBar.Controls.Add(refine);
-        Button grid = new Button();
-        SetupButton(grid, "View in Recruitment Search", 210, (s, e) => SetPremiumPage("Players"));
-        discoverResultBar.Controls.Add(grid);
+        Button viewInSearch = new Button();
+        SetupButton(viewInSearch, "View in Recruitment Search", 210, (s, e) => SetPremiumPage("Players"));
+        discoverResultBar.Controls.Add(viewInSearch);
         discoverAge.SelectedIndexChanged += (s, e) => {
             if (syncingDiscover) return; discoveryAge = Convert.ToString(discoverAge.SelectedItem);
             Filter();
@@ -451,11 +451,11 @@ internal partial class LiveScout : Form {
             discoverRole.SelectedItem = role.SelectedItem; discoverAge.SelectedItem = discoveryAge;
             discoverPosition.SelectedItem = discoveryGroup;
         } finally { syncingDiscover = false; }
-        bool result_mode = activeDiscovery.Length > 0 && premiumPage != "Discover";
-        discoverResultBar.Visible = result_mode;
+        bool resultMode = activeDiscovery.Length > 0 && premiumPage != "Discover";
+        discoverResultBar.Visible = resultMode;
         // The result bar row gets its height in results mode, scaled by DPI; at zero it takes no
         // space above the grid. A squad scope shares the row, so it is left to UpdateSquadSearchBar.
-        if (result_mode || squadSearch == null) searchResultsLayout.RowStyles[3].Height = result_mode ? 58 * DeviceDpiSafe() : 0;
+        if (resultMode || squadSearch == null) searchResultsLayout.RowStyles[3].Height = resultMode ? 58 * DeviceDpiSafe() : 0;
         LayoutDiscoverLanding();
     }
 }
