@@ -331,7 +331,7 @@ partial class LiveScout : Form
                 // Attributes are ordered by value from highest to lowest. Ties are ordered by
                 // name, so the top-five list is stable.
                 List<KeyValuePair<string, int>> attributes = current.Values.ToList(); attributes.Sort(delegate(KeyValuePair<string, int> a, KeyValuePair<string, int> b) { return b.Value == a.Value ? a.Key.CompareTo(b.Key) : b.Value.CompareTo(a.Value); });
-                page(2).Controls.Add(TextSection("Custom role fit", current.Position + " · " + current.SelectedPrimaryRole + "\r\nScore " + Math.Round(current.Score, 1) + " · Tactical " + Math.Round(current.Tactical, 1) + " · Stamina " + Math.Round(current.Stamina, 1) + "\r\nTop strengths: " + Extremes(attributes), accent), 0, 0);
+                page(2).Controls.Add(TextSection("Custom role fit", current.Position + " · " + current.SelectedPrimaryRole + "\r\nScore " + Math.Round(current.Score, 1) + " · Tactical " + Math.Round(current.Tactical, 1) + " · Stamina " + Math.Round(current.Stamina, 1) + "\r\nTop strengths: " + TopStrengths(attributes), accent), 0, 0);
                 page(2).Controls.Add(TextSection("Weighted attributes", "Model weighted average:\r\n" + Lines(current.ModelStrengths, "No qualifying attributes") + "\r\n\nAttribute rules can override this:\r\n" + Lines(current.AttributeStrengths, "No attribute rules"), accent), 1, 0);
                 page(3).Controls.Add(TextSection("Development", "Readiness " + Math.Round(current.Readiness, 1) + "/100\r\nUpside " + Math.Round(current.Upside, 1) + "/100\r\nRisk (lower is better) " + Math.Round(current.RiskPenalty, 1) + "/100\r\nPrimary stage: " + current.Stage, accent), 0, 0);
                 page(3).Controls.Add(TextSection("Risk factors", Lines(current.Risk, "No major structural risks identified"), orange), 1, 0);
@@ -418,7 +418,7 @@ partial class LiveScout : Form
         if (grid.Controls.Count == 1) grid.SetColumnSpan(grid.Controls[0], grid.ColumnCount);
     }
 
-    string Extremes(List<KeyValuePair<string, int>> attributes)
+    string TopStrengths(List<KeyValuePair<string, int>> attributes)
     {
         // At most five entries are listed. A shorter list shows all of them, and an empty one
         // yields an empty string.
