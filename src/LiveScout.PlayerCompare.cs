@@ -204,14 +204,11 @@ using System.Windows.Forms;
             compareTray.Controls.Add(title);
             foreach (uint id in decisionSelection.Ids)
             {
-                // A fresh local per pass so each remove button deletes its own player rather than
-                // sharing one loop variable.
-                uint captured = id;
                 string name = decisionSelection.Names[id];
                 // Long names are cut to 19 characters plus an ellipsis to fit the 180 pixel
                 // button; the accessible name below keeps the full name.
                 if (name.Length > 20) name = name.Substring(0, 19) + "…";
-                var remove = DecisionButton(name + "  ×", 180, delegate { RemoveCompared(captured); });
+                var remove = DecisionButton(name + "  ×", 180, delegate { RemoveCompared(id); });
                 remove.AccessibleName = "Remove " + decisionSelection.Names[id] + " from comparison";
                 compareTray.Controls.Add(remove);
             }
@@ -338,7 +335,7 @@ using System.Windows.Forms;
             while (comparePage.Controls.Count > 0) comparePage.Controls[0].Dispose();
             var root = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 1, RowCount = 6 };
             foreach (float height in new[] { 56f, 40f, 170f, 105f })
-            { float value = height; root.RowStyles.Add(new RowStyle(SizeType.Absolute, value)); }
+            { root.RowStyles.Add(new RowStyle(SizeType.Absolute, height)); }
             root.RowStyles.Add(new RowStyle(SizeType.Percent, 100));
             root.RowStyles.Add(new RowStyle(SizeType.Absolute, 28));
             comparePage.Controls.Add(root);
