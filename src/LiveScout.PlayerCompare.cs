@@ -222,7 +222,7 @@ using System.Windows.Forms;
         void PickComparePlayer()
         {
             if (table == null) { MessageBox.Show(this, "Load players from FM first."); return; }
-            if (decisionSelection.Ids.Count >= 3) { MessageBox.Show(this, "Maximum 3 players. Remove or replace one first."); return; }
+            if (decisionSelection.Ids.Count >= CompareSelection.Maximum) { MessageBox.Show(this, "Maximum 3 players. Remove or replace one first."); return; }
             FlowLayoutPanel top, buttons; Panel body;
             using (var picker = FeatureDialog("Add player to comparison", new Size(690, 540), 80, out top, out body, out buttons))
             {
