@@ -331,7 +331,7 @@ internal partial class LiveScout : Form {
         validatedBuild = snapshot.Build == null ? "Validated snapshot"
             : snapshot.Build.Name;
         lastSuccessfulRead = DateTime.UtcNow;
-        reconnectSchedule.Reset(); nextAutoRead = DateTime.MaxValue;
+        reconnectSchedule.Reset();
         // After a successful read no automatic retry is pending, and the back-off is reset so a
         // later failure starts from its first interval.
         nextAutoRead = DateTime.MaxValue;
