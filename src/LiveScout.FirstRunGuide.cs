@@ -36,11 +36,11 @@ partial class LiveScout
             else if (step == 1)
             {
                 footer.Controls.Add(DecisionButton("Check connection", 165, StartRead));
-                var back = DecisionButton("Continue", 125, () => { step = 2; render(); });
+                var continueButton = DecisionButton("Continue", 125, () => { step = 2; render(); });
                 // Continue needs both a Ready connection and a loaded table. The timer below keeps
                 // re-evaluating this while the dialog is open.
-                back.Enabled = connectionStage == ConnectionStage.Ready && table != null;
-                footer.Controls.Add(back);
+                continueButton.Enabled = connectionStage == ConnectionStage.Ready && table != null;
+                footer.Controls.Add(continueButton);
                 footer.Controls.Add(DecisionButton("Troubleshoot", 135, () => ProductProblemView.Show(dialog, connectionProblem == null ? "CONNECTION HELP" : connectionProblem.Title,
                     connectionProblem == null ? "Start a supported FM27 save and pause it. Keep both apps running normally under the same Windows account." : connectionProblem.Help, ProductDiagnostics(), false)));
             }
