@@ -93,8 +93,8 @@ internal partial class LiveScout : Form
         // A role score appears only for a complete assessment. Partial coverage gives null, which
         // means no highlight and an empty cell.
         foreach(string roleName in RoleNamesForDecisions()){string chosen=roleName;CompareMetric metric=Metric(chosen+" /100",players,p=>{foreach(RoleAssessment a in p.Analysis.Roles)if(a.Name==chosen&&a.Result.Coverage>=99.999)return a.Result.Score;return(double?)null;},true);metrics.Add(metric);}
-        TableLayoutPanel page2=new TableLayoutPanel{Dock=DockStyle.Fill,RowCount=2};page2.RowStyles.Add(new RowStyle(SizeType.Absolute,47));page2.RowStyles.Add(new RowStyle(SizeType.Percent,100));
-        page2.Controls.Add(CardLabel("Same existing preset/custom models for every player. No duty variants are mapped; these are attribute fits, not FM suitability ratings. Partial role inputs show —.",9,muted,false),0,0);page2.Controls.Add(CompareMetricGrid(players,metrics),0,1);page.Controls.Add(page2);
+        TableLayoutPanel layout=new TableLayoutPanel{Dock=DockStyle.Fill,RowCount=2};layout.RowStyles.Add(new RowStyle(SizeType.Absolute,47));layout.RowStyles.Add(new RowStyle(SizeType.Percent,100));
+        layout.Controls.Add(CardLabel("Same existing preset/custom models for every player. No duty variants are mapped; these are attribute fits, not FM suitability ratings. Partial role inputs show —.",9,muted,false),0,0);layout.Controls.Add(CompareMetricGrid(players,metrics),0,1);page.Controls.Add(layout);
     }
     private void BuildCompareDevelopment(TabPage page, List<DecisionPlayer> players)
     {
