@@ -59,10 +59,10 @@ internal partial class LiveScout : Form
         // The role-fit difference is given only when both coverages are complete (at least
         // 99.999%), so fits built on partial inputs are never subtracted. For example, fit 72
         // against a baseline of 65 shows 7.
-        if(baseline!=null){DecisionPlayer locked=baseline;metrics.Add(Metric("CA change vs current · "+locked.Name,players,p=>p.CA-locked.CA,true));metrics.Add(Metric("Role-fit change vs current",players,p=>p.Coverage>=99.999&&locked.Coverage>=99.999&&p.Fit!=null&&locked.Fit!=null?p.Fit-locked.Fit:(double?)null,true));metrics.Add(Metric("Age change vs current",players,p=>p.Age==null||locked.Age==null?(double?)null:p.Age.Value-locked.Age.Value,false));}
+        if(baseline!=null){metrics.Add(Metric("CA change vs current · "+baseline.Name,players,p=>p.CA-baseline.CA,true));metrics.Add(Metric("Role-fit change vs current",players,p=>p.Coverage>=99.999&&baseline.Coverage>=99.999&&p.Fit!=null&&baseline.Fit!=null?p.Fit-baseline.Fit:(double?)null,true));metrics.Add(Metric("Age change vs current",players,p=>p.Age==null||baseline.Age==null?(double?)null:p.Age.Value-baseline.Age.Value,false));}
         // A category mean is shown only when every one of its fields was covered. A mean over
         // fewer fields would not be comparable between players, so it shows as empty.
-        foreach(DecisionCategory category in ComparisonService.Categories){DecisionCategory chosenCategory=category;CompareMetric m=Metric(category.Name+" mean /20",players,p=>{int covered;double? value=ComparisonService.Category(p,chosenCategory,out covered);return covered==chosenCategory.Fields.Length?value:(double?)null;},true);metrics.Add(m);}
+        foreach(DecisionCategory category in ComparisonService.Categories){CompareMetric m=Metric(category.Name+" mean /20",players,p=>{int covered;double? value=ComparisonService.Category(p,category,out covered);return covered==category.Fields.Length?value:(double?)null;},true);metrics.Add(m);}
         layout.Controls.Add(CompareMetricGrid(players,metrics),0,0);
         TableLayoutPanel right=new TableLayoutPanel{Dock=DockStyle.Fill,RowCount=2};right.RowStyles.Add(new RowStyle(SizeType.Percent,100));right.RowStyles.Add(new RowStyle(SizeType.Absolute,62));
         CompareRadar radar=new CompareRadar{Dock=DockStyle.Fill,Players=players};right.Controls.Add(radar,0,0);
@@ -83,7 +83,7 @@ internal partial class LiveScout : Form
             // Only the first three categories are listed as attribute rows. Values are turned back
             // into integers so the equality test used by "differences only" compares whole
             // attribute values.
-            for(int c=0;c<3;c++)foreach(string field in ComparisonService.Categories[c].Fields){string key=field;CompareMetric m=Metric(ComparisonService.Categories[c].Name+" · "+key,players,p=>{int? value;p.Attributes.TryGetValue(key,out value);return value;},true);m.Attribute=true;List<int?> values=new List<int?>();foreach(double? v in m.Numbers)values.Add(v==null?(int?)null:(int)v.Value);if(!compareDifferences||ComparisonService.Different(values))metrics.Add(m);}
+            for(int c=0;c<3;c++)foreach(string field in ComparisonService.Categories[c].Fields){CompareMetric m=Metric(ComparisonService.Categories[c].Name+" · "+field,players,p=>{int? value;p.Attributes.TryGetValue(field,out value);return value;},true);m.Attribute=true;List<int?> values=new List<int?>();foreach(double? v in m.Numbers)values.Add(v==null?(int?)null:(int)v.Value);if(!compareDifferences||ComparisonService.Different(values))metrics.Add(m);}
             body.Controls.Add(CompareMetricGrid(players,metrics));
         };differences.CheckedChanged+=delegate{compareDifferences=differences.Checked;draw();};draw();page.Controls.Add(layout);
     }
@@ -92,7 +92,7 @@ internal partial class LiveScout : Form
         List<CompareMetric> metrics=new List<CompareMetric>();
         // A role score appears only for a complete assessment. Partial coverage gives null, which
         // means no highlight and an empty cell.
-        foreach(string roleName in RoleNamesForDecisions()){string chosen=roleName;CompareMetric metric=Metric(chosen+" /100",players,p=>{foreach(RoleAssessment a in p.Analysis.Roles)if(a.Name==chosen&&a.Result.Coverage>=99.999)return a.Result.Score;return(double?)null;},true);metrics.Add(metric);}
+        foreach(string roleName in RoleNamesForDecisions()){CompareMetric metric=Metric(roleName+" /100",players,p=>{foreach(RoleAssessment a in p.Analysis.Roles)if(a.Name==roleName&&a.Result.Coverage>=99.999)return a.Result.Score;return(double?)null;},true);metrics.Add(metric);}
         TableLayoutPanel layout=new TableLayoutPanel{Dock=DockStyle.Fill,RowCount=2};layout.RowStyles.Add(new RowStyle(SizeType.Absolute,47));layout.RowStyles.Add(new RowStyle(SizeType.Percent,100));
         layout.Controls.Add(CardLabel("Same existing preset/custom models for every player. No duty variants are mapped; these are attribute fits, not FM suitability ratings. Partial role inputs show —.",9,muted,false),0,0);layout.Controls.Add(CompareMetricGrid(players,metrics),0,1);page.Controls.Add(layout);
     }
