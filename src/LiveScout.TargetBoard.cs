@@ -27,9 +27,9 @@ internal partial class LiveScout : Form {
     // rendering still work.
     if(workspace==null) return;
     TargetWorkflow.Ensure(workspace.Data);
-    foreach(DataRow shortlist in workspace.Data.Tables["Targets"].Rows) {
-      if(Convert.ToString(shortlist["ListId"])!=activeList) continue;
-      uint uid=Convert.ToUInt32(shortlist["UID"]);
+    foreach(DataRow target in workspace.Data.Tables["Targets"].Rows) {
+      if(Convert.ToString(target["ListId"])!=activeList) continue;
+      uint uid=Convert.ToUInt32(target["UID"]);
       DataRow metadata=TargetWorkflow.Metadata(workspace.Data,activeList,uid);
       string state=TargetWorkflow.Get(metadata,"Status","Watching");
       // Only rows whose archived state matches the current Active/Archived toggle are kept.
@@ -37,18 +37,18 @@ internal partial class LiveScout : Form {
       DataRow player=FindPlayer(uid);
       // A stored target whose metadata no longer matches the loaded player is treated as
       // unavailable, so its stored name and position are shown instead of another player's data.
-      if(!TargetWorkflow.Matches(shortlist,metadata,player)) player=null;
+      if(!TargetWorkflow.Matches(target,metadata,player)) player=null;
       var data=DecisionData(player);
       // Priority is clamped to 0..4 so it can index Priorities whatever value is stored.
       int priority=Math.Max(0,Math.Min(4,TargetWorkflow.Priority(metadata)));
       DataRow row=targetData.NewRow();
-      row["UID"]=uid; row["Player"]=data==null?Convert.ToString(shortlist["PlayerName"]):data.Name;
+      row["UID"]=uid; row["Player"]=data==null?Convert.ToString(target["PlayerName"]):data.Name;
       // The table shows the label for the clamped priority. For ordering, priority 0 becomes 5, so
       // it sorts after 1 to 4 and, since ranking counts order 2 or lower as high, never counts as
       // high.
       row["Priority"]=TargetWorkflow.Priorities[priority]; row["Priority order"]=priority==0?5:priority;
       row["Status"]=state; row["Tags"]=TargetWorkflow.Get(metadata,"Tags","");
-      row["Note"]=shortlist["Note"]; row["Added from"]=TargetWorkflow.Get(metadata,"Source","Legacy target · source unknown");
+      row["Note"]=target["Note"]; row["Added from"]=TargetWorkflow.Get(metadata,"Source","Legacy target · source unknown");
       row["Squad need"]=TargetWorkflow.Get(metadata,"Need","");
       row["Position"]=data==null?TargetWorkflow.Get(metadata,"Position",""):data.Position;
       row["Position group"]=TargetWorkflow.Primary(Convert.ToString(row["Position"]));
@@ -224,9 +224,9 @@ internal partial class LiveScout : Form {
   }
   DataRow AvailableTarget(uint id) {
     // Targets rows are found by the (list, UID) key.
-    if(workspace==null) return null; DataRow shortlist=workspace.Data.Tables["Targets"].Rows.Find(new object[]{activeList,id});
+    if(workspace==null) return null; DataRow target=workspace.Data.Tables["Targets"].Rows.Find(new object[]{activeList,id});
     DataRow metadata=TargetWorkflow.Metadata(workspace.Data,activeList,id); DataRow player=FindPlayer(id);
-    return shortlist!=null && TargetWorkflow.Matches(shortlist,metadata,player)?player:null;
+    return target!=null && TargetWorkflow.Matches(target,metadata,player)?player:null;
   }
   void OpenTargetProfile(uint id) { DataRow player=AvailableTarget(id); if(player!=null) OpenPlayerProfile(player); else MessageBox.Show(this,"PLAYER UNAVAILABLE IN CURRENT SAVE\nThe record is retained. You can edit, archive or remove it.","Shortlist target"); RefreshDecisionPages(); }
   void CompareSelectedTargets() {
