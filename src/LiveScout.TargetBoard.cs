@@ -232,14 +232,14 @@ internal partial class LiveScout : Form {
   void CompareSelectedTargets() {
     // Compare takes only two or three selected rows, so it works only in Table view, where a grid
     // exists.
-    var ids=SelectedTargetIds(); if(ids.Count<2 || ids.Count>3) { MessageBox.Show(this,"Select two or three loaded targets in Table view."); return; }
+    var ids=SelectedTargetIds(); if(ids.Count<2 || ids.Count>CompareSelection.Maximum) { MessageBox.Show(this,"Select two or three loaded targets in Table view."); return; }
     var rows=new List<DataRow>(); foreach(uint id in ids) { DataRow player=AvailableTarget(id); if(player==null) { MessageBox.Show(this,"A selected player is unavailable in this save."); return; } rows.Add(player); }
     decisionSelection.Clear(); AddComparePlayers(rows,true);
   }
   void Compare() { CompareRows(SelectedPlayers()); }
   void CompareRows(List<DataRow> rows) {
     // The rows replace whatever the tray held, as for targets; one row or more than three is refused.
-    if(rows.Count<2 || rows.Count>3) { MessageBox.Show(this,"Select two or three players to compare.","Player Compare"); return; }
+    if(rows.Count<2 || rows.Count>CompareSelection.Maximum) { MessageBox.Show(this,"Select two or three players to compare.","Player Compare"); return; }
     decisionSelection.Clear(); AddComparePlayers(rows,true);
   }
   void CommitTargetEdit(List<uint> ids, int? priority, string state, string note, string tags) {
