@@ -113,7 +113,7 @@ internal partial class LiveScout : Form {
     // context menu through its Disposed handler. targetGrid is reset so selection lookups never
     // reach a disposed grid.
     targetBody.SuspendLayout(); while(targetBody.Controls.Count>0) targetBody.Controls[0].Dispose(); targetGrid=null;
-    int high=0,age=0; double ageSum=0; var groups=new HashSet<string>();
+    int high=0,withAge=0; double ageSum=0; var groups=new HashSet<string>();
     foreach(DataRowView row in targetData.DefaultView) {
       // Priority order 1 and 2 count as high / must sign. Priority 0 was moved to 5, so it is
       // never counted.
@@ -121,9 +121,9 @@ internal partial class LiveScout : Form {
       groups.Add(Convert.ToString(row["Position group"]));
       // Rows with no age are left out of the average. If no row has an age, the average shows a
       // dash instead of dividing by zero.
-      if(!row.Row.IsNull("Age")) { age++; ageSum+=Convert.ToInt32(row["Age"]); }
+      if(!row.Row.IsNull("Age")) { withAge++; ageSum+=Convert.ToInt32(row["Age"]); }
     }
-    targetSummary.Text=targetData.DefaultView.Count+" TARGETS     "+high+" HIGH / MUST SIGN     "+groups.Count+" POSITION GROUPS     AVG AGE "+(age==0?"—":(ageSum/age).ToString("0.0"))+
+    targetSummary.Text=targetData.DefaultView.Count+" TARGETS     "+high+" HIGH / MUST SIGN     "+groups.Count+" POSITION GROUPS     AVG AGE "+(withAge==0?"—":(ageSum/withAge).ToString("0.0"))+
       "\r\n"+(workspace==null?"Choose the save workspace to load your existing lists.":workspace.Name+" · "+savedLists.SelectedItem+" · "+(targetArchive?"Archived":"Active")+" · ranking: user priority, then complete active-role fit. Primary listed position used once per player.");
     if(targetData.DefaultView.Count==0) { targetBody.Controls.Add(TextSection("NO MATCHING TARGETS", workspace==null?"Choose the workspace for this FM save. Your existing lists and notes remain stored.":"Shortlist players from Search, Discover, Squad or Profile. Check Active/Archived or reset filters if targets are hidden.",accent)); targetBody.ResumeLayout(); return; }
     if(targetPresentation=="Table") {
