@@ -208,7 +208,7 @@ internal partial class LiveScout : Form {
     var state=DecisionChoice(TargetWorkflow.Statuses,235); state.SelectedItem=Convert.ToString(target["Status"]);
     // A status change is saved at once. If that fails, the pages are refreshed so the drop-down
     // shows the stored status again.
-    state.SelectedIndexChanged+=delegate{try{var one=new List<uint>(){id}; CommitTargetEdit(one,null,Convert.ToString(state.SelectedItem),null,null);}catch(Exception ex){FeatureError(ex);RefreshDecisionPages();}};
+    state.SelectedIndexChanged+=delegate{try{CommitTargetEdit(new List<uint>{id},null,Convert.ToString(state.SelectedItem),null,null);}catch(Exception ex){FeatureError(ex);RefreshDecisionPages();}};
     card.Controls.Add(state,0,3);
     var actions=DecisionBar(); actions.Controls.Add(DecisionButton("Profile",70,delegate{OpenTargetProfile(id);}));
     actions.Controls.Add(DecisionButton("Compare",78,delegate{DataRow available=AvailableTarget(id); if(available!=null) AddComparePlayers(new List<DataRow>{available},true);}));
