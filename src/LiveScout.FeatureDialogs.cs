@@ -32,7 +32,7 @@ internal partial class LiveScout : Form
             TextBox tags = new TextBox { Dock = DockStyle.Fill, MaxLength = 1000 }, note = new TextBox { Multiline = true, Dock = DockStyle.Fill, ScrollBars = ScrollBars.Vertical, MaxLength = 12000 };
             // The Targets row is looked up by the (active list, target id) key, and only the first
             // id is used; its note is shown only when a single target is edited.
-            DataRow metadata = workspace.Data.Tables["Targets"].Rows.Find(new object[] { activeList, ids[0] });
+            DataRow target = workspace.Data.Tables["Targets"].Rows.Find(new object[] { activeList, ids[0] });
             DataRow meta = TargetWorkflow.Metadata(workspace.Data, activeList, ids[0]);
             if (ids.Count == 1)
             {
@@ -41,7 +41,7 @@ internal partial class LiveScout : Form
                 priority.SelectedIndex = Math.Max(0, Math.Min(4, TargetWorkflow.Priority(meta))) + 1;
                 state.SelectedItem = TargetWorkflow.Get(meta, "Status", "Watching");
                 tags.Text = TargetWorkflow.Get(meta, "Tags", "");
-                note.Text = Convert.ToString(metadata["Note"]);
+                note.Text = Convert.ToString(target["Note"]);
             }
             else { tags.Enabled = true; note.Enabled = false; note.Text = "Bulk edits preserve individual notes. Enter tags to append to each target; existing tags are kept."; }
             content.Controls.Add(CardLabel("Priority", 10, muted, false), 0, 0); content.Controls.Add(priority, 1, 0);
