@@ -330,7 +330,7 @@ partial class LiveScout : Form {
     // The weights are copied so the comparison keeps using the model as it was when the dialog
     // opened.
     Dictionary<string,int> weights=new Dictionary<string,int>(model);
-    string saved=Convert.ToString(role.SelectedItem);
+    string roleName=Convert.ToString(role.SelectedItem);
     RecruitmentLogic.Result reference=RecruitmentLogic.Role(Values(starter), weights);
     // The 99.999 threshold gives floating-point tolerance for "100% coverage". A starter missing
     // any weighted attribute would make every gain meaningless.
@@ -344,7 +344,7 @@ partial class LiveScout : Form {
     var candidates=new List<DataRow>(); foreach (DataRowView view in table.DefaultView) candidates.Add(view.Row);
     FlowLayoutPanel root, actions; Panel content;
     using (Form dialog=FeatureDialog("Squad upgrade finder", new Size(960, 620), 110, out root, out content, out actions)) {
-      root.Controls.Add(Note("Replace "+starter["Name"]+" | "+saved+" | starter score "+Math.Round(reference.Score,1)+"/100. Only positive gains with complete weighted attributes are shown. Other active filters apply; name, club and similarity searches were cleared.", 915, 66));
+      root.Controls.Add(Note("Replace "+starter["Name"]+" | "+roleName+" | starter score "+Math.Round(reference.Score,1)+"/100. Only positive gains with complete weighted attributes are shown. Other active filters apply; name, club and similarity searches were cleared.", 915, 66));
       CheckBox samePosition=new CheckBox(); samePosition.Text="Require a shared listed position"; samePosition.Checked=true; samePosition.ForeColor=text; samePosition.Width=400; root.Controls.Add(samePosition);
       DataTable results=new DataTable(); results.Columns.Add("UID",typeof(uint)); results.Columns.Add("Player"); results.Columns.Add("Club"); results.Columns.Add("Age",typeof(int)); results.Columns.Add("Role fit",typeof(double)); results.Columns.Add("Gain",typeof(double)); results.Columns.Add("CA change");
       foreach (string name in Schema.AttrNames) results.Columns.Add("Change: "+name);
