@@ -264,7 +264,7 @@ internal partial class LiveScout : Form
             ComboBox job = new ComboBox();
             ComboBox availability = new ComboBox();
             ComboBox attribute = new ComboBox();
-            NumericUpDown careerAbility = DraftNumber(0, 200, 0);
+            NumericUpDown currentAbility = DraftNumber(0, 200, 0);
             NumericUpDown potential = DraftNumber(0, 200, 0);
             NumericUpDown minimum = DraftNumber(0, 20, 0);
             SetCombo(job, new object[] {"Any job"});
@@ -273,7 +273,7 @@ internal partial class LiveScout : Form
             AddField(panel, "Staff name or club", query, 235);
             AddField(panel, "Current job", job, 170);
             AddField(panel, "Availability", availability, 150);
-            AddField(panel, "Min CA", careerAbility, 85);
+            AddField(panel, "Min CA", currentAbility, 85);
             AddField(panel, "Min PA", potential, 85);
             AddField(panel, "Attribute", attribute, 215);
             AddField(panel, "Min rating", minimum, 85);
@@ -326,7 +326,7 @@ internal partial class LiveScout : Form
                 if (job.SelectedIndex > 0) clauses.Add("Job = '" + Convert.ToString(job.SelectedItem).Replace("'", "''") + "'");
                 if (availability.SelectedIndex > 0) clauses.Add("Availability = '" +
                     Convert.ToString(availability.SelectedItem).Replace("'", "''") + "'");
-                if (careerAbility.Value > 0) clauses.Add("CA >= " + careerAbility.Value);
+                if (currentAbility.Value > 0) clauses.Add("CA >= " + currentAbility.Value);
                 if (potential.Value > 0) clauses.Add("PA >= " + potential.Value);
                 // The attribute name is bracketed because column names may contain spaces. A value
                 // of zero on any numeric control means no requirement. With no clauses, the filter
@@ -339,7 +339,7 @@ internal partial class LiveScout : Form
             query.TextChanged += delegate { filter(); };
             foreach (ComboBox combo in new[] {job, availability, attribute})
                 combo.SelectedIndexChanged += delegate { filter(); };
-            foreach (NumericUpDown range in new[] {careerAbility, potential, minimum})
+            foreach (NumericUpDown range in new[] {currentAbility, potential, minimum})
                 range.ValueChanged += delegate { filter(); };
             Button scan = new Button();
             Button close = new Button();
