@@ -153,15 +153,14 @@ internal partial class LiveScout : Form
             if (active && grid.Columns["Discover score"].DisplayIndex != 3)
                 grid.Columns["Discover score"].DisplayIndex = 3;
         }
+
+        // Assigning a later DisplayIndex shifts the earlier columns. If Name has moved off 1,
+        // each column is moved to 0 in reverse order, which leaves Saved 0, Name 1, Discovery
+        // 2 and Discover score 3.
+        if (active && grid.Columns["Name"].DisplayIndex != 1)
         {
-            // Assigning a later DisplayIndex shifts the earlier columns. If Name has moved off 1,
-            // each column is moved to 0 in reverse order, which leaves Saved 0, Name 1, Discovery
-            // 2 and Discover score 3.
-            if (active && grid.Columns["Name"].DisplayIndex != 1)
-            {
-                foreach (var c in new[] { "Discover score", "Discovery", "Name", "Saved" })
-                    if (grid.Columns[c].DisplayIndex != 0) grid.Columns[c].DisplayIndex = 0;
-            }
+            foreach (var c in new[] { "Discover score", "Discovery", "Name", "Saved" })
+                if (grid.Columns[c].DisplayIndex != 0) grid.Columns[c].DisplayIndex = 0;
         }
     }
 
