@@ -484,13 +484,13 @@ internal partial class LiveScout : Form
     {
         if (IsDisposed || table == null) return;
         if (squadScan != null) squadScan.Cancelled = true;
-        DataTable lineage = new DataTable();
-        lineage.Columns.Add("UID", typeof(uint));
-        lineage.Columns.Add("CA", typeof(int));
-        lineage.Columns.Add("PA", typeof(int));
+        DataTable copy = new DataTable();
+        copy.Columns.Add("UID", typeof(uint));
+        copy.Columns.Add("CA", typeof(int));
+        copy.Columns.Add("PA", typeof(int));
         foreach (DataRow row in table.Rows)
-            lineage.Rows.Add(row["UID"], row["CA"], row["PA"]);
-        Snapshot input = new Snapshot { Table = lineage, Summary = snapshot.Summary, Pid = snapshot.Pid, Build = snapshot.Build };
+            copy.Rows.Add(row["UID"], row["CA"], row["PA"]);
+        Snapshot input = new Snapshot { Table = copy, Summary = snapshot.Summary, Pid = snapshot.Pid, Build = snapshot.Build };
         squadSnapshot = snapshot;
         // The lease ties this scan to the current table, with a two-minute span. Its Check is
         // given the current UTC time during the read. Every callback tests that squadScan is still
