@@ -1,15 +1,10 @@
 using System;
-using System.IO.Compression;
 using System.Data;
 using System.Collections.Generic;
 using System.Drawing;
-using System.Security.Cryptography;
 using System.ComponentModel;
 using System.Windows.Forms;
-using System.Linq;
 using System.Drawing.Drawing2D;
-using System.Security.Cryptography.X509Certificates;
-using System.Text.RegularExpressions;
 
 partial class LiveScout : Form {
     LiveScout() {

@@ -2,9 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Data;
 using System.Drawing;
-using System.Drawing.Imaging;
-using System.Drawing.Text;
-using System.Linq;
 using System.Windows.Forms;
 
 partial class LiveScout {

@@ -1,12 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.Data;
-using System.Drawing.Text;
-using System.Drawing.Imaging;
 using System.Globalization;
-using System.Linq;
 using System.Windows.Forms;
-using System.Web.Script.Serialization;
 
 internal partial class LiveScout : Form {
   void BuildTargetData() {
