@@ -194,7 +194,7 @@ partial class LiveScout : Form {
   {
     var view=EditGrid(data);
     view.ReadOnly=true;
-    view.CellFormatting += new DataGridViewCellFormattingEventHandler(GenderCell);
+    view.CellFormatting += GenderCell;
     return view;
   }
 
