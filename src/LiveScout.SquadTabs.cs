@@ -225,7 +225,7 @@ partial class LiveScout {
             List<string> supported = new List<string>();
             // Successor matching uses reference identity, not equality, so only the same
             // SquadPlayer instance counts.
-            foreach (SquadPositionAnalysis position in squadReport.Positions) if ((object)position.Successor == (object)player) supported.Add(position.Position.Id);
+            foreach (SquadPositionAnalysis position in squadReport.Positions) if (position.Successor == player) supported.Add(position.Position.Id);
             table.Rows.Add(player.Player.Id, player.Player.Name, pathway, player.Player.Age.HasValue ? (object)player.Player.Age.Value : DBNull.Value,
                 player.Player.CA, player.Player.PA, player.Player.Gap, (supported.Count > 0 ? "Potential successor: " + string.Join(", ", supported.ToArray()) : "PA meets squad baseline") + (pathway.Contains("loan") ? "; at least two stronger seniors in every qualifying group" : "; potential is not a guarantee"));
             developmentIds.Add(player.Player.Id);
