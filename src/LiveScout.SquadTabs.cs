@@ -31,7 +31,7 @@ partial class LiveScout {
         // Tab pages are removed one at a time and disposed after removal. Clearing the collection
         // would leave the old pages and their child controls undisposed, and every refresh builds
         // a full new set.
-        while (squadTabs.TabPages.Count > 0) { System.Windows.Forms.TabPage stale = squadTabs.TabPages[0]; squadTabs.TabPages.RemoveAt(0); stale.Dispose(); }
+        while (squadTabs.TabPages.Count > 0) { TabPage stale = squadTabs.TabPages[0]; squadTabs.TabPages.RemoveAt(0); stale.Dispose(); }
         while (squadStats.Controls.Count > 0) squadStats.Controls[0].Dispose();
         // Without a report, the stats strip shows one label spanning all five tile columns instead
         // of metric tiles.
@@ -46,7 +46,7 @@ partial class LiveScout {
                         ? "Reading players from Football Manager. Large databases can take longer. Squad detection starts after players are available."
                         : "Open Football Manager with a save loaded, then choose Reload from FM on Players.")
                     : squadScanMessage + "\r\n\r\nYour player database is ready. You can search, shortlist, compare and export while this optional check runs.";
-                System.Windows.Forms.TabPage loading = SquadTab("Squad connection");
+                TabPage loading = SquadTab("Squad connection");
                 loading.Controls.Add(TextSection(status, detail, accent));
                 squadStats.Controls.Add(CardLabel(table == null ? "Waiting for a validated player snapshot." : "Players ready · squad check runs separately.", 10, muted, false), 0, 0);
                 squadStats.SetColumnSpan(squadStats.Controls[0], 5); return;
@@ -60,7 +60,7 @@ partial class LiveScout {
                     : managedSquad == null
                         ? "Several employed human managers were detected. Select the manager and club you want to analyse."
                         : "No loaded current senior-team records are available for this manager.";
-            System.Windows.Forms.TabPage unavailable = SquadTab("Squad connection");
+            TabPage unavailable = SquadTab("Squad connection");
             unavailable.Controls.Add(TextSection("SQUAD ANALYSIS UNAVAILABLE", message + "\r\n\r\nPlayer search, shortlists, comparisons and CSV exports are available. If you manage a club, pause FM and choose Retry squad. A save with no employed human manager has no managed squad to detect. Diagnostics contains the technical details.", accent));
             squadStats.Controls.Add(CardLabel("No squad score is calculated without validated membership.", 10, muted, false), 0, 0);
             squadStats.SetColumnSpan(squadStats.Controls[0], 5); return;
@@ -77,7 +77,7 @@ partial class LiveScout {
         // extending both arrays and this bound.
         for (int i = 0; i < 5; i++) {
             LensMetricTile tile = new LensMetricTile();
-            tile.Dock = System.Windows.Forms.DockStyle.Fill; tile.Margin = new System.Windows.Forms.Padding(0, 0, 8, 8);
+            tile.Dock = DockStyle.Fill; tile.Margin = new Padding(0, 0, 8, 8);
             tile.Caption = captions[i]; tile.Value = values[i]; squadStats.Controls.Add(tile, i, 0);
         }
         premiumTips.SetToolTip(squadStats, "CA/PA are database values. Strength combines starter quality, depth, shared positional coverage and age balance; it is not average CA.");
@@ -91,34 +91,34 @@ partial class LiveScout {
         if (selected >= 0 && selected < squadTabs.TabPages.Count) squadTabs.SelectedIndex = selected;
         UpdateSquadSearchBar();
     }
-    private System.Windows.Forms.TabPage SquadTab(string title) {
-        System.Windows.Forms.TabPage page = new System.Windows.Forms.TabPage(title); page.BackColor = navy; page.ForeColor = text; page.Padding = new System.Windows.Forms.Padding(9);
+    private TabPage SquadTab(string title) {
+        TabPage page = new TabPage(title); page.BackColor = navy; page.ForeColor = text; page.Padding = new Padding(9);
         squadTabs.TabPages.Add(page); return page;
     }
-    private void BuildSquadOverview(System.Windows.Forms.TabPage page) {
-        System.Windows.Forms.TableLayoutPanel panel = new System.Windows.Forms.TableLayoutPanel();
-        panel.Dock = System.Windows.Forms.DockStyle.Fill; panel.ColumnCount = 2;
-        panel.ColumnStyles.Add(new System.Windows.Forms.ColumnStyle(System.Windows.Forms.SizeType.Percent, 64f));
-        panel.ColumnStyles.Add(new System.Windows.Forms.ColumnStyle(System.Windows.Forms.SizeType.Percent, 36f));
+    private void BuildSquadOverview(TabPage page) {
+        TableLayoutPanel panel = new TableLayoutPanel();
+        panel.Dock = DockStyle.Fill; panel.ColumnCount = 2;
+        panel.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 64f));
+        panel.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 36f));
         panel.RowCount = 2;
         // The header row is taller for a partial squad, which has an extra coverage sentence.
-        panel.RowStyles.Add(new System.Windows.Forms.RowStyle(System.Windows.Forms.SizeType.Absolute, PartialSquad ? 90f : 55f));
-        panel.RowStyles.Add(new System.Windows.Forms.RowStyle(System.Windows.Forms.SizeType.Percent, 100f));
+        panel.RowStyles.Add(new RowStyle(SizeType.Absolute, PartialSquad ? 90f : 55f));
+        panel.RowStyles.Add(new RowStyle(SizeType.Percent, 100f));
         // This method reads managedSquad and squadReport without null checks. It is only called
         // from UpdateSquadView after squadReport is known to be non-null.
-        System.Windows.Forms.Label note = CardLabel(managedSquad.Club + " · " + managedSquad.Manager + " · snapshot " + (loadedGameDate.HasValue ? loadedGameDate.Value.ToString("dd MMM yyyy") : "date unavailable") + "\n" +
+        Label note = CardLabel(managedSquad.Club + " · " + managedSquad.Manager + " · snapshot " + (loadedGameDate.HasValue ? loadedGameDate.Value.ToString("dd MMM yyyy") : "date unavailable") + "\n" +
             (PartialSquad ? SquadCoverage.Describe(squadReport.Senior.Count, managedSquad.MissingSenior, managedSquad.MissingInternal) + ". Missing records are excluded. Depth, gaps and recruitment priorities may change when coverage improves. " : (squadReport.Senior.Count < 11 ? "Limited loaded squad: strength and baseline are provisional. " : "")) +
             "Experimental squad adapter. No tactic detected. All ten position groups are advisory; use Ignore for groups your system does not use. Availability and registration are unknown.", 9, muted, false);
         panel.Controls.Add(note, 0, 0); panel.SetColumnSpan(note, 2); page.Controls.Add(panel);
-        System.Windows.Forms.TableLayoutPanel leftPanel = new System.Windows.Forms.TableLayoutPanel();
-        leftPanel.Dock = System.Windows.Forms.DockStyle.Fill; leftPanel.ColumnCount = 1;
-        leftPanel.ColumnStyles.Add(new System.Windows.Forms.ColumnStyle(System.Windows.Forms.SizeType.Percent, 100f));
+        TableLayoutPanel leftPanel = new TableLayoutPanel();
+        leftPanel.Dock = DockStyle.Fill; leftPanel.ColumnCount = 1;
+        leftPanel.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100f));
         leftPanel.RowCount = 2;
-        leftPanel.RowStyles.Add(new System.Windows.Forms.RowStyle(System.Windows.Forms.SizeType.Percent, 65f));
-        leftPanel.RowStyles.Add(new System.Windows.Forms.RowStyle(System.Windows.Forms.SizeType.Percent, 35f));
+        leftPanel.RowStyles.Add(new RowStyle(SizeType.Percent, 65f));
+        leftPanel.RowStyles.Add(new RowStyle(SizeType.Percent, 35f));
         panel.Controls.Add(leftPanel, 0, 1);
-        System.Windows.Forms.FlowLayoutPanel map = new System.Windows.Forms.FlowLayoutPanel();
-        map.Dock = System.Windows.Forms.DockStyle.Fill; map.AutoScroll = true; map.WrapContents = true; map.Margin = new System.Windows.Forms.Padding(0, 0, 7, 8);
+        FlowLayoutPanel map = new FlowLayoutPanel();
+        map.Dock = DockStyle.Fill; map.AutoScroll = true; map.WrapContents = true; map.Margin = new Padding(0, 0, 7, 8);
         foreach (SquadPositionAnalysis position in squadReport.Positions) {
             LensSquadCard entry = new LensSquadCard(); entry.Analysis = position; entry.AccessibleName = position.Position.Title + " " + position.Status;
             // Errors raised when opening a position are passed to FeatureError instead of escaping
@@ -133,36 +133,36 @@ partial class LiveScout {
         map.SizeChanged += delegate {
             float scale = DeviceDpiSafe();
             int columnCount = map.ClientSize.Width >= 1000f * scale ? 5 : 2;
-            int cardWidth = Math.Max(180, (map.ClientSize.Width - System.Windows.Forms.SystemInformation.VerticalScrollBarWidth) / columnCount - 12);
+            int cardWidth = Math.Max(180, (map.ClientSize.Width - SystemInformation.VerticalScrollBarWidth) / columnCount - 12);
 
-            foreach (System.Windows.Forms.Control control in map.Controls) control.Size = new System.Drawing.Size(cardWidth, (int)(118 * scale));
+            foreach (Control control in map.Controls) control.Size = new Size(cardWidth, (int)(118 * scale));
         };
         leftPanel.Controls.Add(map, 0, 0);
         leftPanel.Controls.Add(TextSection("ObtaVo recruitment plan", Lines(squadReport.Plan, "No active recruitment priorities. Review ignored position groups and the depth chart.") +
             "\r\n\r\nBalance: " + squadReport.Young + " U23 · " + squadReport.Prime + " prime (23–29) · " + squadReport.Older + " age 30+ · " + squadReport.UnknownAge + " unknown age. Season is not mapped; snapshot date is shown instead.", accent), 0, 1);
-        System.Windows.Forms.TableLayoutPanel priorityPanel = new System.Windows.Forms.TableLayoutPanel();
-        priorityPanel.Dock = System.Windows.Forms.DockStyle.Fill; priorityPanel.ColumnCount = 1; priorityPanel.RowCount = 2;
-        priorityPanel.RowStyles.Add(new System.Windows.Forms.RowStyle(System.Windows.Forms.SizeType.Absolute, 30f));
-        priorityPanel.RowStyles.Add(new System.Windows.Forms.RowStyle(System.Windows.Forms.SizeType.Percent, 100f));
+        TableLayoutPanel priorityPanel = new TableLayoutPanel();
+        priorityPanel.Dock = DockStyle.Fill; priorityPanel.ColumnCount = 1; priorityPanel.RowCount = 2;
+        priorityPanel.RowStyles.Add(new RowStyle(SizeType.Absolute, 30f));
+        priorityPanel.RowStyles.Add(new RowStyle(SizeType.Percent, 100f));
         priorityPanel.Controls.Add(CardLabel("RECRUITMENT PRIORITIES", 11, accent, true), 0, 0);
-        System.Windows.Forms.FlowLayoutPanel priorities = new System.Windows.Forms.FlowLayoutPanel();
-        priorities.Dock = System.Windows.Forms.DockStyle.Fill; priorities.FlowDirection = System.Windows.Forms.FlowDirection.TopDown; priorities.WrapContents = false; priorities.AutoScroll = true;
+        FlowLayoutPanel priorities = new FlowLayoutPanel();
+        priorities.Dock = DockStyle.Fill; priorities.FlowDirection = FlowDirection.TopDown; priorities.WrapContents = false; priorities.AutoScroll = true;
         int rank = 0;
         foreach (SquadPositionAnalysis position in squadReport.Priorities) {
-            System.Windows.Forms.Button button = new System.Windows.Forms.Button();
+            Button button = new Button();
             // Rank is 1-based and follows the order of squadReport.Priorities. Need is rounded to
             // a whole number for display.
             SetupButton(button, (++rank) + ". " + position.Position.Id + " · " + position.Status + " · " + position.EffectiveNeed.ToString("0") + "\n" + position.Recommendation + (position.UserPriority == "Lower" ? " · lowered" : ""), 280, delegate { OpenSquadPosition(position); });
-            button.Height = 68; button.ForeColor = SquadColour(position.Status); button.TextAlign = ContentAlignment.MiddleLeft; button.Margin = new System.Windows.Forms.Padding(0, 0, 8, 8);
+            button.Height = 68; button.ForeColor = SquadColour(position.Status); button.TextAlign = ContentAlignment.MiddleLeft; button.Margin = new Padding(0, 0, 8, 8);
             priorities.Controls.Add(button);
         }
         // Priority buttons stretch to the list width minus the scrollbar and an 8 px margin, never
         // narrower than 180 px.
-        priorities.SizeChanged += delegate { foreach (System.Windows.Forms.Control control in priorities.Controls) control.Width = Math.Max(180, priorities.ClientSize.Width - System.Windows.Forms.SystemInformation.VerticalScrollBarWidth - 8); };
+        priorities.SizeChanged += delegate { foreach (Control control in priorities.Controls) control.Width = Math.Max(180, priorities.ClientSize.Width - SystemInformation.VerticalScrollBarWidth - 8); };
         priorityPanel.Controls.Add(priorities, 0, 1); panel.Controls.Add(priorityPanel, 1, 1);
     }
-    private System.Data.DataTable SquadOptionsTable(SquadPositionAnalysis position) {
-        System.Data.DataTable table = new System.Data.DataTable(); table.Columns.Add("UID", typeof(uint)); table.Columns.Add("Player"); table.Columns.Add("Rank", typeof(int));
+    private DataTable SquadOptionsTable(SquadPositionAnalysis position) {
+        DataTable table = new DataTable(); table.Columns.Add("UID", typeof(uint)); table.Columns.Add("Player"); table.Columns.Add("Rank", typeof(int));
         foreach (string name in new[] { "Age", "CA", "PA", "Growth", "Familiarity" }) table.Columns.Add(name, typeof(int));
         table.Columns.Add("Role fit", typeof(double));
         int ordinal = 0;
@@ -171,34 +171,34 @@ partial class LiveScout {
         foreach (SquadPlayer candidate in position.Options) table.Rows.Add(candidate.Player.Id, candidate.Player.Name, ++ordinal, candidate.Player.Age.HasValue ? (object)candidate.Player.Age.Value : DBNull.Value, candidate.Player.CA, candidate.Player.PA, candidate.Player.Gap, candidate.FamiliarityFor(position.Position), SquadAnalysisService.Fit(candidate, position.Role).HasValue ? (object)SquadAnalysisService.Fit(candidate, position.Role).Value : DBNull.Value);
         return table;
     }
-    private System.Windows.Forms.DataGridView SquadGrid(System.Data.DataTable data) {
-        System.Windows.Forms.DataGridView grid = ReadGrid(data); grid.MultiSelect = true; grid.AllowUserToOrderColumns = true; grid.AutoSizeColumnsMode = System.Windows.Forms.DataGridViewAutoSizeColumnsMode.None;
+    private DataGridView SquadGrid(DataTable data) {
+        DataGridView grid = ReadGrid(data); grid.MultiSelect = true; grid.AllowUserToOrderColumns = true; grid.AutoSizeColumnsMode = DataGridViewAutoSizeColumnsMode.None;
         // Only double columns get a one-decimal format. Other columns use width rules: Player 220,
         // other strings 180, numbers 90.
-        foreach (System.Windows.Forms.DataGridViewColumn column in grid.Columns) { column.SortMode = System.Windows.Forms.DataGridViewColumnSortMode.Automatic; column.Width = column.Name == "Player" ? 220 : (column.ValueType == typeof(string) ? 180 : 90); if (column.ValueType == typeof(double)) column.DefaultCellStyle.Format = "0.0"; }
+        foreach (DataGridViewColumn column in grid.Columns) { column.SortMode = DataGridViewColumnSortMode.Automatic; column.Width = column.Name == "Player" ? 220 : (column.ValueType == typeof(string) ? 180 : 90); if (column.ValueType == typeof(double)) column.DefaultCellStyle.Format = "0.0"; }
         // UID stays bound but hidden. Click and selection handlers read it to look up the full
         // player row.
         grid.Columns["UID"].Visible = false;
-        grid.CellMouseClick += delegate(object sender, System.Windows.Forms.DataGridViewCellMouseEventArgs e) {
+        grid.CellMouseClick += delegate(object sender, DataGridViewCellMouseEventArgs e) {
             // Only a plain left click on a Player cell opens a profile. Header clicks (index -1)
             // and clicks with modifiers, used for multi-select, are ignored.
-            if (e.Button != System.Windows.Forms.MouseButtons.Left || e.RowIndex < 0 || e.ColumnIndex < 0 || ModifierKeys != Keys.None || grid.Columns[e.ColumnIndex].Name != "Player") return;
-            System.Data.DataRowView bound = grid.Rows[e.RowIndex].DataBoundItem as System.Data.DataRowView;
+            if (e.Button != MouseButtons.Left || e.RowIndex < 0 || e.ColumnIndex < 0 || ModifierKeys != Keys.None || grid.Columns[e.ColumnIndex].Name != "Player") return;
+            DataRowView bound = grid.Rows[e.RowIndex].DataBoundItem as DataRowView;
             // The lookup goes by UID into the player database. Rows not found there, or whose
             // profile data is not current, do not open.
-            System.Data.DataRow row = bound == null ? null : FindPlayer((uint)bound["UID"]);
+            DataRow row = bound == null ? null : FindPlayer((uint)bound["UID"]);
             if (row != null && CurrentProfileData(row)) OpenPlayerProfile(row);
         };
         return grid;
     }
-    private void BuildSquadDepth(System.Windows.Forms.TabPage page) {
-        System.Windows.Forms.TableLayoutPanel panel = new System.Windows.Forms.TableLayoutPanel(); panel.Dock = System.Windows.Forms.DockStyle.Fill; panel.ColumnCount = 1; panel.ColumnStyles.Add(new System.Windows.Forms.ColumnStyle(System.Windows.Forms.SizeType.Percent, 100f)); panel.RowCount = 3; panel.RowStyles.Add(new System.Windows.Forms.RowStyle(System.Windows.Forms.SizeType.Absolute, 40f)); panel.RowStyles.Add(new System.Windows.Forms.RowStyle(System.Windows.Forms.SizeType.Absolute, 105f)); panel.RowStyles.Add(new System.Windows.Forms.RowStyle(System.Windows.Forms.SizeType.Percent, 100f));
-        System.Windows.Forms.FlowLayoutPanel controls = new System.Windows.Forms.FlowLayoutPanel(); controls.Dock = System.Windows.Forms.DockStyle.Fill; controls.WrapContents = false;
-        System.Windows.Forms.ComboBox selector = new System.Windows.Forms.ComboBox(); selector.DropDownStyle = System.Windows.Forms.ComboBoxStyle.DropDownList; selector.Width = 290; selector.BackColor = LiveScout.panel; selector.ForeColor = text; foreach (SquadPositionAnalysis position in squadReport.Positions) selector.Items.Add(position.Position.Title);
-        System.Windows.Forms.Button button = new System.Windows.Forms.Button(); SetupButton(button, "Position detail / targets", 200, delegate { if (selector.SelectedIndex >= 0) OpenSquadPosition(squadReport.Positions[selector.SelectedIndex]); });
+    private void BuildSquadDepth(TabPage page) {
+        TableLayoutPanel panel = new TableLayoutPanel(); panel.Dock = DockStyle.Fill; panel.ColumnCount = 1; panel.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100f)); panel.RowCount = 3; panel.RowStyles.Add(new RowStyle(SizeType.Absolute, 40f)); panel.RowStyles.Add(new RowStyle(SizeType.Absolute, 105f)); panel.RowStyles.Add(new RowStyle(SizeType.Percent, 100f));
+        FlowLayoutPanel controls = new FlowLayoutPanel(); controls.Dock = DockStyle.Fill; controls.WrapContents = false;
+        ComboBox selector = new ComboBox(); selector.DropDownStyle = ComboBoxStyle.DropDownList; selector.Width = 290; selector.BackColor = LiveScout.panel; selector.ForeColor = text; foreach (SquadPositionAnalysis position in squadReport.Positions) selector.Items.Add(position.Position.Title);
+        Button button = new Button(); SetupButton(button, "Position detail / targets", 200, delegate { if (selector.SelectedIndex >= 0) OpenSquadPosition(squadReport.Positions[selector.SelectedIndex]); });
         controls.Controls.Add(selector); controls.Controls.Add(button); panel.Controls.Add(controls, 0, 0);
-        System.Windows.Forms.Label summary = CardLabel("", 10, muted, false); panel.Controls.Add(summary, 0, 1);
-        System.Windows.Forms.Panel gridHost = new System.Windows.Forms.Panel(); gridHost.Dock = System.Windows.Forms.DockStyle.Fill; panel.Controls.Add(gridHost, 0, 2);
+        Label summary = CardLabel("", 10, muted, false); panel.Controls.Add(summary, 0, 1);
+        Panel gridHost = new Panel(); gridHost.Dock = DockStyle.Fill; panel.Controls.Add(gridHost, 0, 2);
         // Each selection disposes the previous grid before adding a new one, so only one grid is
         // ever hosted. An empty role string means the role is rated by CA only.
         selector.SelectedIndexChanged += delegate { if (selector.SelectedIndex < 0) return; SquadPositionAnalysis position = squadReport.Positions[selector.SelectedIndex]; summary.Text = position.Position.Title + " · " + position.Status + " · " + position.Recommendation + "\nStarter quality " + position.StarterQuality.ToString("0") + " /100; depth " + position.DepthQuality.ToString("0") + " /100; listed options " + position.Options.Count + "; shared viable coverage " + position.Coverage.ToString("0.0") + ".\n" + (position.Successor == null ? "No U23 internal successor meets the potential/headroom gates." : "Internal successor: " + position.Successor.Player.Name + " · CA " + position.Successor.Player.CA + " / PA " + position.Successor.Player.PA + "; development is not guaranteed.") + "\nRole: " + (position.Role.Length == 0 ? "CA only — no role model selected" : position.Role) + ". Only familiarity ≥15/20 qualifies as depth."; while (gridHost.Controls.Count > 0) gridHost.Controls[0].Dispose(); gridHost.Controls.Add(SquadGrid(SquadOptionsTable(position))); };
@@ -206,13 +206,13 @@ partial class LiveScout {
         // and grid immediately. This assumes Positions is not empty.
         page.Controls.Add(panel); selector.SelectedIndex = 0;
     }
-    private void BuildSquadPathways(System.Windows.Forms.TabPage page) {
-        System.Windows.Forms.TableLayoutPanel panel = new System.Windows.Forms.TableLayoutPanel(); panel.Dock = System.Windows.Forms.DockStyle.Fill; panel.ColumnCount = 1; panel.ColumnStyles.Add(new System.Windows.Forms.ColumnStyle(System.Windows.Forms.SizeType.Percent, 100f)); panel.RowCount = 2; panel.RowStyles.Add(new System.Windows.Forms.RowStyle(System.Windows.Forms.SizeType.Absolute, 95f)); panel.RowStyles.Add(new System.Windows.Forms.RowStyle(System.Windows.Forms.SizeType.Percent, 100f));
+    private void BuildSquadPathways(TabPage page) {
+        TableLayoutPanel panel = new TableLayoutPanel(); panel.Dock = DockStyle.Fill; panel.ColumnCount = 1; panel.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100f)); panel.RowCount = 2; panel.RowStyles.Add(new RowStyle(SizeType.Absolute, 95f)); panel.RowStyles.Add(new RowStyle(SizeType.Percent, 100f));
         // A succession risk is an age-risk position with no successor. This count also includes
         // positions with no starter, which get no table row below.
         int risks = 0; foreach (SquadPositionAnalysis position in squadReport.Positions) if (position.AgeRisk && position.Successor == null) risks++;
         panel.Controls.Add(CardLabel(risks + " succession risks · " + squadReport.Develop.Count + " development candidates · " + squadReport.Loan.Count + " possible loan pathways · " + squadReport.Review.Count + " squad reviews\nAge alone does not trigger recruitment. Loans and surplus are advisory, not FM statuses. No playing-time, injury, registration or financial data is available. Internal scope includes current youth and reserves; known outgoing owned players are excluded from external targets.", 10, muted, false), 0, 0);
-        System.Data.DataTable table = new System.Data.DataTable(); table.Columns.Add("UID", typeof(uint)); table.Columns.Add("Player"); table.Columns.Add("Pathway");
+        DataTable table = new DataTable(); table.Columns.Add("UID", typeof(uint)); table.Columns.Add("Player"); table.Columns.Add("Pathway");
         foreach (string name in new[] { "Age", "CA", "PA", "Growth" }) table.Columns.Add(name, typeof(int));
         table.Columns.Add("Rationale");
         foreach (SquadPositionAnalysis position in squadReport.Positions) if (position.AgeRisk && position.Successor == null && position.Starter != null) {
@@ -235,10 +235,10 @@ partial class LiveScout {
         foreach (SquadPlayer player in squadReport.Review) if (developmentIds.Add(player.Player.Id)) table.Rows.Add(player.Player.Id, player.Player.Name, "Possible squad review", player.Player.Age.HasValue ? (object)player.Player.Age.Value : DBNull.Value, player.Player.CA, player.Player.PA, player.Player.Gap, "Below baseline CA/PA; limited headroom; at least three stronger senior options in every listed group. Review circumstances in FM before acting.");
         panel.Controls.Add(SquadGrid(table), 0, 1); page.Controls.Add(panel);
     }
-    private void BuildSquadPlayerTable(System.Windows.Forms.TabPage page) {
-        System.Windows.Forms.TableLayoutPanel panel = new System.Windows.Forms.TableLayoutPanel(); panel.Dock = System.Windows.Forms.DockStyle.Fill; panel.ColumnCount = 1; panel.ColumnStyles.Add(new System.Windows.Forms.ColumnStyle(System.Windows.Forms.SizeType.Percent, 100f)); panel.RowCount = 2; panel.RowStyles.Add(new System.Windows.Forms.RowStyle(System.Windows.Forms.SizeType.Absolute, 42f)); panel.RowStyles.Add(new System.Windows.Forms.RowStyle(System.Windows.Forms.SizeType.Percent, 100f));
-        System.Windows.Forms.FlowLayoutPanel actions = new System.Windows.Forms.FlowLayoutPanel(); actions.Dock = System.Windows.Forms.DockStyle.Fill; actions.AutoScroll = true; actions.WrapContents = false;
-        System.Data.DataTable table = new System.Data.DataTable(); table.Columns.Add("UID", typeof(uint)); table.Columns.Add("Player"); table.Columns.Add("Position");
+    private void BuildSquadPlayerTable(TabPage page) {
+        TableLayoutPanel panel = new TableLayoutPanel(); panel.Dock = DockStyle.Fill; panel.ColumnCount = 1; panel.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100f)); panel.RowCount = 2; panel.RowStyles.Add(new RowStyle(SizeType.Absolute, 42f)); panel.RowStyles.Add(new RowStyle(SizeType.Percent, 100f));
+        FlowLayoutPanel actions = new FlowLayoutPanel(); actions.Dock = DockStyle.Fill; actions.AutoScroll = true; actions.WrapContents = false;
+        DataTable table = new DataTable(); table.Columns.Add("UID", typeof(uint)); table.Columns.Add("Player"); table.Columns.Add("Position");
         foreach (string name in new[] { "Age", "CA", "PA", "Growth" }) table.Columns.Add(name, typeof(int));
         table.Columns.Add("ObtaVo squad role"); table.Columns.Add("Best mapped model"); table.Columns.Add("Model fit", typeof(double));
         foreach (SquadPlayer player in squadReport.Senior) {
@@ -250,16 +250,16 @@ partial class LiveScout {
             // Goalkeepers never show a model or a fit, whatever their Roles contain.
             table.Rows.Add(player.Player.Id, player.Player.Name, player.Player.Position, player.Player.Age.HasValue ? (object)player.Player.Age.Value : DBNull.Value, player.Player.CA, player.Player.PA, player.Player.Gap, SquadRole(player), player.Player.Position == "GK" ? "No mapped GK model" : bestModel, player.Player.Position == "GK" || best < 0 ? DBNull.Value : (object)best);
         }
-        System.Windows.Forms.DataGridView grid = SquadGrid(table);
-        System.Windows.Forms.Button open = new System.Windows.Forms.Button(), compare = new System.Windows.Forms.Button(), add = new System.Windows.Forms.Button();
+        DataGridView grid = SquadGrid(table);
+        Button open = new Button(), compare = new Button(), add = new Button();
         SetupButton(open, "Open squad in Recruitment Search", 255, delegate { OpenSquadSearch(null, "Roster", ""); });
         // The selection is re-read at click time, so Compare and Shortlist act on the rows
         // selected at that moment. Rows missing from the player database are skipped.
-        Func<List<System.Data.DataRow>> selected = delegate {
-            List<System.Data.DataRow> rows = new List<System.Data.DataRow>();
-            foreach (System.Windows.Forms.DataGridViewRow row in grid.SelectedRows) {
-                System.Data.DataRowView bound = row.DataBoundItem as System.Data.DataRowView;
-                System.Data.DataRow data = bound == null ? null : FindPlayer((uint)bound["UID"]);
+        Func<List<DataRow>> selected = delegate {
+            List<DataRow> rows = new List<DataRow>();
+            foreach (DataGridViewRow row in grid.SelectedRows) {
+                DataRowView bound = row.DataBoundItem as DataRowView;
+                DataRow data = bound == null ? null : FindPlayer((uint)bound["UID"]);
                 if (data != null) rows.Add(data);
             }
             return rows;
@@ -268,21 +268,21 @@ partial class LiveScout {
         SetupButton(add, "Add / remove shortlist", 190, delegate { SaveTargets(selected(), true); });
         actions.Controls.Add(open); actions.Controls.Add(compare); actions.Controls.Add(add); panel.Controls.Add(actions, 0, 0); panel.Controls.Add(grid, 0, 1); page.Controls.Add(panel);
     }
-    private System.Windows.Forms.Form SquadDialog(string title, Size size, int headerHeight, out System.Windows.Forms.FlowLayoutPanel header, out Panel body, out System.Windows.Forms.FlowLayoutPanel footer) {
-        System.Windows.Forms.Form dialog = FeatureDialog(title, size, headerHeight, out header, out body, out footer);
+    private Form SquadDialog(string title, Size size, int headerHeight, out FlowLayoutPanel header, out Panel body, out FlowLayoutPanel footer) {
+        Form dialog = FeatureDialog(title, size, headerHeight, out header, out body, out footer);
         // The dialog is clamped to the current screen's working area, keeping 40 px horizontal and
         // 50 px vertical margins. A small screen can still be overridden by MinimumSize.
-        Rectangle area = Screen.FromControl(this).WorkingArea; dialog.MinimumSize = new System.Drawing.Size(690, 480);
-        dialog.Size = new System.Drawing.Size(Math.Min(dialog.Width, area.Width - 40), Math.Min(dialog.Height, area.Height - 50));
+        Rectangle area = Screen.FromControl(this).WorkingArea; dialog.MinimumSize = new Size(690, 480);
+        dialog.Size = new Size(Math.Min(dialog.Width, area.Width - 40), Math.Min(dialog.Height, area.Height - 50));
         return dialog;
     }
     private void ShowSquadText(string title, string content) {
-        System.Windows.Forms.FlowLayoutPanel header, footer; Panel body;
+        FlowLayoutPanel header, footer; Panel body;
         // The using block disposes the modal dialog and its controls once ShowDialog returns.
-        using (System.Windows.Forms.Form dialog = SquadDialog(title, new Size(800, 620), 40, out header, out body, out footer)) {
+        using (Form dialog = SquadDialog(title, new Size(800, 620), 40, out header, out body, out footer)) {
             header.Controls.Add(Note(title, 720, 32));
-            System.Windows.Forms.TextBox text = new System.Windows.Forms.TextBox(); text.Multiline = true; text.ReadOnly = true; text.ScrollBars = System.Windows.Forms.ScrollBars.Vertical; text.Dock = System.Windows.Forms.DockStyle.Fill; text.BackColor = navy; text.ForeColor = LiveScout.text; text.Text = content; body.Controls.Add(text);
-            System.Windows.Forms.Button close = new System.Windows.Forms.Button(); SetupButton(close, "Close", 90, delegate { dialog.Close(); }); footer.Controls.Add(close); dialog.ShowDialog(this);
+            TextBox text = new TextBox(); text.Multiline = true; text.ReadOnly = true; text.ScrollBars = ScrollBars.Vertical; text.Dock = DockStyle.Fill; text.BackColor = navy; text.ForeColor = LiveScout.text; text.Text = content; body.Controls.Add(text);
+            Button close = new Button(); SetupButton(close, "Close", 90, delegate { dialog.Close(); }); footer.Controls.Add(close); dialog.ShowDialog(this);
         }
     }
 }
