@@ -228,9 +228,9 @@ internal partial class LiveScout : Form {
         toastValue = message;
         productNotice.Text = message;
         productNotice.Visible = true;
-        // The 34 px row height is scaled by DeviceDpiSafe so the bar stays the same visual size on
+        // The 34 px row height is scaled by DpiScale so the bar stays the same visual size on
         // high-DPI screens.
-        premiumRoot.RowStyles[3].Height = 34 * DeviceDpiSafe();
+        premiumRoot.RowStyles[3].Height = 34 * DpiScale();
         // Stop then Start restarts the full six-second interval for each new message.
         productNoticeTimer.Stop();
         productNoticeTimer.Start();

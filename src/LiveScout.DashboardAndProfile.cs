@@ -18,7 +18,7 @@ partial class LiveScout : Form
         arrangingPreview = true;  // SplitterMoved is recursive when changing Panel2Collapsed.
         try
         {
-            float scale = DeviceDpiSafe();
+            float scale = DpiScale();
             int width = split.ClientSize.Width - split.SplitterWidth;
             // Minimum pane widths are given in 96-DPI pixels and scaled to the current DPI. At 144
             // DPI the scale is 1.5, so the preview needs at least 510 px and the profile at least
@@ -59,7 +59,7 @@ partial class LiveScout : Form
     /// <summary>
     /// Windows treats 96 DPI as 100% scaling, so 96 DPI gives 1.0 and 120 DPI gives 1.25.
     /// </summary>
-    float DeviceDpiSafe() { using (var graphics = CreateGraphics()) return graphics.DpiX / 96f; }
+    float DpiScale() { using (var graphics = CreateGraphics()) return graphics.DpiX / 96f; }
     void RefreshConnection()
     {
         if (premiumRoot == null) return;

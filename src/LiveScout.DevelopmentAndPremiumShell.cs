@@ -214,7 +214,7 @@ internal partial class LiveScout : Form {
 
     private void LayoutPremium() {
         if (premiumRoot == null) return;
-        float scale = DeviceDpiSafe();
+        float scale = DpiScale();
         // The breakpoints are scaled by DPI; for example, at 150% scaling the sidebar collapses to
         // 64 logical pixels once the window is narrower than 1800 physical pixels.
         bool compact = ClientSize.Width < 1200 * scale;

@@ -11,16 +11,16 @@ internal partial class LiveScout : Form
     private Control DiscoveryFeatured(DiscoverCategory category, DiscoverHit hit)
     {
         TableLayoutPanel featured = new TableLayoutPanel();
-        featured.Width = (int)(300 * DeviceDpiSafe());
-        featured.Height = (int)(150 * DeviceDpiSafe());
+        featured.Width = (int)(300 * DpiScale());
+        featured.Height = (int)(150 * DpiScale());
         featured.BackColor = panel;
         featured.Margin = new Padding(0, 0, 10, 0);
         featured.Padding = new Padding(10);
         featured.ColumnCount = 1;
         featured.RowCount = 3;
-        featured.RowStyles.Add(new RowStyle(SizeType.Absolute, 25 * DeviceDpiSafe()));
+        featured.RowStyles.Add(new RowStyle(SizeType.Absolute, 25 * DpiScale()));
         featured.RowStyles.Add(new RowStyle(SizeType.Percent, 100));
-        featured.RowStyles.Add(new RowStyle(SizeType.Absolute, 33 * DeviceDpiSafe()));
+        featured.RowStyles.Add(new RowStyle(SizeType.Absolute, 33 * DpiScale()));
         featured.Controls.Add(CardLabel(category.Title.ToUpperInvariant(), 9, accent, true), 0, 0);
         Label tile = CardLabel(hit.Player.Name + "\n" + hit.Player.Position +
             " · Age " + (hit.Player.Age == null ? "—" : hit.Player.Age.Value.ToString()) + "\n" + hit.Signal, 10, text, true);
@@ -81,7 +81,7 @@ internal partial class LiveScout : Form
     {
         if (discoverLanding == null || discoverGrid == null)
             return;
-        float scale = DeviceDpiSafe();
+        float scale = DpiScale();
         int margin = (int)(18 * scale);
         int width = Math.Max(300, discoverLanding.ClientSize.Width - SystemInformation.VerticalScrollBarWidth - margin * 2);
         // Four columns when the usable width reaches 1200 at the current scale, otherwise two.
@@ -134,7 +134,7 @@ internal partial class LiveScout : Form
         {
             grid.Columns["Discovery"].Visible = active;
             grid.Columns["Discovery"].HeaderText = "Discovery · Why?";
-            grid.Columns["Discovery"].Width = (int)(210 * DeviceDpiSafe());
+            grid.Columns["Discovery"].Width = (int)(210 * DpiScale());
             if (active && grid.Columns["Discovery"].DisplayIndex != 2)
                 grid.Columns["Discovery"].DisplayIndex = 2;
         }
@@ -144,7 +144,7 @@ internal partial class LiveScout : Form
             grid.Columns["Discover score"].Visible = active;
             grid.Columns["Discover score"].HeaderText = "Category /100";
             grid.Columns["Discover score"].DefaultCellStyle.Format = "0.0";
-            grid.Columns["Discover score"].Width = (int)(110 * DeviceDpiSafe());
+            grid.Columns["Discover score"].Width = (int)(110 * DpiScale());
             if (active && grid.Columns["Discover score"].DisplayIndex != 3)
                 grid.Columns["Discover score"].DisplayIndex = 3;
         }

@@ -455,7 +455,7 @@ internal partial class LiveScout : Form {
         discoverResultBar.Visible = resultMode;
         // The result bar row gets its height in results mode, scaled by DPI; at zero it takes no
         // space above the grid. A squad scope shares the row, so it is left to UpdateSquadSearchBar.
-        if (resultMode || squadSearch == null) searchResultsLayout.RowStyles[3].Height = resultMode ? 58 * DeviceDpiSafe() : 0;
+        if (resultMode || squadSearch == null) searchResultsLayout.RowStyles[3].Height = resultMode ? 58 * DpiScale() : 0;
         LayoutDiscoverLanding();
     }
 }

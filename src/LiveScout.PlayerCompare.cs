@@ -100,7 +100,7 @@ using System.Windows.Forms;
             }
             // The tray row collapses to zero height while nothing is selected, and is scaled by
             // the display DPI so the 44 pixel strip keeps its size on high-DPI screens.
-            premiumRoot.RowStyles[2].Height = decisionSelection.Ids.Count > 0 ? 44f * DeviceDpiSafe() : 0f;
+            premiumRoot.RowStyles[2].Height = decisionSelection.Ids.Count > 0 ? 44f * DpiScale() : 0f;
         }
 
         /// <summary>

@@ -62,7 +62,7 @@ partial class LiveScout : Form {
   if(similaritySource!=null)SearchChip("Like "+similaritySource["Name"],delegate{ClearSimilarity();Columns();});
   // Row 2 collapses to zero height when there are no chips. The 35 pixel height is scaled by DPI,
   // so at 150% it becomes 52.5.
-  searchResultsLayout.RowStyles[2].Height=searchChips.Controls.Count>0?35*DeviceDpiSafe():0;searchChips.ResumeLayout();filterAccess.Text="Filters ("+ActiveFilterCount()+")";
+  searchResultsLayout.RowStyles[2].Height=searchChips.Controls.Count>0?35*DpiScale():0;searchChips.ResumeLayout();filterAccess.Text="Filters ("+ActiveFilterCount()+")";
  }
  /// <summary>
  /// The chip width is the text width plus 35, kept between 90 and 290 pixels. For example, 40 px of

@@ -265,7 +265,7 @@ internal partial class LiveScout : Form
             squadSearchBar.BringToFront();
             // The bar row height is scaled by the DPI factor, e.g. 58 at a factor of 1.5 becomes
             // 87.
-            searchResultsLayout.RowStyles[3].Height=58*DeviceDpiSafe();
+            searchResultsLayout.RowStyles[3].Height=58*DpiScale();
             squadSearchLabel.Text=squadSearch.Mode+" · "+(squadSearch.Position.Length==0?"senior squad":squadSearch.Position)+" · "+(squadReadyKey==SquadSearchKey()?squadShownTargets.Count.ToString("N0")+(squadSearch.Mode=="Roster"?" senior records":" base targets"):(squadEvidence.Valid?"Analysing / scope not resolved":"Managed squad unavailable"));
             premiumHeading.Text=squadSearch.Mode=="Roster"?"Squad Players":"Squad Targets · "+squadSearch.Position+" · "+squadSearch.Mode;
         }

@@ -131,7 +131,7 @@ partial class LiveScout {
         // least 180 px wide. For example, at 1217 px client width and scale 1 with a 17 px
         // scrollbar: (1217−17)/5−12 = 228.
         map.SizeChanged += delegate {
-            float scale = DeviceDpiSafe();
+            float scale = DpiScale();
             int columnCount = map.ClientSize.Width >= 1000f * scale ? 5 : 2;
             int cardWidth = Math.Max(180, (map.ClientSize.Width - SystemInformation.VerticalScrollBarWidth) / columnCount - 12);
 
